@@ -1,0 +1,114 @@
+using System;
+using Communication.Protocols;
+using Communication.Protocols.Modbus;
+using Communication.Protocols.Modbus.Commands;
+using Communication.Ports;
+using Communication.Devices;
+
+namespace Communication.Devices.LormeRex
+{
+    internal class BpCOP : DeviceEngine
+    {
+        public const int FLASH_FUFFER_SIZE = 16;
+
+        public BpCOP()
+            : base()
+        {
+            m_command = new BpISPCommands();
+        }
+
+        public void ResetCOP()
+        {
+            m_delegate.CmdCode = 0x04;
+
+            if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
+                throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
+
+            if (m_delegate.RetCode.Code != (int)ModbusProtocolResult.Successfull)
+                throw new ModbusOperationException(new ModbusOperationResult(Errors.ResetCOPError), 
+                    new ModbusProtocolResult((int)m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+        }
+
+        public void EraseRegion(byte prm)
+        {
+            m_delegate.CmdCode = 0x81;
+            m_delegate.Request = new byte[1];
+            m_delegate.Request[0] = prm;
+
+            if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
+                throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
+
+            if (m_delegate.RetCode.Code != (int)ModbusProtocolResult.Successfull)
+                throw new ModbusOperationException(new ModbusOperationResult(Errors.EraseRegionError),
+                    new ModbusProtocolResult((int)m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+        }
+
+        public void EraseSegment(byte prm)
+        {
+            m_delegate.CmdCode = 0x82;
+            m_delegate.Request = new byte[1];
+            m_delegate.Request[0] = prm;
+
+            if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
+                throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
+
+            if (m_delegate.RetCode.Code != (int)ModbusProtocolResult.Successfull)
+                throw new ModbusOperationException(new ModbusOperationResult(Errors.EraseRegionError),
+                    new ModbusProtocolResult((int)m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+        }
+
+        public byte[] ReadBlock16(ushort address)
+        {
+            var data = new byte[FLASH_FUFFER_SIZE];
+            m_delegate.CmdCode = 0x45;
+            m_delegate.MemAddress = address;
+            m_delegate.MemValue = FLASH_FUFFER_SIZE;
+            m_delegate.Request = null;
+
+            if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
+                throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
+
+            if (m_delegate.RetCode.Code != (int)ModbusProtocolResult.Successfull)
+                throw new ModbusOperationException(new ModbusOperationResult(Errors.EraseRegionError), 
+                    new ModbusProtocolResult((int)m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+
+            Array.Copy(m_delegate.Response, 2, data, 0, FLASH_FUFFER_SIZE);
+            return data;
+        }
+
+        public void WriteBlock16(ushort address, byte[] data)
+        {
+            if (data == null || data.Length == 0)
+                throw new ModbusOperationException(new ModbusOperationResult(Errors.WrongParameters));
+
+            m_delegate.CmdCode = 0x42;
+            m_delegate.MemAddress = address;
+            m_delegate.MemValue = FLASH_FUFFER_SIZE;
+
+            m_delegate.Request = new byte[m_delegate.MemValue];
+            Array.Copy(data, 0, m_delegate.Request, 0, FLASH_FUFFER_SIZE);
+
+            if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
+                throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
+
+            if (m_delegate.RetCode.Code != (int)ModbusProtocolResult.Successfull)
+                throw new ModbusOperationException(new ModbusOperationResult(Errors.WriteBlockError), 
+                    new ModbusProtocolResult((int)m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+        }
+
+        /// <summary>
+        /// Создает запрос для протокола
+        /// </summary>
+        /// <param name="protocol">Протокол обработки</param>
+        protected override void BuildRequest(ProtocolBase protocol)
+        {
+            if (m_delegate.Request != null && m_delegate.Request.Length > 0)
+            {
+                protocol.RequestData = (m_command as BpISPCommands).BuildCommand(m_delegate.CmdCode, (Byte)m_delegate.Request[0]);
+                if (protocol.RequestData != null)
+                    return;
+            }
+            protocol.RequestData = (m_command as BpISPCommands).BuildCommand(m_delegate.CmdCode, (uint)m_delegate.MemAddress, m_delegate.Request);
+        }
+    }
+}
