@@ -7,6 +7,14 @@ namespace CommunicationModule
         IndexOutOfRange,
     }
 
+    /// <summary>
+    /// ModuleResult as Backplane names it.
+    /// </summary>
+    public static class EnumCommunicationResult
+    {
+        public const int OK = (int)ModuleResult.Ok;
+    }
+
     public enum ModuleType
     {
         IPMI_Serial,

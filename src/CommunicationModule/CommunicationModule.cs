@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using NLog;
 using Communication.Ports;
 using Communication.Protocols;
@@ -9,7 +10,6 @@ using Communication.Protocols.Modbus;
 using CommunicationModule.Protocols;
 using CommunicationModule.Protocols.IPMI;
 using Communication.Devices.Comtel;
-using Communication.Devices.Viavi;
 using Communication.Devices.LanlaLio;
 using CommunicationModule.Devices;
 
@@ -31,7 +31,7 @@ namespace CommunicationModule
 			if (module_ind >= 0)
 				return ShareExistingPort(module_ind, type);
 
-			return CreateNewModule(type);
+			return CreateNewModule(portname, type);
         }
 
         // Вызывается из Device-ов, для выполнения взаимодействия с устройством
@@ -58,7 +58,7 @@ namespace CommunicationModule
 			return ExecuteOnInstance(module_index, del);
 		}
 
-		private static int CreateNewModule(ModuleType type = ModuleType.ModbusRTU_LormeRex_Serial)
+		private static int CreateNewModule(string portname, ModuleType type = ModuleType.ModbusRTU_LormeRex_Serial)
 		{
 			Tuple<object, IPort, IProtocol> to_add = null;
 
@@ -100,6 +100,7 @@ namespace CommunicationModule
 				default:
 					throw new NotSupportedException();
 			}
+			SetPortName(to_add.Item2, portname);
 
 			lock (m_communication_objects_synchro)
 			{
@@ -160,6 +161,29 @@ namespace CommunicationModule
 				m_communication_objects.Add(new Tuple<object, IPort, IProtocol>(other.Item1, other.Item2, protocol));
 
 				return m_communication_objects.Count - 1;
+			}
+		}
+
+		// Serial ports take the name as it is (COM3, /dev/ttyUSB0); network ports take "ip:port"
+		private static void SetPortName(IPort port, string portname)
+		{
+			if (port is ComPort com_port)
+			{
+				com_port.PortName = portname;
+				return;
+			}
+			int separator = portname.LastIndexOf(':');
+			IPAddress address = IPAddress.Parse(portname.Substring(0, separator));
+			string number = portname.Substring(separator + 1);
+			if (port is TcpPort tcp_port)
+			{
+				tcp_port.IpAddress = address;
+				tcp_port.IpPort = int.Parse(number);
+			}
+			else if (port is UdpPort udp_port)
+			{
+				udp_port.IpAddress = address;
+				udp_port.IpPort = ushort.Parse(number);
 			}
 		}
 

@@ -42,6 +42,9 @@ namespace Communication.Devices
             }
 
             request.Communication = port;
+            // The protocol checks and sizes frames with the device's command set.
+            if (request is ModbusProtocol modbus && m_command is ModbusCommands commands)
+                modbus.CmdType = commands.CommandType;
             request.Address = (byte)m_address.Value;
             request.Command = m_delegate.CmdCode;
             request.Retries = m_comm_settings.Retries;

@@ -4,6 +4,7 @@
  */
 using System;
 using Communication.Protocols.IPMI;
+using CommunicationModule.Protocols.IPMI;
 
 namespace Communication.Devices
 {

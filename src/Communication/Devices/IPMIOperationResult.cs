@@ -4,6 +4,19 @@
  */
 namespace Communication.Devices
 {
+	/// <summary>
+	/// Names BoardBridge gives to the IPMIOperationResult codes.
+	/// </summary>
+	public enum IPMIOperationResultCode
+	{
+		HardwareError = IPMIOperationResult.CODE_WRONG_COMMUNICATION_MODULE_EX,
+		Failed = IPMIOperationResult.CODE_INCORRECT_REQUEST_DATA_EX,
+		WrongResponse = IPMIOperationResult.CODE_READ_SIGNATURES_EX,
+		ProgrammingStartFailed = IPMIOperationResult.CODE_START_FIRMWARE_UPGRADE_EX,
+		ProgrammingFailed = IPMIOperationResult.CODE_CONTINUE_FIRMWARE_UPGRADE_EX,
+		ProgrammingCompleteFailed = IPMIOperationResult.CODE_FINISH_FIRMWARE_UPGRADE_EX,
+	}
+
 	public class IPMIOperationResult
 	{
 		/// <summary>
@@ -42,6 +55,10 @@ namespace Communication.Devices
         public IPMIOperationResult(int code)
 		{
 			m_code = code;
+		}
+		public IPMIOperationResult(IPMIOperationResultCode code)
+			: this((int)code)
+		{
 		}
 		public IPMIOperationResult(int code, string add_info)
 		{

@@ -38,6 +38,34 @@ namespace Communication.Devices
         public const int CODE_READ_FS_EX = 20;
         public const int CODE_WRITE_MULTIPLE_REGISTERS_EX = 21;
 
+        /// <summary>
+        /// The codes above as ModbusMeter names them.
+        /// </summary>
+        public static class Result
+        {
+            public const int WrongInputData = CODE_INCORRECT_REQUEST_DATA_EX;
+            public const int TransmitOperationError = CODE_WRONG_COMMUNICATION_MODULE_EX;
+            public const int ReceiveOperationError = CODE_READ_RAM_EX;
+            public const int WriteOperationError = CODE_WRITE_RAM_EX;
+            public const int ReadEepromOperationError = CODE_READ_EEPROM_EX;
+            public const int WriteEepromOperationError = CODE_WRITE_EEPROM_EX;
+            public const int AddressOutsideVirtualSegment = CODE_WRONG_DATA_ADDRESS_EX;
+            public const int VirtualEepromSyncError = CODE_OPERATION_FAILED_EX;
+        }
+
+        /// <summary>
+        /// The codes above as Backplane names them.
+        /// </summary>
+        public static class EnumResultCode
+        {
+            public const int INVALID_PARAM = CODE_INCORRECT_REQUEST_DATA_EX;
+            public const int PROC_GENERIC = CODE_WRONG_COMMUNICATION_MODULE_EX;
+            public const int PROC_PROTOCOL = CODE_OPERATION_FAILED_EX;
+            public const int PROC_COMMAND = CODE_CANNOT_SWITCH_POWER_ON_DEVICE_EX;
+            public const int PROC_READ = CODE_READ_EEPROM_EX;
+            public const int PROC_WRITE = CODE_WRITE_EEPROM_EX;
+        }
+
         protected int m_code;
 		protected string m_add_info; 
 

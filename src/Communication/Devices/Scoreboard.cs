@@ -14,6 +14,13 @@ namespace Communication.Devices
 {
     public class Scoreboard : DeviceEngine
     {
+        public const byte Cmd_SelectDevice = ScoreboardModbusCommands.LOCK;
+        public const byte Cmd_ExtendedSend = ScoreboardModbusCommands.WRITE;
+        public const byte Cmd_SimpleSend = (byte)ScoreboardPrimaryCommand.Text;
+        // The secondary commands that fill the whole screen rather than one of its two lines.
+        public const byte Cmd_ClearScreen = ScoreboardMemoryMap.WRITEDISPLIMM;
+        public const byte Cmd_HorizScroll = ScoreboardMemoryMap.WRITEDISPL;
+
         public ScoreboardSettings Settings { get; set; }
 
         public Boolean DisplayMessage(String msg, String color, Boolean immediate_show = false)

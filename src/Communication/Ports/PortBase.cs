@@ -21,6 +21,30 @@ namespace Communication.Ports
         protected const int WRITE_TIMEOUT_MS = 500;
         #endregion
 
+        /// <summary>
+        /// Port error codes as the ports and their results name them; each takes the IPortResult
+        /// code of the same meaning, and the last three the serial-only ComPortResult codes.
+        /// </summary>
+        public enum Exceptions
+        {
+            NO_EX = IPortResult.STATUS_OK,
+            OPEN_PORT_EX = IPortResult.STATUS_CANNOT_OPEN,
+            CLOSE_PORT_EX = IPortResult.STATUS_CANNOT_CLOSE,
+            PORT_SETTINGS_CANNOT_BE_CHANGED_EX = IPortResult.STATUS_ALREADY_OPENED,
+            CLEAR_PORT_EX = IPortResult.STATUS_CANNOT_CLEAR,
+            WRITE_PORT_EX = IPortResult.STATUS_CANNOT_SEND_DATA,
+            READ_PORT_EX = IPortResult.STATUS_CANNOT_RECEIVE_DATA,
+            PORT_IS_NOT_OPENED_EX = IPortResult.STATUS_IS_NOT_OPENED,
+            UNKNOWN_EX = IPortResult.STATUS_UNKNOWN,
+            WRONG_READ_TIMEOUT_EX = IPortResult.STATUS_NOT_SUPPORTED_READ_TIMEOUT,
+            NULL_EX = IPortResult.STATUS_WRONG_REQUEST_PARAMETERS,
+            WRITE_TIMEOUT_EX = IPortResult.STATUS_SEND_TIMEOUT,
+            READ_TIMEOUT_EX = IPortResult.STATUS_RECEIVE_TIMEOUT,
+            WRONG_SPEED_EX = ComPortResult.STATUS_NOT_SUPPORTED_BAUD_RATE,
+            WRONG_STOP_BITS_EX = ComPortResult.STATUS_NOT_SUPPORTED_STOP_BITS,
+            WRONG_PORT_NUMBER_EX = ComPortResult.STATUS_WRONG_PORT_NUMBER,
+        }
+
         #region Поля
         /// <summary>
         /// Счетчик открытых портов

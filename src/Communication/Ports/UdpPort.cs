@@ -11,6 +11,7 @@ using System;
 using System.Net.Sockets;
 using System.Net;
 using System.IO;
+using System.Linq;
 
 namespace Communication.Ports
 {
@@ -29,6 +30,11 @@ namespace Communication.Ports
 		/// subtracts it from the socket's Available count.
 		/// </summary>
 		int m_read_before_last_clear;
+
+		/// <summary>
+		/// The part of the last datagram that did not fit the caller's buffer.
+		/// </summary>
+		byte[] m_datagram_rest;
 
 		public UdpPort()
 		{
@@ -242,7 +248,7 @@ namespace Communication.Ports
 			}
 			try
 			{
-				int real_write = m_port.Send(data, data.Length, new IPEndPoint(IpAddress, m_ip_port));
+				int real_write = m_port.Send(data, data.Length);
 				if (real_write != data.Length)
 				{
 					return new UdpPortResult((int)UdpPort.Exceptions.WRITE_PORT_EX);
@@ -285,12 +291,13 @@ namespace Communication.Ports
 				// This endpoint is only a ref slot that Receive overwrites with the datagram's
 				// actual source.
 				IPEndPoint sender = new IPEndPoint(IpAddress, IpPort);				
-				byte[] temp = m_port.Receive(ref sender);
-				// A datagram longer than the buffer is cut to the buffer length, while realRead
-				// still reports the full datagram length. For example, 300 bytes into a 256-byte
-				// buffer copies 256 bytes and sets realRead to 300.
-				Array.Copy(temp, 0, buffer, 0, temp.Length < buffer.Length ? temp.Length : buffer.Length);
-				realRead = temp.Length;
+				byte[] temp = m_datagram_rest ?? m_port.Receive(ref sender);
+				// A datagram longer than the buffer fills the buffer, and the rest of it is handed
+				// out by the next Receive. For example, 300 bytes into a 256-byte buffer copies
+				// 256 bytes, sets realRead to 256 and keeps 44 bytes for the next call.
+				realRead = temp.Length < buffer.Length ? temp.Length : buffer.Length;
+				Array.Copy(temp, 0, buffer, 0, realRead);
+				m_datagram_rest = temp.Length > realRead ? temp.Skip(realRead).ToArray() : null;
 			}
 			catch (IOException ix)
 			{
@@ -332,6 +339,7 @@ namespace Communication.Ports
 				// The counter is reset before draining, and the Receive below adds the drained
 				// size back to it.
 				m_read_before_last_clear = 0;
+				m_datagram_rest = null;
 				int reminder_size = m_port.Available;
 				
 				// Check port for reminding data and read it.

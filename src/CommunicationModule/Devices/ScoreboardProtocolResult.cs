@@ -18,6 +18,17 @@ namespace CommunicationModule.Devices
         public const int INVALID_OPTIONAL_COMMAND = 11;
         private int m_last_code = INVALID_OPTIONAL_COMMAND;
 
+        /// <summary>
+        /// The outcomes ScoreboardProtocol reports, among the codes above; success is PROTOCOL_OK.
+        /// </summary>
+        public static class ScoreboardResult
+        {
+            public const int Ok = PROTOCOL_OK;
+            public const int WrongCommand = INVALID_OPTIONAL_COMMAND;
+            public const int PortError = BUS_OCCUPIED;
+            public const int SendFailed = DATA_WAS_SEND_UNSUCCESSFULLY;
+        }
+
         public ScoreboardProtocolResult()
         { }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Communication.Protocols;
+using Communication.Devices;
 using Communication.Devices.Comtel;
 using CommunicationModule.Devices;
 using Communication.Devices.LanlaLio;

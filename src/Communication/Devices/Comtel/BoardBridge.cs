@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using CommunicationModule;
 using Communication.Devices;
 using Communication.Ports;
 using Communication.Protocols.IPMI.Commands;
@@ -234,6 +236,7 @@ namespace Communication.Devices.Comtel
 				m_delegate.CmdCode = CommandSet.CmdCode_IPMIRead;
 				m_delegate.MemAddress = address;
 				m_delegate.MemValue = number;
+				m_delegate.Request = null;
 				if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ModuleResult.Ok)
 					throw new IPMIOperationException(new IPMIOperationResult(IPMIOperationResultCode.HardwareError));
 				if (m_delegate.RetCode.Code != 0)
@@ -269,7 +272,12 @@ namespace Communication.Devices.Comtel
             if (m_comm_settings.CommandOffset == (uint)BoardBridgePredefinedOffsets.CmdBr_PrgDataToISC_MCU || m_comm_settings.CommandOffset == (uint)BoardBridgePredefinedOffsets.CmdBr_ReadFRU)
                 protocol.RequestData = ((IPMICommand)m_command).BuildCommand(m_delegate.CmdCode, (byte)m_comm_settings.CommandOffset, m_delegate.Request);
 			else if (m_comm_settings.CommandOffset == (uint)BoardBridgePredefinedOffsets.CmdBr_ReadMasterData)
+			{
 				protocol.RequestData = ((IPMICommand)m_command).BuildCommand(m_delegate.CmdCode, (byte)m_comm_settings.CommandOffset, (ushort)Addr.Value, m_delegate.MemAddress, m_delegate.MemValue);
+				// A write carries its data after the master read/write header.
+				if (m_delegate.Request != null)
+					protocol.RequestData = protocol.RequestData.Concat(m_delegate.Request).ToArray();
+			}
 			else
 				protocol.RequestData = ((IPMICommand)m_command).BuildCommand(m_delegate.CmdCode, (byte)m_comm_settings.CommandOffset, m_delegate.MemValue);
         }

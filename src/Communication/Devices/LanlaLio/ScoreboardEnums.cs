@@ -16,6 +16,28 @@ namespace Communication.Devices.LanlaLio
         InterruptBottomLine = 0xD4,
     }
 
+    /// <summary>
+    /// The primary commands as Scoreboard sends them: take the bus for the device, then write text.
+    /// </summary>
+    public static class ScoreboardModbusCommands
+    {
+        public const byte LOCK = (byte)ScoreboardPrimaryCommand.SelectDevice;
+        public const byte WRITE = (byte)ScoreboardPrimaryCommand.Text;
+    }
+
+    /// <summary>
+    /// The secondary commands as Scoreboard chooses them: queued or immediate, whole screen or one line.
+    /// </summary>
+    public static class ScoreboardMemoryMap
+    {
+        public const byte WRITEDISPL = (byte)ScoreboardSecondaryCommand.WaitForAll;
+        public const byte WRITEDISPL1 = (byte)ScoreboardSecondaryCommand.WaitForTopLine;
+        public const byte WRITEDISPL2 = (byte)ScoreboardSecondaryCommand.WaitForBottomLine;
+        public const byte WRITEDISPLIMM = (byte)ScoreboardSecondaryCommand.InterruptAll;
+        public const byte WRITEDISPLIMM1 = (byte)ScoreboardSecondaryCommand.InterruptTopLine;
+        public const byte WRITEDISPLIMM2 = (byte)ScoreboardSecondaryCommand.InterruptBottomLine;
+    }
+
     public enum TextPresentationMode : byte
     {
         Static = 0x0,

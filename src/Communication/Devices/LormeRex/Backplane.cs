@@ -230,7 +230,7 @@ namespace Communication.Devices.LormeRex
         {
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_GET_STATUS;
 
-            int ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
+            var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
 
             if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
@@ -337,7 +337,7 @@ namespace Communication.Devices.LormeRex
         {
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_GET_ALL_TRAYS_ID;
 
-            int ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
+            var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
             if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
             if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
@@ -357,7 +357,7 @@ namespace Communication.Devices.LormeRex
         {
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_GET_SW_REV;
 
-            int ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
+            var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
             if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
             if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
@@ -371,7 +371,7 @@ namespace Communication.Devices.LormeRex
         {
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_RESET;
 
-            int ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
+            var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
             if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
             if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
@@ -418,7 +418,7 @@ namespace Communication.Devices.LormeRex
 
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_TRANSPARENT_ON;
             this.m_comm_settings.Retries = this.m_retry;
-            int ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
+            var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
             if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
             {
                 this.m_comm_settings.Retries = Backplane.DEFAULT_RETRAY; // Force communication Retry count to 1
@@ -464,7 +464,7 @@ namespace Communication.Devices.LormeRex
 
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_TRANSPARENT_OFF;
             this.m_comm_settings.Retries = this.m_retry;
-            int ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
+            var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
             if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
             {
                 this.m_comm_settings.Retries = Backplane.DEFAULT_RETRAY; // Force communication Retry count to 1
@@ -503,7 +503,7 @@ namespace Communication.Devices.LormeRex
         {
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_CONFIGURE;
 
-            int ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
+            var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
             if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
             if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
@@ -514,7 +514,7 @@ namespace Communication.Devices.LormeRex
         {
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_START_PROCESS;
 
-            int ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
+            var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
             if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
             if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
@@ -525,7 +525,7 @@ namespace Communication.Devices.LormeRex
         {
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_STOP_PROCESS;
 
-            int ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
+            var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
             if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
             if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
@@ -536,7 +536,7 @@ namespace Communication.Devices.LormeRex
         {
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_REGISTER_TRAY;
 
-            int ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
+            var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
             if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
             if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
@@ -601,7 +601,7 @@ namespace Communication.Devices.LormeRex
                 this.m_delegate.MemValue = count;
                 this.m_delegate.Request = null;
 
-                int ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
+                var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
                 if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
                     throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
                 if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
@@ -634,7 +634,7 @@ namespace Communication.Devices.LormeRex
                 this.m_delegate.Request = new Byte[this.m_delegate.MemValue];
                 Array.Copy(data, buffer_idx, this.m_delegate.Request, 0, count);
 
-                int ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
+                var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
                 if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
                     throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
                 if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
@@ -664,7 +664,7 @@ namespace Communication.Devices.LormeRex
                 this.m_delegate.Request = new Byte[this.m_delegate.MemValue];
                 Array.Copy(data, buffer_idx, this.m_delegate.Request, 0, count);
 
-                int ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
+                var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
                 if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
                     throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
                 if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
@@ -723,7 +723,7 @@ namespace Communication.Devices.LormeRex
                 this.m_delegate.MemValue = count;
                 this.m_delegate.Request = new Byte[this.m_delegate.MemValue];
 
-                int ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
+                var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
                 if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
                     throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
                 if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
@@ -800,7 +800,7 @@ namespace Communication.Devices.LormeRex
                 this.m_delegate.Request = new Byte[this.m_delegate.MemValue];
                 Array.Copy(Data, 0, this.m_delegate.Request, 0, count);
 
-                int ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
+                var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
                 if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
                     throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
                 if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
@@ -826,7 +826,7 @@ namespace Communication.Devices.LormeRex
                 Array.Copy(m_PSoC_checksum, 0, this.m_delegate.Request, 0, 2);
                 Array.Copy(Data, 0, this.m_delegate.Request, 2, Data.Length);
 
-                int ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
+                var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
                 if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
                     throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
                 if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
@@ -845,7 +845,7 @@ namespace Communication.Devices.LormeRex
 
                 this.m_power_param = (UInt16)power;
                 this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_SET_ALL_TRAYS_POWER;
-                int ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
+                var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
                 if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
                     throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
                 if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
@@ -865,7 +865,7 @@ namespace Communication.Devices.LormeRex
                         this.m_active_tray_id = tray.ID;
 
                         pcount++;
-                        int ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
+                        var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
                         if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
                             throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
                         if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
@@ -921,7 +921,7 @@ namespace Communication.Devices.LormeRex
             if (protocol.RequestData != null)
                 return;
 
-            protocol.RequestData = (this.m_command as BpTrayModbusCommands).BuildCommand(this.m_delegate.CmdCode, this.m_id, (Byte)this.m_address.Value, this.m_id, this.m_power_param);
+            protocol.RequestData = (this.m_command as BpTrayModbusCommands).BuildCommand(this.m_delegate.CmdCode, this.m_id, this.m_active_tray, this.m_active_tray_id, this.m_power_param);
             if (protocol.RequestData != null)
                 return;
 

@@ -213,6 +213,13 @@ namespace Communication.Protocols.IPMI
         public const byte PROTOCOL_EXT_EEPROM_TRUNCATED_READ_ERROR = 0x84;
 
         /// <summary>
+        /// Names IPMIProtocol gives to the success, timeout and bad-reply codes above.
+        /// </summary>
+        public const byte SUCCESSUL = (byte)PROTOCOL_OK;
+        public const byte RESPONSE_TIMEOUT_ERROR = PROTOCOL_TIMEOUT;
+        public const byte INCORRECT_RESPONSE_ERROR = PROTOCOL_IPMI_INCORRECT_MESSAGE;
+
+        /// <summary>
         /// Нельзя удалить
         /// </summary>
         public IPMIProtocolResult() { }

@@ -15,6 +15,12 @@ namespace Communication.Protocols.Modbus
         private Logger m_log = LogManager.GetCurrentClassLogger();
         public ModbusFastStreamBunch m_fs_data;
         private byte[] endOfPrevBuffer;
+
+        public enum Exceptions
+        {
+            CODE_NO_EX = ConnectionCodes.OK,
+            READ_ANSWER_EX = ConnectionCodes.CANNOT_READ,
+        }
 		
 		public ModbusProtocol()
 		{
@@ -44,6 +50,9 @@ namespace Communication.Protocols.Modbus
                         break;
                     case CommandType.ScalesModbus:
                         m_command_set = new ScalesModbusCommands();
+                        break;
+                    case CommandType.BpTrayModbus:
+                        m_command_set = new BpTrayModbusCommands();
                         break;
                     default:
                         throw new NotImplementedException("Unknown command type to set");

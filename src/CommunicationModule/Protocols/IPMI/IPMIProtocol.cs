@@ -21,6 +21,12 @@ namespace CommunicationModule.Protocols.IPMI
 
         #endregion
 
+        public enum Exceptions
+        {
+            CODE_NO_EX = IPMIProtocolResult.SUCCESSUL,
+            READ_ANSWER_EX = IPMIProtocolResult.PROTOCOL_CANNOT_READ_BLOCK,
+        }
+
         private byte m_counter = 0x00;
         private IPMICommand m_command_set = new IPMICommand();
         #region Public Methods

@@ -20,6 +20,11 @@ namespace Communication.Protocols.Modbus.Commands
         private const int FIRST_FAKE_CMD = 0x47;
         private const int LAST_FAKE_CMD = 0x4F;
 
+        public override CommandType CommandType
+        {
+            get { return CommandType.ScalesModbus; }
+        }
+
         /// <summary>
         /// Проверяет команда протокола ModBus?
         /// </summary>
