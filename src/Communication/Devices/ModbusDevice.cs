@@ -239,7 +239,7 @@ namespace Communication.Devices
                     throw new ModbusOperationException(new ModbusOperationResult(Errors.DiscreteItemsReedingError), 
                         new ModbusProtocolResult((int)m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
 
-                for (int i = 0, k = 1; i < data.Length && k < m_delegate.Response.Length - 1; i++, k++)
+                for (int i = 0, k = 1; i < data.Length && k < m_delegate.Response.Length; i++, k++)
                 {
                     data[i] = m_delegate.Response[k];
                 }

@@ -3,8 +3,8 @@
  * TimeOutSocket.Connect when no holder has a live connection, while later Opens and Closes only
  * move the holder count in PortBase. The last Close closes both the stream and the client. Send
  * and Receive go through the client's NetworkStream, and Receive fills the caller's buffer in a
- * loop. Failures are returned as TcpPortResult codes, and m_read_before_last_clear links Receive,
- * Clear and ReminderSize.
+ * loop. Failures are returned as TcpPortResult codes, and m_read_before_last_clear counts what
+ * Receive returned since the last Clear.
  */
 using System;
 using System.Net.Sockets;
@@ -268,13 +268,13 @@ namespace Communication.Ports
 		}
 
 		/// <summary>
-		/// Bytes waiting on the socket minus those read since the last Clear.
+		/// Bytes waiting to be received; the socket's count already leaves out those read.
 		/// </summary>
 		public override int ReminderSize()
 		{
 			if (IsOpened())
 			{
-				return m_port.Available - m_read_before_last_clear;
+				return m_port.Available;
 			}
 			return 0;
 		}

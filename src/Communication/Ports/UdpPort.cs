@@ -26,8 +26,7 @@ namespace Communication.Ports
 		ushort m_ip_port_source;
 
 		/// <summary>
-		/// Bytes returned by Receive since the last Clear. Clear resets it and ReminderSize
-		/// subtracts it from the socket's Available count.
+		/// Bytes returned by Receive since the last Clear; Clear resets it.
 		/// </summary>
 		int m_read_before_last_clear;
 
@@ -317,13 +316,13 @@ namespace Communication.Ports
 		}
 
 		/// <summary>
-		/// Bytes waiting on the socket minus those read since the last Clear.
+		/// Bytes waiting to be received; the socket's count already leaves out those read.
 		/// </summary>
 		public override int ReminderSize()
 		{
 			if (IsOpened())
 			{
-				return m_port.Available - m_read_before_last_clear;
+				return m_port.Available + (m_datagram_rest == null ? 0 : m_datagram_rest.Length);
 			}
 			return 0;
 		}
