@@ -77,8 +77,9 @@ namespace DeviceStandIns
 
         protected internal override int Consume(byte[] buffer, int count)
         {
-            int length = RtuFrameLength(buffer, count);
+            int length = RtuFrameLength(buffer, count, RequestLength(buffer, count));
             if (length == 0) return 0;
+            if (!ModbusSlave.CrcMatches(buffer, length)) return length;
             byte[] frame = new byte[length - 2];
             Array.Copy(buffer, frame, frame.Length);
             if (Silent) return length;
@@ -107,6 +108,16 @@ namespace DeviceStandIns
                 Send(WithCrc(Isp(frame)));
             }
             return length;
+        }
+
+        // Lengths of the frames that carry data, from their size byte; 0 for the others.
+        private int RequestLength(byte[] buffer, int count)
+        {
+            if (buffer[0] == 0xFF && count >= 13 && buffer[2] == 0x82) return 15 + buffer[12];
+            if (buffer[0] == 0xFF && count >= 9 && (buffer[2] == 0x1D || buffer[2] == 0x1E || buffer[2] == 0x24)) return 11 + buffer[8];
+            if (HwStatus == 2 && TransparentTray != 0) return ModbusSlave.RequestLength(buffer, count);
+            if (buffer[0] == 0xFE && count >= 5 && buffer[1] == 0x42) return 7 + buffer[4];
+            return 0;
         }
 
         private byte[] Command(byte[] frame)

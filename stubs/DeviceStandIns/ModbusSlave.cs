@@ -60,7 +60,7 @@ namespace DeviceStandIns
         public bool Silent { get; set; }
         public bool CorruptCrc { get; set; }
 
-        private Timer m_stream_timer;
+        private ManualResetEventSlim m_stream_stop;
 
         protected internal override int Consume(byte[] buffer, int count)
         {
@@ -85,13 +85,36 @@ namespace DeviceStandIns
                 return total;
             }
 
-            int length = RtuFrameLength(buffer, count);
+            int length = RtuFrameLength(buffer, count, RequestLength(buffer, count));
             if (length == 0) return 0;
+            if (!CrcMatches(buffer, length)) return length;
             byte[] request = new byte[length - 3];
             Array.Copy(buffer, 1, request, 0, request.Length);
             byte[] answer = Answer(buffer[0], request);
             if (answer != null) SendRtu(answer);
             return length;
+        }
+
+        /// <summary>
+        /// Length of an RTU request as its function gives it, or 0 when it does not.
+        /// </summary>
+        public static int RequestLength(byte[] buffer, int count)
+        {
+            if (count < 2) return 0;
+            switch (buffer[1])
+            {
+                case 0x01: case 0x03: case 0x04: case 0x05: case 0x06: return 8;
+                case 0x2B: case 68: case 70: return 7;
+                case 0x10: return count < 7 ? 0 : 9 + buffer[6];
+                case 65: case 67: return count < 5 ? 0 : 7 + buffer[4];
+            }
+            return 0;
+        }
+
+        public static bool CrcMatches(byte[] frame, int length)
+        {
+            ushort crc = Crc16(frame, length - 2);
+            return frame[length - 2] == (byte)crc && frame[length - 1] == (byte)(crc >> 8);
         }
 
         /// <summary>
@@ -245,28 +268,33 @@ namespace DeviceStandIns
 
         /// <summary>
         /// Pushes a fast-stream frame (address, code, the input registers from first, CRC) every
-        /// period until StopFastStream.
+        /// period until StopFastStream, from a thread of its own.
         /// </summary>
         public void StartFastStream(byte code, int period_ms, ushort first, int count)
         {
             StopFastStream();
-            m_stream_timer = new Timer(_ =>
+            var stop = new ManualResetEventSlim();
+            m_stream_stop = stop;
+            new Thread(() =>
             {
-                byte[] pdu = new byte[1 + 2 * count];
-                pdu[0] = code;
-                for (int i = 0; i < count; i++)
+                do
                 {
-                    pdu[1 + 2 * i] = (byte)(InputRegisters[first + i] >> 8);
-                    pdu[2 + 2 * i] = (byte)InputRegisters[first + i];
-                }
-                SendRtu(pdu);
-            }, null, 0, period_ms);
+                    byte[] pdu = new byte[1 + 2 * count];
+                    pdu[0] = code;
+                    for (int i = 0; i < count; i++)
+                    {
+                        pdu[1 + 2 * i] = (byte)(InputRegisters[first + i] >> 8);
+                        pdu[2 + 2 * i] = (byte)InputRegisters[first + i];
+                    }
+                    SendRtu(pdu);
+                } while (!stop.Wait(period_ms));
+            }) { IsBackground = true }.Start();
         }
 
         public void StopFastStream()
         {
-            if (m_stream_timer != null) m_stream_timer.Dispose();
-            m_stream_timer = null;
+            if (m_stream_stop != null) m_stream_stop.Set();
+            m_stream_stop = null;
         }
     }
 }

@@ -62,10 +62,12 @@ namespace DeviceStandIns
         }
 
         /// <summary>
-        /// Length of the shortest frame at the start of the buffer whose CRC checks, or 0.
+        /// Length of the frame at the start of the buffer, or 0 while it is incomplete: known is
+        /// the length its header gives (0 when it gives none), else the shortest whose CRC checks.
         /// </summary>
-        public static int RtuFrameLength(byte[] buffer, int count)
+        public static int RtuFrameLength(byte[] buffer, int count, int known = 0)
         {
+            if (known > 0) return count >= known ? known : 0;
             for (int n = 4; n <= count; n++)
             {
                 ushort crc = Crc16(buffer, n - 2);

@@ -35,7 +35,7 @@ namespace Communication.Devices
                                                                                                                  (String)eeprom_node.Attribute("ReadMaxSize") ?? 16.ToString(),
                                                                                                                  (String)eeprom_node.Attribute("WriteMaxSize") ?? 16.ToString(),
                                                                                                                  (String)eeprom_node.Attribute("Type") ?? EepromParameters.Type.Real.ToString(),
-                                                                                                                 (String)eeprom_node.Attribute("VirtualEepromAccess") ?? EepromParameters.VirtualizationAccessMethod.NotApplied.ToString(),
+                                                                                                                 (String)eeprom_node.Attribute("VirtualizationAccessMethod") ?? EepromParameters.VirtualizationAccessMethod.NotApplied.ToString(),
                                                                                                                  (String)eeprom_node.Attribute("Memory") ?? EepromParameters.MemoryLocation.RAM.ToString(),
                                                                                                                  (eeprom_node.Elements("Region") != null) ?
                                                                                                                  (from region in eeprom_node.Elements("Region")
@@ -72,7 +72,7 @@ namespace Communication.Devices
                                                                                         (String)flag.Attribute("Mask"),
                                                                                         (String)flag.Attribute("Format") ?? Variable.Bitset.BitFormat.Unsigned.ToString(),
                                                                                         (String)flag.Attribute("Scale") ?? decimal.One.ToString(),
-                                                                                        (String)flag.Attribute("Unit") ?? String.Empty)).ToList() :
+                                                                                        (String)flag.Attribute("Units") ?? String.Empty)).ToList() :
                                                                                         null
                  }).ToList() :
                 null;
@@ -138,6 +138,7 @@ namespace Communication.Devices
                     write_window = NumericUtils.Parse<int>(eeprom[0].Item3);
                     type = EnumUtils.Parse<EepromParameters.Type>(eeprom[0].Item4);
                     virt_access = EnumUtils.Parse<EepromParameters.VirtualizationAccessMethod>(eeprom[0].Item5);
+                    location = EnumUtils.Parse<EepromParameters.MemoryLocation>(eeprom[0].Item6);
                 }
                 catch (Exception inner)
                 {

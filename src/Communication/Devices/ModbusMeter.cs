@@ -612,13 +612,21 @@ namespace Communication.Devices
                     }
                 }
 
+                // Memory holds a value high byte first in its Size bytes, as Update reads it.
+                byte[] raw = BitConverter.GetBytes(var_value);
+                if (BitConverter.IsLittleEndian)
+                {
+                    Array.Reverse(raw);
+                }
+                raw = raw.Skip(Math.Max(0, raw.Length - var.Size)).ToArray();
+
                 switch (memory_type)
                 {
                     case Variable.Memory.EEPROM:
-                        WriteEEPROM(var.Address, BitConverter.GetBytes(var_value));
+                        WriteEEPROM(var.Address, raw);
                         break;
                     case Variable.Memory.RAM:
-                        WriteRAM(var.Address, BitConverter.GetBytes(var_value));
+                        WriteRAM(var.Address, raw);
                         break;
                     case Variable.Memory.FLASH:
                         throw new NotImplementedException("FLASH writing operation is not implemented");
