@@ -23,6 +23,7 @@ namespace DeviceStandIns
         public bool Running { get; private set; }
         public bool NackWrites { get; set; }
         public bool NackVerify { get; set; }
+        public bool Silent { get; set; }
 
         public AducLoaderStandIn()
         {
@@ -31,6 +32,7 @@ namespace DeviceStandIns
 
         protected internal override int Consume(byte[] buffer, int count)
         {
+            if (Silent) return count;
             if (buffer[0] == 0x08)
             {
                 byte[] signature = new byte[24];

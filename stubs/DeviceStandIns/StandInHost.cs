@@ -97,9 +97,15 @@ namespace DeviceStandIns
         public static StandInHost Tcp(DeviceStandIn device, int port = 0)
         {
             var host = new StandInHost(device);
-            var listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            host.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            TcpListener listener;
+            while (true)
+            {
+                listener = new TcpListener(IPAddress.Loopback, port);
+                listener.Start();
+                host.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                if (port != 0 || FirstUse(host.Port)) break;
+                listener.Stop();
+            }
             host.m_resources.Add(new Releaser(listener.Stop));
             host.StartThread(() =>
             {
@@ -124,8 +130,14 @@ namespace DeviceStandIns
         public static StandInHost Udp(DeviceStandIn device, int port = 0)
         {
             var host = new StandInHost(device);
-            var socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
-            host.Port = ((IPEndPoint)socket.Client.LocalEndPoint).Port;
+            UdpClient socket;
+            while (true)
+            {
+                socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
+                host.Port = ((IPEndPoint)socket.Client.LocalEndPoint).Port;
+                if (port != 0 || FirstUse(host.Port)) break;
+                socket.Dispose();
+            }
             host.m_resources.Add(socket);
             host.StartThread(() =>
             {
@@ -189,6 +201,15 @@ namespace DeviceStandIns
                 } while (used > 0 && count > 0);
                 if (count == buffer.Length) count = 0;
             }
+        }
+
+        // A free port is taken only once in a process, so an endpoint names one stand-in: the
+        // library keeps its modules by port name for the life of the process.
+        private static readonly HashSet<int> s_taken_ports = new HashSet<int>();
+
+        private static bool FirstUse(int port)
+        {
+            lock (s_taken_ports) return s_taken_ports.Add(port);
         }
 
         private void StartThread(Action action)

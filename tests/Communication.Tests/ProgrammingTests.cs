@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Communication.Devices;
+using CommunicationModule;
+using CommunicationModule.Protocols.Programming;
+using DeviceStandIns;
+using Xunit;
+
+namespace Communication.Tests
+{
+    public class ProgrammingTests : IDisposable
+    {
+        private readonly AducLoaderStandIn m_chip = new AducLoaderStandIn();
+        private readonly StandInHost m_host;
+        private readonly ModbusDevice m_device;
+        private readonly List<ProgrammingProcessInfo> m_infos = new List<ProgrammingProcessInfo>();
+
+        public ProgrammingTests()
+        {
+            m_host = StandInHost.Tcp(m_chip);
+            m_device = Modules.Join(new ModbusDevice(), m_host.Endpoint, ModuleType.ModbusRTU_TCP);
+            m_device.ProgrammingProtocol = ProgrammingProtocols.ADuC70xx;
+            m_device.ProgrammingBaudRate = 115200;
+        }
+
+        public void Dispose()
+        {
+            m_host.Dispose();
+        }
+
+        private ProgrammingProtocolParameters Parameters(bool thread)
+        {
+            var param = new ProgrammingProtocolParameters { use_protocol_thread = thread };
+            param.update_prog_info_delegate = (index, info) => { lock (m_infos) m_infos.Add(info); };
+            param.data.Add(new Region { lo_address = 0x100, data = Enumerable.Range(0, 40).Select(i => (byte)(i * 5)).ToList() });
+            param.data.Add(new Region { lo_address = 0x400, data = Enumerable.Range(0, 20).Select(i => (byte)(0xE0 + i)).ToList() });
+            return param;
+        }
+
+        private void AssertFlashHoldsRegions(ProgrammingProtocolParameters param)
+        {
+            foreach (Region region in param.data)
+                Assert.Equal(region.data, m_chip.Flash.Skip((int)region.lo_address).Take(region.data.Count));
+        }
+
+        [Fact]
+        public void ProgramsTheRegionsAndRuns()
+        {
+            Assert.Equal(ProgrammingProtocols.ADuC70xx, m_device.ProgrammingProtocol);
+            ProgrammingProtocolParameters param = Parameters(false);
+            ProgrammingProtocolResult result = m_device.RunProgramming(param);
+            Assert.Equal(ProgrammingProtocolResult.PROTOCOL_OK, result.Code);
+            AssertFlashHoldsRegions(param);
+            Assert.Equal(0xFF, m_chip.Flash[0x128]);
+            Assert.Equal(3, m_chip.ErasedPages);
+            Assert.True(m_chip.Running);
+            Assert.False(m_chip.MassErased);
+
+            ProgrammingProcessStatus[] statuses = m_infos.Select(i => i.Status).Distinct().ToArray();
+            Assert.Contains(ProgrammingProcessStatus.Erasing, statuses);
+            Assert.Contains(ProgrammingProcessStatus.Writing, statuses);
+            Assert.Contains(ProgrammingProcessStatus.Verification, statuses);
+            Assert.Equal(100, m_infos.Last().Progress);
+            Assert.Equal(ProgrammingProtocolResult.PROTOCOL_OK, m_infos.Last().GetErrorCode());
+        }
+
+        [Fact]
+        public void ProgramsOnItsOwnThreadWithMassErase()
+        {
+            ProgrammingProtocolParameters param = Parameters(true);
+            param.mass_erase = true;
+            Assert.Null(m_device.RunProgramming(param));
+            for (int i = 0; i < 100 && !m_chip.Running; i++) Thread.Sleep(50);
+            Thread.Sleep(200);
+            Assert.True(m_chip.MassErased);
+            Assert.Equal(0, m_chip.ErasedPages);
+            AssertFlashHoldsRegions(param);
+            lock (m_infos) Assert.Equal(100, m_infos.Last().Progress);
+        }
+
+        [Fact]
+        public void RefusedWriteOrVerifyAndForeignSignatureFail()
+        {
+            m_chip.NackWrites = true;
+            Assert.Equal(ProgrammingProtocolResult.WRITE_ERROR, m_device.RunProgramming(Parameters(false)).Code);
+            m_chip.NackWrites = false;
+            m_chip.NackVerify = true;
+            ProgrammingProtocolResult verify = m_device.RunProgramming(Parameters(false));
+            Assert.Equal(ProgrammingProtocolResult.VERIFY_ERROR, verify.Code);
+            Assert.Equal("Cannot verify block", verify.ToString());
+
+            m_chip.Signature = "STM32F1 loader";
+            Assert.Equal(ProgrammingProtocolResult.WAITING_ERROR, m_device.RunProgramming(Parameters(false)).Code);
+        }
+
+        [Fact]
+        public void StopProgrammingCancels()
+        {
+            m_chip.Silent = true;
+            Assert.Null(m_device.RunProgramming(Parameters(true)));
+            Thread.Sleep(400);
+            Assert.Equal(ProgrammingProcessStatus.Waiting, m_device.ProgrammingStatus);
+            m_device.StopProgramming();
+            ProgrammingProcessInfo last = null;
+            for (int i = 0; i < 40; i++)
+            {
+                lock (m_infos) last = m_infos.FirstOrDefault(info => info.Status == ProgrammingProcessStatus.Aborted);
+                if (last != null) break;
+                Thread.Sleep(50);
+            }
+            Assert.NotNull(last);
+            Assert.Equal(ProgrammingProtocolResult.CANCELLED, last.GetErrorCode());
+            Assert.Equal("Cancelled by user", last.GetErrorDescription());
+            Assert.Equal(ProgrammingProcessStatus.Aborted, m_device.ProgrammingStatus);
+        }
+    }
+}
