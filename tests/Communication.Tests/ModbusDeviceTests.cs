@@ -134,9 +134,10 @@ namespace Communication.Tests
         [Theory]
         [InlineData(ModuleType.ModbusRTU_Serial)]
         [InlineData(ModuleType.ModbusTCP)]
+        [InlineData(ModuleType.ModbusUDP)]
         public void NoAnswerIsRetriedThenTimesOut(ModuleType type)
         {
-            var slave = new ModbusSlave(1, type == ModuleType.ModbusTCP ? ModbusFraming.Tcp : ModbusFraming.Rtu) { Silent = true };
+            var slave = new ModbusSlave(1, type == ModuleType.ModbusRTU_Serial ? ModbusFraming.Rtu : ModbusFraming.Tcp) { Silent = true };
             ModbusDevice device;
             using (Serve(slave, type, out device))
             {

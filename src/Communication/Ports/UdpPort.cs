@@ -302,6 +302,11 @@ namespace Communication.Ports
 			{
 				return new UdpPortResult((int)UdpPort.Exceptions.READ_TIMEOUT_EX, ix.Message);
 			}
+			// The socket itself reports a receive timeout this way.
+			catch (SocketException sx) when (sx.SocketErrorCode == SocketError.TimedOut)
+			{
+				return new UdpPortResult((int)UdpPort.Exceptions.READ_TIMEOUT_EX, sx.Message);
+			}
 			catch (Exception e)
 			{
 				return new UdpPortResult((int)UdpPort.Exceptions.READ_PORT_EX, e.Message);
