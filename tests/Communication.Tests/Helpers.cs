@@ -45,6 +45,14 @@ namespace Communication.Tests
     public static class Modules
     {
         /// <summary>
+        /// Waits up to five seconds for what a stand-in or a thread does on its own.
+        /// </summary>
+        public static void Until(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(50);
+        }
+
+        /// <summary>
         /// Hands a device its module as a caller does: by port name and module type.
         /// </summary>
         public static T Join<T>(T device, string portname, ModuleType type) where T : Device

@@ -56,11 +56,11 @@ namespace Communication.Tests
                 {
                     Assert.Equal(0, port.Open().Code);
                     Assert.Equal(0, port.Send(new byte[] { 1, 2, 3 }).Code);
-                    System.Threading.Thread.Sleep(200);
+                    Modules.Until(() => device.Received.Length >= 3);
                     Assert.Equal(new byte[] { 1, 2, 3 }, device.Received);
 
                     device.Send(new byte[] { 9, 8, 7, 6 });
-                    System.Threading.Thread.Sleep(100);
+                    Modules.Until(() => port.ReminderSize() >= 4);
                     Assert.Equal(4, port.ReminderSize());
                     byte[] buffer = new byte[3];
                     int read = 0;
@@ -75,7 +75,7 @@ namespace Communication.Tests
                     Assert.Equal(6, buffer[0]);
 
                     device.Send(new byte[] { 1, 1 });
-                    System.Threading.Thread.Sleep(100);
+                    Modules.Until(() => port.ReminderSize() >= 2);
                     Assert.Equal(0, port.Clear().Code);
                     Assert.Equal(0, port.ReminderSize());
                     port.Close();
@@ -111,11 +111,11 @@ namespace Communication.Tests
                 Assert.Equal(host.Endpoint, port.ToString());
                 Assert.Equal(0, port.Open().Code);
                 Assert.Equal(0, port.Send(new byte[] { 5, 6 }).Code);
-                System.Threading.Thread.Sleep(100);
+                Modules.Until(() => device.Received.Length >= 2);
                 Assert.Equal(new byte[] { 5, 6 }, device.Received);
 
                 device.Send(new byte[] { 1, 2, 3, 4, 5 });
-                System.Threading.Thread.Sleep(100);
+                Modules.Until(() => port.ReminderSize() >= 5);
                 Assert.Equal(5, port.ReminderSize());
                 byte[] buffer = new byte[2];
                 int read = 0;
@@ -143,12 +143,12 @@ namespace Communication.Tests
                 var port = new UdpPort { IpAddress = IPAddress.Loopback, IpPort = (ushort)host.Port };
                 Assert.Equal(0, port.Open().Code);
                 Assert.Equal(0, port.Send(new byte[] { 7, 7, 7 }).Code);
-                System.Threading.Thread.Sleep(100);
+                Modules.Until(() => device.Received.Length >= 3);
                 Assert.Equal(new byte[] { 7, 7, 7 }, device.Received);
 
                 device.Send(new byte[] { 1, 2, 3, 4, 5 });
                 device.Send(new byte[] { 6 });
-                System.Threading.Thread.Sleep(100);
+                Modules.Until(() => port.ReminderSize() > 0);
                 byte[] buffer = new byte[8];
                 int read = 0;
                 Assert.Equal(0, port.Receive(buffer, ref read).Code);

@@ -72,8 +72,7 @@ namespace Communication.Tests
             ProgrammingProtocolParameters param = Parameters(true);
             param.mass_erase = true;
             Assert.Null(m_device.RunProgramming(param));
-            for (int i = 0; i < 100 && !m_chip.Running; i++) Thread.Sleep(50);
-            Thread.Sleep(200);
+            Modules.Until(() => { lock (m_infos) return m_chip.Running && m_infos.Count > 0 && m_infos.Last().Progress == 100; });
             Assert.True(m_chip.MassErased);
             Assert.Equal(0, m_chip.ErasedPages);
             AssertFlashHoldsRegions(param);
@@ -100,16 +99,11 @@ namespace Communication.Tests
         {
             m_chip.Silent = true;
             Assert.Null(m_device.RunProgramming(Parameters(true)));
-            Thread.Sleep(400);
+            Modules.Until(() => m_device.ProgrammingStatus == ProgrammingProcessStatus.Waiting);
             Assert.Equal(ProgrammingProcessStatus.Waiting, m_device.ProgrammingStatus);
             m_device.StopProgramming();
             ProgrammingProcessInfo last = null;
-            for (int i = 0; i < 40; i++)
-            {
-                lock (m_infos) last = m_infos.FirstOrDefault(info => info.Status == ProgrammingProcessStatus.Aborted);
-                if (last != null) break;
-                Thread.Sleep(50);
-            }
+            Modules.Until(() => { lock (m_infos) last = m_infos.FirstOrDefault(info => info.Status == ProgrammingProcessStatus.Aborted); return last != null; });
             Assert.NotNull(last);
             Assert.Equal(ProgrammingProtocolResult.CANCELLED, last.GetErrorCode());
             Assert.Equal("Cancelled by user", last.GetErrorDescription());

@@ -48,9 +48,9 @@ namespace Communication.Tests
         public void ShowsOneLineQueuedCentredInItsColour()
         {
             Assert.True(m_scoreboard.DisplayMessage("HELLO", "#FF0000"));
-            System.Threading.Thread.Sleep(100);
             byte[] expected = new byte[] { 0x02, 0xFF, 0x03, 0x03 }
                 .Concat(TextFrames("  HELLO", 0, 255, 2, (byte)CharColor.Red, (byte)ScoreboardSecondaryCommand.WaitForAll)).ToArray();
+            Modules.Until(() => m_board.Received.Length >= expected.Length);
             Assert.Equal(expected, m_board.Received);
             Assert.Equal(CharColor.Red, m_scoreboard.Settings.Color);
         }
@@ -62,11 +62,11 @@ namespace Communication.Tests
             m_scoreboard.Settings.OutputRate = OutputRate.High;
             m_scoreboard.Settings.Thickness = CharThickness.Double;
             Assert.True(m_scoreboard.DisplayMessage("TOP LINE\nBOTTOM", "#00FFFF", true));
-            System.Threading.Thread.Sleep(100);
             byte colour = (byte)CharColor.Aqua | (byte)CharThickness.Double;
             byte[] expected = new byte[] { 0x02, 0xFF, 0x03, 0x03 }
                 .Concat(TextFrames("TOP LINE", 1, 2, 2, colour, (byte)ScoreboardSecondaryCommand.InterruptTopLine))
                 .Concat(TextFrames("BOTTOM", 1, 2, 2, colour, (byte)ScoreboardSecondaryCommand.InterruptBottomLine)).ToArray();
+            Modules.Until(() => m_board.Received.Length >= expected.Length);
             Assert.Equal(expected, m_board.Received);
         }
 
@@ -74,9 +74,9 @@ namespace Communication.Tests
         public void LongTextRunsAndBadColourIsBlack()
         {
             Assert.True(m_scoreboard.DisplayMessage("0123456789", "red"));
-            System.Threading.Thread.Sleep(100);
             byte[] expected = new byte[] { 0x02, 0xFF, 0x03, 0x03 }
                 .Concat(TextFrames("0123456789", 1, 0, 2, (byte)CharColor.Black, (byte)ScoreboardSecondaryCommand.WaitForAll)).ToArray();
+            Modules.Until(() => m_board.Received.Length >= expected.Length);
             Assert.Equal(expected, m_board.Received);
             Assert.Equal(CharColor.Black, m_scoreboard.Settings.Color);
         }
