@@ -79,7 +79,7 @@ namespace DeviceStandIns
         {
             int length = RtuFrameLength(buffer, count, RequestLength(buffer, count));
             if (length == 0) return 0;
-            if (!ModbusSlave.CrcMatches(buffer, length)) return length;
+            if (!CrcMatches(buffer, length)) return length;
             byte[] frame = new byte[length - 2];
             Array.Copy(buffer, frame, frame.Length);
             if (Silent) return length;
@@ -137,7 +137,7 @@ namespace DeviceStandIns
                     break;
                 case 0x11: // trays' IDs
                     foreach (TrayStandIn tray in Trays)
-                        data.AddRange(Id24(tray == null ? 0 : tray.Id));
+                        data.AddRange(Bytes24(tray == null ? 0 : tray.Id));
                     break;
                 case 0x12: // revision
                     data.AddRange(Encoding.ASCII.GetBytes(CopRevision));
@@ -323,7 +323,7 @@ namespace DeviceStandIns
         private byte[] Reply(byte cmd, List<byte> data)
         {
             var reply = new List<byte> { Address, FUNCTION, cmd };
-            reply.AddRange(Id24(Id));
+            reply.AddRange(Bytes24(Id));
             reply.AddRange(data);
             return reply.ToArray();
         }
@@ -331,11 +331,6 @@ namespace DeviceStandIns
         private byte[] Exception(byte code)
         {
             return new byte[] { Address, FUNCTION | 0x80, code };
-        }
-
-        private static byte[] Id24(uint id)
-        {
-            return new byte[] { (byte)(id >> 16), (byte)(id >> 8), (byte)id };
         }
     }
 }

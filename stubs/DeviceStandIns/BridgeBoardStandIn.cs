@@ -177,10 +177,5 @@ namespace DeviceStandIns
             for (int i = from; i < from + count; i++) sum += data[i];
             return sum;
         }
-
-        private static byte[] Bytes24(uint value)
-        {
-            return new byte[] { (byte)(value >> 16), (byte)(value >> 8), (byte)value };
-        }
     }
 }

@@ -111,12 +111,6 @@ namespace DeviceStandIns
             return 0;
         }
 
-        public static bool CrcMatches(byte[] frame, int length)
-        {
-            ushort crc = Crc16(frame, length - 2);
-            return frame[length - 2] == (byte)crc && frame[length - 1] == (byte)(crc >> 8);
-        }
-
         /// <summary>
         /// Answers a request PDU (function code and data) sent to the given unit, or returns null.
         /// </summary>

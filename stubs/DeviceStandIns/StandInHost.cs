@@ -69,11 +69,22 @@ namespace DeviceStandIns
         {
             if (known > 0) return count >= known ? known : 0;
             for (int n = 4; n <= count; n++)
-            {
-                ushort crc = Crc16(buffer, n - 2);
-                if (buffer[n - 2] == (byte)crc && buffer[n - 1] == (byte)(crc >> 8)) return n;
-            }
+                if (CrcMatches(buffer, n)) return n;
             return 0;
+        }
+
+        /// <summary>
+        /// A 24-bit value (IDs, signatures) high byte first.
+        /// </summary>
+        public static byte[] Bytes24(uint value)
+        {
+            return new byte[] { (byte)(value >> 16), (byte)(value >> 8), (byte)value };
+        }
+
+        public static bool CrcMatches(byte[] frame, int length)
+        {
+            ushort crc = Crc16(frame, length - 2);
+            return frame[length - 2] == (byte)crc && frame[length - 1] == (byte)(crc >> 8);
         }
     }
 

@@ -3,8 +3,7 @@
  * TimeOutSocket.Connect when no holder has a live connection, while later Opens and Closes only
  * move the holder count in PortBase. The last Close closes both the stream and the client. Send
  * and Receive go through the client's NetworkStream, and Receive fills the caller's buffer in a
- * loop. Failures are returned as TcpPortResult codes, and m_read_before_last_clear counts what
- * Receive returned since the last Clear.
+ * loop. Failures are returned as TcpPortResult codes.
  */
 using System;
 using System.Net.Sockets;
@@ -20,15 +19,9 @@ namespace Communication.Ports
 		IPAddress m_ip_address;
 		int m_ip_port;
 
-		/// <summary>
-		/// Bytes returned by Receive since the last Clear, including any seeded offset.
-		/// </summary>
-		int m_read_before_last_clear;
-
 		public TcpPort()
 		{
 			m_can_port_set_speed = false;
-			m_read_before_last_clear = 0;
 		}
 		/// <summary>
 		/// Follows the same rules as UdpPort.ToString: "Port is not set", "0:port", or
@@ -258,12 +251,6 @@ namespace Communication.Ports
 			{
 				return new TcpPortResult((int)TcpPort.Exceptions.READ_PORT_EX, e.Message);
 			}
-			finally
-			{
-				// Runs on success and on a caught exception, adding realRead, offset included, to
-				// the counter.
-				m_read_before_last_clear += realRead;
-			}
 			return new TcpPortResult((int)TcpPort.Exceptions.NO_EX);
 		}
 
@@ -287,8 +274,6 @@ namespace Communication.Ports
 			}
 			try
 			{
-				// Reset first, and the Receive below adds the drained size back.
-				m_read_before_last_clear = 0;
 				int reminder_size = m_port.Available;
 
 				// Check port for reminding data and read it.

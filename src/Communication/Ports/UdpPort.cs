@@ -4,8 +4,6 @@
  * socket, and each further Open or Close only moves the holder count kept in PortBase. Send writes
  * one datagram to the remote endpoint and Receive takes one datagram into the caller's buffer.
  * Calls report their outcome as a UdpPortResult, while the setters throw UdpPortException instead.
- * m_read_before_last_clear ties Receive, Clear and ReminderSize together by counting the bytes
- * handed out since the last Clear.
  */
 using System;
 using System.Net.Sockets;
@@ -26,11 +24,6 @@ namespace Communication.Ports
 		ushort m_ip_port_source;
 
 		/// <summary>
-		/// Bytes returned by Receive since the last Clear; Clear resets it.
-		/// </summary>
-		int m_read_before_last_clear;
-
-		/// <summary>
 		/// The part of the last datagram that did not fit the caller's buffer.
 		/// </summary>
 		byte[] m_datagram_rest;
@@ -38,7 +31,6 @@ namespace Communication.Ports
 		public UdpPort()
 		{
 			m_can_port_set_speed = false;
-			m_read_before_last_clear = 0;
 		}
 		/// <summary>
 		/// Returns "Port is not set" when neither address nor port was assigned, "0:port" when only
@@ -311,12 +303,6 @@ namespace Communication.Ports
 			{
 				return new UdpPortResult((int)UdpPort.Exceptions.READ_PORT_EX, e.Message);
 			}
-			finally
-			{
-				// Runs after success and after a caught exception, so a failed read still adds the
-				// seeded offset to the counter.
-				m_read_before_last_clear += realRead;
-			}
 			return new UdpPortResult((int)UdpPort.Exceptions.NO_EX);
 		}
 
@@ -340,9 +326,6 @@ namespace Communication.Ports
 			}
 			try
 			{
-				// The counter is reset before draining, and the Receive below adds the drained
-				// size back to it.
-				m_read_before_last_clear = 0;
 				m_datagram_rest = null;
 				int reminder_size = m_port.Available;
 				

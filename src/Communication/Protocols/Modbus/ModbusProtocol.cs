@@ -225,21 +225,7 @@ namespace Communication.Protocols.Modbus
 				}
 				
 				//разбор кода исключения
-				switch (GetExceptionByte(receive_buffer)) 
-				{
-					case 1:
-						return new ModbusProtocolResult(ConnectionCodes.INVALID_FUNC_CODE);
-					case 2:
-						return new ModbusProtocolResult(ConnectionCodes.INVALID_ADDRESS);
-					case 3:
-						return new ModbusProtocolResult(ConnectionCodes.INVALID_DATA);
-					case 4:
-						return new ModbusProtocolResult(ConnectionCodes.EXCEPTION);
-					case 6:
-						return new ModbusProtocolResult(ConnectionCodes.CONTROLLER_BUSY);
-					default:
-						return new ModbusProtocolResult(ConnectionCodes.UNKNOWN_ERROR);
-				}
+				return ExceptionResult(GetExceptionByte(receive_buffer));
 				
 			} 
 			else 
@@ -685,21 +671,7 @@ namespace Communication.Protocols.Modbus
 				}
 				
 				//разбор кода исключения
-				switch (GetExceptionByte(response_buffer)) 
-				{
-					case 1:
-						return new ModbusProtocolResult(ConnectionCodes.INVALID_FUNC_CODE);
-					case 2:
-						return new ModbusProtocolResult(ConnectionCodes.INVALID_ADDRESS);
-					case 3:
-						return new ModbusProtocolResult(ConnectionCodes.INVALID_DATA);
-					case 4:
-						return new ModbusProtocolResult(ConnectionCodes.EXCEPTION);
-					case 6:
-						return new ModbusProtocolResult(ConnectionCodes.CONTROLLER_BUSY);
-					default:
-						return new ModbusProtocolResult(ConnectionCodes.UNKNOWN_ERROR);
-				}
+				return ExceptionResult(GetExceptionByte(response_buffer));
 				
 			} 
 			else 
@@ -886,21 +858,7 @@ namespace Communication.Protocols.Modbus
 				}
 								
 				//разбор кода исключения
-				switch (GetExceptionByte(read_data.ToArray())) 
-				{
-					case 1:
-						return new ModbusProtocolResult(ConnectionCodes.INVALID_FUNC_CODE);
-					case 2:
-						return new ModbusProtocolResult(ConnectionCodes.INVALID_ADDRESS);
-					case 3:
-						return new ModbusProtocolResult(ConnectionCodes.INVALID_DATA);
-					case 4:
-						return new ModbusProtocolResult(ConnectionCodes.EXCEPTION);
-					case 6:
-						return new ModbusProtocolResult(ConnectionCodes.CONTROLLER_BUSY);
-					default:
-						return new ModbusProtocolResult(ConnectionCodes.UNKNOWN_ERROR);
-				}
+				return ExceptionResult(GetExceptionByte(read_data.ToArray()));
 				
 			} 
 			else 
@@ -1031,6 +989,26 @@ namespace Communication.Protocols.Modbus
 					);
 		}
 		
+		// The result for the exception code of a device's exception reply.
+		protected static ModbusProtocolResult ExceptionResult(byte exception_code)
+		{
+			switch (exception_code)
+			{
+				case 1:
+					return new ModbusProtocolResult(ConnectionCodes.INVALID_FUNC_CODE);
+				case 2:
+					return new ModbusProtocolResult(ConnectionCodes.INVALID_ADDRESS);
+				case 3:
+					return new ModbusProtocolResult(ConnectionCodes.INVALID_DATA);
+				case 4:
+					return new ModbusProtocolResult(ConnectionCodes.EXCEPTION);
+				case 6:
+					return new ModbusProtocolResult(ConnectionCodes.CONTROLLER_BUSY);
+				default:
+					return new ModbusProtocolResult(ConnectionCodes.UNKNOWN_ERROR);
+			}
+		}
+
 		protected virtual byte GetExceptionByte(byte[] response_buffer)
 		{
 			return response_buffer[2];

@@ -96,15 +96,7 @@ namespace Communication.Protocols.Modbus
             }
             if ((pdu[0] & 0x80) != 0)
             {
-                switch (pdu[1])
-                {
-                    case 1: return new ModbusProtocolResult(ConnectionCodes.INVALID_FUNC_CODE);
-                    case 2: return new ModbusProtocolResult(ConnectionCodes.INVALID_ADDRESS);
-                    case 3: return new ModbusProtocolResult(ConnectionCodes.INVALID_DATA);
-                    case 4: return new ModbusProtocolResult(ConnectionCodes.EXCEPTION);
-                    case 6: return new ModbusProtocolResult(ConnectionCodes.CONTROLLER_BUSY);
-                    default: return new ModbusProtocolResult(ConnectionCodes.UNKNOWN_ERROR);
-                }
+                return ExceptionResult(pdu[1]);
             }
             ResponseData = pdu.Length > 1 ? pdu.Skip(1).ToArray() : null;
             return new ModbusProtocolResult(ConnectionCodes.OK);
