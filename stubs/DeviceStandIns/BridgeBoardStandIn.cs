@@ -100,6 +100,7 @@ namespace DeviceStandIns
                 case 0x1C:
                     {
                         if (!Programming) return 0x71;
+                        if (data.Length < 4) return 0xC7; // request data length invalid
                         if (Sum(data, 0, data.Length) != 0) return 0x77;
                         if (data[3] == 0x00 && !CypressConnected) return 0xCF;
                         Records.Add(data);

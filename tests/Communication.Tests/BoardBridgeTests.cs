@@ -85,6 +85,10 @@ namespace Communication.Tests
             m_board.MasterData[0x124] = 0x33;
             Assert.Equal(new byte[] { 0xA5, 0x10, 0x20, 0xAA, 0x33 }, m_bridge.ReadMasterData(0x0120, 5));
             Assert.Equal(0x33, m_board.MasterData[0x124]);
+            // A reply without data leaves no data from the read before it.
+            Assert.Null(m_bridge.WriteMasterData(0x0300, new byte[] { 0x5E, 0x5F }));
+            m_bridge.ReadMasterData(0x0120, 5);
+            Assert.Null(m_bridge.ReadMasterData(0x0120, 0));
         }
 
         [Fact]
@@ -97,6 +101,10 @@ namespace Communication.Tests
             Assert.Equal("Cannot continue FW upgrade", e.CodeMessage);
             Assert.StartsWith(new IPMIProtocolResult(IPMIProtocolResult.PROTOCOL_IPMI_FIRMWARE_INVALID_CHECKSUM).ToString(), e.ProtocolExceptionMessage);
             Assert.Contains(e.ProtocolExceptionMessage, e.ToString());
+
+            m_bridge.ProgramStart(true);
+            var empty = Assert.Throws<IPMIOperationException>(() => m_bridge.ProgramData(new byte[0]));
+            Assert.Equal(0xC7, empty.ProtocolException);
         }
 
         [Fact]

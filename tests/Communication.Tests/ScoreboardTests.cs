@@ -80,5 +80,13 @@ namespace Communication.Tests
             Assert.Equal(expected, m_board.Received);
             Assert.Equal(CharColor.Black, m_scoreboard.Settings.Color);
         }
+
+        [Fact]
+        public void FailsWhenThePortCannotOpen()
+        {
+            var missing = Modules.Join(new Scoreboard { Addr = new Device.Address(3), Settings = new ScoreboardSettings() },
+                m_pty.Near + "-missing", ModuleType.Scoreboard);
+            Assert.False(missing.DisplayMessage("HI", "#FF0000"));
+        }
     }
 }

@@ -51,6 +51,7 @@ namespace Communication.Tests
             ir[0x0B] = 3;
             ir[0] = 0x0042; ir[2] = 0x0003; ir[3] = 0x0130; ir[6] = 2150; ir[7] = unchecked((ushort)-550);
             for (int k = 0; k < 24; k++) ir[0x0D + k] = (ushort)(1000 + k);
+            ir[0x0D + 4] = unchecked((ushort)-250);
             using (var host = StandInHost.Tcp(stand_in))
             {
                 TC4TempCam camera = Camera(host);
@@ -72,6 +73,7 @@ namespace Communication.Tests
                 Assert.Equal(10.00, camera.MaxTemperatures[0]);
                 Assert.Equal(10.01, camera.MinTemperatures[0]);
                 Assert.Equal(10.23, camera.AvgTemperatures[7]);
+                Assert.Equal(-2.5, camera.MinTemperatures[1]);
             }
         }
 
@@ -115,6 +117,10 @@ namespace Communication.Tests
 
                 var emissivities = new List<double> { 0.95, 0.9, 0.875, 0.5, 1.0, 0.125, 0.25, 0.75 };
                 Assert.True(camera.SaveEmissivityMap(emissivities));
+                Assert.Equal(emissivities, camera.ReadEmissivityMap());
+                // A pixel outside the eight objects belongs to none of them.
+                mask[3, 3] = 9;
+                Assert.True(camera.SaveMask(mask));
                 Assert.Equal(emissivities, camera.ReadEmissivityMap());
                 Assert.False(camera.SaveEmissivityMap(new List<double> { 1.0 }));
                 Assert.False(camera.SaveMask(new int[2, 2]));

@@ -28,7 +28,7 @@ namespace Communication.Devices
             m_delegate.CmdCode = (byte)ScoreboardModbusCommands.LOCK;
             m_delegate.Request = null;
 
-            if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ProtocolResultCode.None)
+            if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ProtocolResultCode.None || m_delegate.RetCode.Code != ProtocolResultCode.None)
             {
                 return false;
             }
@@ -43,7 +43,7 @@ namespace Communication.Devices
                 m_delegate.MemValue = (immediate_show) ? (ushort)ScoreboardMemoryMap.WRITEDISPLIMM1 : (ushort)ScoreboardMemoryMap.WRITEDISPL1;
                 m_delegate.Request = Encoding.Default.GetBytes(data[0]);
 
-                if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ProtocolResultCode.None)
+                if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ProtocolResultCode.None || m_delegate.RetCode.Code != ProtocolResultCode.None)
                 {
                     return false;
                 }
@@ -52,7 +52,7 @@ namespace Communication.Devices
                 m_delegate.MemValue = (immediate_show) ? (ushort)ScoreboardMemoryMap.WRITEDISPLIMM2 : (ushort)ScoreboardMemoryMap.WRITEDISPL2;
                 m_delegate.Request = Encoding.Default.GetBytes(data[1]);
 
-                if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ProtocolResultCode.None)
+                if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ProtocolResultCode.None || m_delegate.RetCode.Code != ProtocolResultCode.None)
                 {
                     return false;
                 }
@@ -63,7 +63,7 @@ namespace Communication.Devices
                 m_delegate.MemValue = (immediate_show) ? (ushort)ScoreboardMemoryMap.WRITEDISPLIMM : (ushort)ScoreboardMemoryMap.WRITEDISPL;
                 m_delegate.Request = Encoding.Default.GetBytes(msg);
 
-                if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ProtocolResultCode.None)
+                if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ProtocolResultCode.None || m_delegate.RetCode.Code != ProtocolResultCode.None)
                 {
                     return false;
                 }

@@ -280,9 +280,9 @@ namespace Communication.Devices.HanaEng
 			ushort[] Params = ReadInputRegisters(0x000D, 24);
 			for (int k = 0; k < 8; k++)
 			{
-				MaxTemperatures[k] = Params[k * 3] / 100.0;
-				MinTemperatures[k] = Params[k * 3 + 1] / 100.0;
-				AvgTemperatures[k] = Params[k * 3 + 2] / 100.0;
+				MaxTemperatures[k] = ((short)Params[k * 3]) / 100.0;
+				MinTemperatures[k] = ((short)Params[k * 3 + 1]) / 100.0;
+				AvgTemperatures[k] = ((short)Params[k * 3 + 2]) / 100.0;
 			}
 		}
 
@@ -395,8 +395,6 @@ namespace Communication.Devices.HanaEng
 
 						if (m_temp >= 0 && m_temp < 8)
 							emissivities[m_temp] = e_temp / 1000.0;
-						else
-							emissivities[m_temp] = 1.0;
 					}
 				}
 			}

@@ -176,6 +176,7 @@ namespace CommunicationModule.Protocols.IPMI
             if (response[5] != (byte)(m_counter - 0x04))
                 return new IPMIProtocolResult(18, p_result.ToString());
 
+            ResponseData = null;
             if ((full_received - 10) > 0)
             {
                 int index = 0;
