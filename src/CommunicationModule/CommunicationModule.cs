@@ -40,7 +40,7 @@ namespace CommunicationModule
 			Tuple<object, IPort, IProtocol> item_to_use = null;
 			lock (m_communication_objects_synchro)
 			{
-				if (module_index >= m_communication_objects.Count)
+				if (module_index < 0 || module_index >= m_communication_objects.Count)
 					return ModuleResult.IndexOutOfRange;	// Error in call
 
 				item_to_use = m_communication_objects[module_index]; 

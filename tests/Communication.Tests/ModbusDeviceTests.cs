@@ -176,6 +176,12 @@ namespace Communication.Tests
             device.Communication = new KeyValuePair<int, CommunicationModule.CommunicationModule>(int.MaxValue, new CommunicationModule.CommunicationModule());
             e = Assert.Throws<ModbusOperationException>(() => device.WriteRegister(0, 1));
             Assert.Equal(ModbusOperationResult.CODE_WRONG_COMMUNICATION_MODULE_EX, e.Code);
+
+            // -1 is the index of a device without a module.
+            Assert.Equal(ModuleResult.IndexOutOfRange, CommunicationModule.CommunicationModule.ExecuteOnInstance(-1, (port, protocol) => { }));
+            device.Communication = new KeyValuePair<int, CommunicationModule.CommunicationModule>(-1, new CommunicationModule.CommunicationModule());
+            e = Assert.Throws<ModbusOperationException>(() => device.ReadHoldingRegisters(0, 1));
+            Assert.Equal(ModbusOperationResult.CODE_WRONG_COMMUNICATION_MODULE_EX, e.Code);
         }
 
         [Fact]
@@ -220,14 +226,17 @@ namespace Communication.Tests
 
                 byte[] request = DeviceStandIn.WithCrc(0x05, 0x03, 0x00, 0x10, 0x00, 0x02);
                 byte[] response = DeviceStandIn.WithCrc(0x05, 0x03, 0x04, 0x12, 0x34, 0x56, 0x78);
+                // Replies shorter than a read request: one register, one coil byte.
+                byte[] one_register = DeviceStandIn.WithCrc(0x12, 0x03, 0x02, 0x00, 0x05);
+                byte[] one_coil_byte = DeviceStandIn.WithCrc(0x12, 0x01, 0x01, 0x0B);
                 var writer = new Thread(() =>
                 {
-                    Thread.Sleep(200);
-                    line.Write(request, 0, request.Length);
-                    line.Flush();
-                    Thread.Sleep(300);
-                    line.Write(response, 0, response.Length);
-                    line.Flush();
+                    foreach (byte[] frame in new[] { request, response, one_register, one_coil_byte })
+                    {
+                        Thread.Sleep(300);
+                        line.Write(frame, 0, frame.Length);
+                        line.Flush();
+                    }
                 });
                 writer.Start();
 
@@ -241,6 +250,14 @@ namespace Communication.Tests
                 heard = listener.Listen();
                 Assert.False(heard.IsRequest);
                 Assert.Equal(new ushort[] { 0x1234, 0x5678 }, (ushort[])heard.Data);
+
+                heard = listener.Listen();
+                Assert.False(heard.IsRequest);
+                Assert.Equal(0x12, heard.NetAddress);
+                Assert.Equal(new ushort[] { 0x0005 }, (ushort[])heard.Data);
+                heard = listener.Listen();
+                Assert.False(heard.IsRequest);
+                Assert.Equal(new byte[] { 0x0B }, (byte[])heard.Data);
                 writer.Join();
             }
         }

@@ -165,6 +165,14 @@ namespace Communication.Tests
                 Assert.Equal(0, port.Receive(buffer, ref read).Code);
                 Assert.Equal(1, read);
                 Assert.Equal(12, buffer[0]);
+
+                // Clear takes every queued datagram, not the first alone.
+                device.Send(new byte[] { 0xC1, 0xC2, 0xC3 });
+                device.Send(new byte[] { 0xD1, 0xD2, 0xD3, 0xD4 });
+                Modules.Until(() => port.ReminderSize() > 0);
+                Assert.Equal(0, port.Clear().Code);
+                Assert.Equal(0, port.ReminderSize());
+                Assert.Equal(IPortResult.STATUS_RECEIVE_TIMEOUT, port.Receive(buffer, ref read).Code);
                 Assert.Equal(0, port.Close().Code);
             }
         }

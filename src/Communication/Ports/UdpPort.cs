@@ -329,19 +329,18 @@ namespace Communication.Ports
 				m_datagram_rest = null;
 				int reminder_size = m_port.Available;
 				
-				// Check port for reminding data and read it.
-				if (reminder_size == 0)
+				// Check port for reminding data and read it: Receive takes a single datagram per
+				// call, so read until nothing is queued.
+				while (reminder_size > 0)
 				{
-					return new UdpPortResult((int)UdpPort.Exceptions.NO_EX);
-				}
-                byte[] buffer = new byte[reminder_size];
-                int real_read = 0;
-                // Receive takes a single datagram per call, even though the buffer is sized to
-                // every byte queued on the socket.
-                IPortResult ret_val = Receive(buffer, ref real_read);
-				if (ret_val.Code != (int)UdpPort.Exceptions.NO_EX)
-				{
-					return new UdpPortResult((int)UdpPort.Exceptions.CLEAR_PORT_EX, ret_val.ToString());
+					byte[] buffer = new byte[reminder_size];
+					int real_read = 0;
+					IPortResult ret_val = Receive(buffer, ref real_read);
+					if (ret_val.Code != (int)UdpPort.Exceptions.NO_EX)
+					{
+						return new UdpPortResult((int)UdpPort.Exceptions.CLEAR_PORT_EX, ret_val.ToString());
+					}
+					reminder_size = m_port.Available;
 				}
 			}
 			catch (Exception e)

@@ -7,7 +7,7 @@ using Communication.Devices;
 
 namespace Communication.Devices.LormeRex
 {
-    internal class BpCOP : DeviceEngine
+    public class BpCOP : DeviceEngine
     {
         public const int FLASH_FUFFER_SIZE = 16;
 

@@ -37,6 +37,9 @@ namespace Communication.Devices.LormeRex
 
         public uint PollingTimeoutMs { get; set; }
 
+        // PowerOff keeps the port open, so its RTS stays raised until PowerOn.
+        private bool m_powered_off;
+
         public SALP8SlavePowerOffMeter()
             : base()
         {
@@ -49,7 +52,7 @@ namespace Communication.Devices.LormeRex
             bool delegate_state = false;
             Communication.Value.Execute(Communication.Key, (port, protocol) => {
                 var com_port = port as ComPort;
-                if (com_port == null)
+                if (com_port == null || !OpenPort(port))
                     return;
 
                 var stopwatch = new Stopwatch();
@@ -75,6 +78,10 @@ namespace Communication.Devices.LormeRex
                         delegate_state = com_port.CTSpin;
                         break;
                 }
+                ClosePort(port);
+                if (m_powered_off)
+                    ClosePort(port);
+                m_powered_off = false;
             });
             return delegate_state;
         }
@@ -84,10 +91,11 @@ namespace Communication.Devices.LormeRex
             Communication.Value.Execute(Communication.Key, (port, protocol) =>
             {
                 var com_port = port as ComPort;
-                if (com_port == null)
+                if (com_port == null || (!m_powered_off && !OpenPort(port)))
                     return;
 
                 com_port.RTSpin = true;
+                m_powered_off = true;
             });
 
             return true;
@@ -132,7 +140,7 @@ namespace Communication.Devices.LormeRex
                         Communication.Value.Execute(Communication.Key, (port, protocol) => {
                             delegate_state = false;
                             var com_port = port as ComPort;
-                            if (com_port == null)
+                            if (com_port == null || !OpenPort(port))
                                 return;
 
                             var stopwatch = new Stopwatch();
@@ -146,6 +154,7 @@ namespace Communication.Devices.LormeRex
                                 System.Threading.Thread.Sleep(10);
                             }
                             delegate_state = !com_port.CTSpin;
+                            ClosePort(port);
                         });
 
                         if (delegate_state == false)

@@ -100,8 +100,9 @@ namespace Communication.Protocols.Modbus.Commands
             {
                 // Payloads of zero to four bytes count as requests, matching the four-byte
                 // address-and-count body built by BuildCommand; anything longer counts as a
-                // response.
-                return true;
+                // response. A read request is always four bytes, so a shorter read payload is a
+                // reply: its count byte and one or two data bytes.
+                return raw_data.Length == 4 || (cmd != READ_COILS && cmd != READ_HOLDING_REGISTERS && cmd != READ_INPUT_REGISTERS);
             }
 
             return false;
