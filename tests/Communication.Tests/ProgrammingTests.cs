@@ -39,10 +39,18 @@ namespace Communication.Tests
             return param;
         }
 
-        private void AssertFlashHoldsRegions(ProgrammingProtocolParameters param)
+        private static void AssertFlashHoldsRegions(AducLoaderStandIn chip, ProgrammingProtocolParameters param)
         {
             foreach (Region region in param.data)
-                Assert.Equal(region.data, m_chip.Flash.Skip((int)region.lo_address).Take(region.data.Count));
+                Assert.Equal(region.data, chip.Flash.Skip((int)region.lo_address).Take(region.data.Count));
+        }
+
+        // Progress outside the wait for the chip stays within its range; the last info carries
+        // the result.
+        private void AssertProgressWithin(int low, int high)
+        {
+            lock (m_infos)
+                Assert.All(m_infos.Where(i => i.Status != ProgrammingProcessStatus.Waiting), i => Assert.InRange(i.Progress, low, high));
         }
 
         [Fact]
@@ -52,7 +60,8 @@ namespace Communication.Tests
             ProgrammingProtocolParameters param = Parameters(false);
             ProgrammingProtocolResult result = m_device.RunProgramming(param);
             Assert.Equal(ProgrammingProtocolResult.PROTOCOL_OK, result.Code);
-            AssertFlashHoldsRegions(param);
+            Assert.Equal(ProgrammingProcessStatus.Complete, m_device.ProgrammingStatus);
+            AssertFlashHoldsRegions(m_chip, param);
             Assert.Equal(0xFF, m_chip.Flash[0x128]);
             Assert.Equal(3, m_chip.ErasedPages);
             Assert.True(m_chip.Running);
@@ -63,20 +72,47 @@ namespace Communication.Tests
             Assert.Contains(ProgrammingProcessStatus.Writing, statuses);
             Assert.Contains(ProgrammingProcessStatus.Verification, statuses);
             Assert.Equal(100, m_infos.Last().Progress);
+            Assert.Equal(ProgrammingProcessStatus.Complete, m_infos.Last().Status);
             Assert.Equal(ProgrammingProtocolResult.PROTOCOL_OK, m_infos.Last().GetErrorCode());
+            AssertProgressWithin(0, 100);
         }
 
         [Fact]
-        public void ProgramsOnItsOwnThreadWithMassErase()
+        public void ProgramsOnItsOwnThreadWithMassEraseAtProgrammingSpeed()
         {
-            ProgrammingProtocolParameters param = Parameters(true);
-            param.mass_erase = true;
-            Assert.Null(m_device.RunProgramming(param));
-            Modules.Until(() => { lock (m_infos) return m_chip.Running && m_infos.Count > 0 && m_infos.Last().Progress == 100; });
-            Assert.True(m_chip.MassErased);
-            Assert.Equal(0, m_chip.ErasedPages);
-            AssertFlashHoldsRegions(param);
-            lock (m_infos) Assert.Equal(100, m_infos.Last().Progress);
+            var chip = new AducLoaderStandIn();
+            using (var pty = new PtyPair())
+            using (StandInHost.Serial(chip, pty.Far))
+            {
+                var device = Modules.Join(new ModbusDevice(), pty.Near, ModuleType.ModbusRTU_Serial);
+                device.ProgrammingProtocol = ProgrammingProtocols.ADuC70xx;
+                device.ProgrammingBaudRate = 115200;
+                ProgrammingProtocolParameters param = Parameters(true);
+                param.mass_erase = true;
+                param.is_meter_with_virtual_eeprom = true;
+                var speeds = new List<int>();
+                UpdateProgrammingInfo record = param.update_prog_info_delegate;
+                param.update_prog_info_delegate = (index, info) => { lock (m_infos) speeds.Add(param.port.Speed); record(index, info); };
+
+                Assert.Null(device.RunProgramming(param));
+                Modules.Until(() => device.ProgrammingStatus == ProgrammingProcessStatus.Complete);
+                Thread.Sleep(200);
+                lock (m_infos)
+                {
+                    Assert.Equal(ProgrammingProcessStatus.Complete, m_infos.Last().Status);
+                    Assert.Equal(80, m_infos.Last().Progress);
+                    // The port ran at the programming speed until the run ended.
+                    Assert.All(speeds.Take(speeds.Count - 1), speed => Assert.Equal(115200, speed));
+                    Assert.Equal(9600, speeds.Last());
+                }
+                AssertProgressWithin(20, 80);
+                int after = 0;
+                CommunicationModule.CommunicationModule.ExecuteOnInstance(device.Communication.Key, (port, protocol) => after = port.Speed);
+                Assert.Equal(9600, after);
+                Assert.True(chip.MassErased && chip.Running);
+                Assert.Equal(0, chip.ErasedPages);
+                AssertFlashHoldsRegions(chip, param);
+            }
         }
 
         [Fact]
@@ -89,6 +125,8 @@ namespace Communication.Tests
             ProgrammingProtocolResult verify = m_device.RunProgramming(Parameters(false));
             Assert.Equal(ProgrammingProtocolResult.VERIFY_ERROR, verify.Code);
             Assert.Equal("Cannot verify block", verify.ToString());
+            Assert.Equal(ProgrammingProcessStatus.Error, m_device.ProgrammingStatus);
+            Assert.Equal(ProgrammingProcessStatus.Error, m_infos.Last().Status);
 
             m_chip.Signature = "STM32F1 loader";
             Assert.Equal(ProgrammingProtocolResult.WAITING_ERROR, m_device.RunProgramming(Parameters(false)).Code);
@@ -102,9 +140,11 @@ namespace Communication.Tests
             Modules.Until(() => m_device.ProgrammingStatus == ProgrammingProcessStatus.Waiting);
             Assert.Equal(ProgrammingProcessStatus.Waiting, m_device.ProgrammingStatus);
             m_device.StopProgramming();
-            ProgrammingProcessInfo last = null;
-            Modules.Until(() => { lock (m_infos) last = m_infos.FirstOrDefault(info => info.Status == ProgrammingProcessStatus.Aborted); return last != null; });
-            Assert.NotNull(last);
+            Modules.Until(() => m_device.ProgrammingStatus == ProgrammingProcessStatus.Aborted);
+            Thread.Sleep(200);
+            ProgrammingProcessInfo last;
+            lock (m_infos) last = m_infos.Last();
+            Assert.Equal(ProgrammingProcessStatus.Aborted, last.Status);
             Assert.Equal(ProgrammingProtocolResult.CANCELLED, last.GetErrorCode());
             Assert.Equal("Cancelled by user", last.GetErrorDescription());
             Assert.Equal(ProgrammingProcessStatus.Aborted, m_device.ProgrammingStatus);

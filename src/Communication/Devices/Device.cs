@@ -117,15 +117,26 @@ namespace Communication.Devices
                         param.port.Speed = (int)ProgrammingBaudRate;
                     });
             }
-            ProgrammingProtocolResult ret = m_programming.Execute(param);
             if (base_speed != 0)
             {
-                m_communication.Execute(m_communication_index,
-                    delegate(IPort port, IProtocol protocol)
+                // The run ends with the info that carries its result, on the protocol's thread or
+                // not; only then, with the port closed, does it get its old speed back.
+                UpdateProgrammingInfo caller = param.update_prog_info_delegate;
+                param.update_prog_info_delegate = delegate(int index, ProgrammingProcessInfo info)
+                {
+                    if (info.Status == ProgrammingProcessStatus.Complete || info.Status == ProgrammingProcessStatus.Error || info.Status == ProgrammingProcessStatus.Aborted)
                     {
-                        port.Speed = base_speed;
-                    });
+                        m_communication.Execute(m_communication_index,
+                            delegate(IPort port, IProtocol protocol)
+                            {
+                                port.Speed = base_speed;
+                            });
+                    }
+                    if (caller != null)
+                        caller(index, info);
+                };
             }
+            ProgrammingProtocolResult ret = m_programming.Execute(param);
             return ret;
         }
 

@@ -40,7 +40,6 @@ namespace CommunicationModule.Protocols.Programming
         protected override void ProgrammingThread(object param)
         {
             Programming(param as ProgrammingProtocolParameters);
-            UpdateStatusAndProgress(m_programming_progress);
         }
 
         protected override ProgrammingProtocolResult Programming(ProgrammingProtocolParameters param)
@@ -49,10 +48,13 @@ namespace CommunicationModule.Protocols.Programming
             m_operation_cout = 0;
             m_operation_couter = 0;
             is_meter_with_virtual_eeprom = param.is_meter_with_virtual_eeprom;
-            uint max_flash_address;
+            uint max_flash_address = (uint)(param.data.Last().data.Count + param.data.Last().lo_address);
+            // Writing and verifying count whole blocks; erasing counts the bytes up to the image's
+            // end, in whole pages unless the erase is a mass erase.
             foreach (Region r in param.data)
-                m_operation_cout += r.data.Count;
-            m_operation_cout *= 3;
+                m_operation_cout += (r.data.Count + BLOCK_SIZE - 1) / BLOCK_SIZE * BLOCK_SIZE;
+            m_operation_cout *= 2;
+            m_operation_cout += param.mass_erase ? (int)max_flash_address : ((int)max_flash_address / FLASH_PAGE_SIZE + 1) * FLASH_PAGE_SIZE;
             
             if (!OpenCommunication())
             {
@@ -70,7 +72,6 @@ namespace CommunicationModule.Protocols.Programming
                 return Exit(m_cancel_operation ? 10 : 4);
             }
 
-            max_flash_address = (uint)(param.data.Last().data.Count + param.data.Last().lo_address);  
             if (param.mass_erase)
             {
                 bool? ret_val = MassErase(max_flash_address);
@@ -234,7 +235,7 @@ namespace CommunicationModule.Protocols.Programming
 
 
             if (is_meter_with_virtual_eeprom)
-                UpdateStatusAndProgress(20 + (m_operation_couter * 80) / m_operation_cout);
+                UpdateStatusAndProgress(20 + (m_operation_couter * 60) / m_operation_cout);
             else
                 UpdateStatusAndProgress((m_operation_couter * 100) / m_operation_cout);
 
@@ -247,7 +248,7 @@ namespace CommunicationModule.Protocols.Programming
             {
                 m_operation_couter = (int)size;
                 if (is_meter_with_virtual_eeprom)
-                    UpdateStatusAndProgress(20 + (m_operation_couter * 80) / m_operation_cout);
+                    UpdateStatusAndProgress(20 + (m_operation_couter * 60) / m_operation_cout);
                 else
                     UpdateStatusAndProgress((m_operation_couter * 100) / m_operation_cout);
             }
@@ -273,7 +274,7 @@ namespace CommunicationModule.Protocols.Programming
 
                 m_operation_couter += FLASH_PAGE_SIZE;
                if (is_meter_with_virtual_eeprom)
-                   UpdateStatusAndProgress(20 + (m_operation_couter * 80) / m_operation_cout);
+                   UpdateStatusAndProgress(20 + (m_operation_couter * 60) / m_operation_cout);
                 else
                     UpdateStatusAndProgress((m_operation_couter * 100) / m_operation_cout);
             }
@@ -310,7 +311,7 @@ namespace CommunicationModule.Protocols.Programming
                 bytes_num -= BLOCK_SIZE;
                 m_operation_couter += BLOCK_SIZE;
                 if (is_meter_with_virtual_eeprom)
-                    UpdateStatusAndProgress(20 + (m_operation_couter * 80) / m_operation_cout);
+                    UpdateStatusAndProgress(20 + (m_operation_couter * 60) / m_operation_cout);
                 else
                     UpdateStatusAndProgress((m_operation_couter * 100) / m_operation_cout);
 
@@ -358,7 +359,7 @@ namespace CommunicationModule.Protocols.Programming
                 m_operation_couter += BLOCK_SIZE;
                 if (is_meter_with_virtual_eeprom)
                 {
-                    new_progress = 20 + (m_operation_couter * 80) / m_operation_cout;
+                    new_progress = 20 + (m_operation_couter * 60) / m_operation_cout;
                     if (new_progress > 80)
                         UpdateStatusAndProgress(80);
                     else
@@ -522,6 +523,8 @@ namespace CommunicationModule.Protocols.Programming
                 m_programming_status = ProgrammingProcessStatus.Aborted;
                 error_code = ProgrammingProtocolResult.CANCELLED;
             }
+            else
+                m_programming_status = error_code == ProgrammingProtocolResult.PROTOCOL_OK ? ProgrammingProcessStatus.Complete : ProgrammingProcessStatus.Error;
             ProgrammingProtocolResult ret_val = new ProgrammingProtocolResult(error_code);
             CloseCommunication();
             if (update_programming_info != null)
