@@ -1,7 +1,8 @@
 /*
  * Stand-in for a Modbus slave device, not a real one: it holds holding and input registers, coils
  * and device identification objects, and, when it is a meter, RAM and EEPROM read and written with
- * the meter memory functions 65, 67, 68 and 70. It answers in Modbus RTU or Modbus TCP framing and
+ * the meter memory functions 65, 67, 68 and 70, with the SCR commands copying between the EEPROM and
+ * the RAM regions that mirror it. It answers in Modbus RTU or Modbus TCP framing and
  * gives exception replies for what it does not hold. As a scale platform it takes the raw commands
  * 0x47 to 0x4F; it can also push fast-stream frames of its input registers.
  */
@@ -46,6 +47,12 @@ namespace DeviceStandIns
         /// The last copy command written to the meter's SCR (1 EEPROM to RAM, 2 RAM to EEPROM).
         /// </summary>
         public byte LastScrCommand { get; private set; }
+
+        /// <summary>
+        /// RAM regions (address, size) that mirror the EEPROM one after another from its address 0;
+        /// the SCR copy commands copy between them.
+        /// </summary>
+        public List<(int Address, int Size)> MirrorRegions { get; } = new List<(int Address, int Size)>();
 
         /// <summary>
         /// Raw scale commands received (code followed by its bytes), when AcceptsRawCommands is set.
@@ -234,6 +241,13 @@ namespace DeviceStandIns
                 {
                     // The meter runs the copy command at once and reports success in SCR and SSR.
                     LastScrCommand = Ram[SCR_ADDRESS];
+                    int eeprom = 0;
+                    foreach (var region in MirrorRegions)
+                    {
+                        if (LastScrCommand == 1) Array.Copy(Eeprom, eeprom, Ram, region.Address, region.Size);
+                        if (LastScrCommand == 2) Array.Copy(Ram, region.Address, Eeprom, eeprom, region.Size);
+                        eeprom += region.Size;
+                    }
                     Ram[SCR_ADDRESS] = 0;
                     Ram[SCR_ADDRESS + 1] = 0;
                 }

@@ -44,6 +44,9 @@ namespace DeviceStandIns
                 case "modbus-tcp":
                     var slave = new ModbusSlave(1, kind == "modbus" ? ModbusFraming.Rtu : ModbusFraming.Tcp);
                     slave.Identification[0] = "Device stand-in";
+                    // A meter's memories, for ModbusMeter and its memory maps.
+                    slave.Ram = new byte[0x1000];
+                    slave.Eeprom = new byte[0x1000];
                     return slave;
                 case "camera": return new ThermalCameraStandIn();
                 case "backplane":

@@ -68,32 +68,38 @@ namespace Communication.Tests
         public void VirtualEepromGoesThroughRamRegions()
         {
             var slave = MeterStandIn();
+            slave.MirrorRegions.Add((0x80, 160));
+            slave.MirrorRegions.Add((0x140, 160));
             using (var host = StandInHost.Tcp(slave))
             {
-                MemoryMap map = Map(16, 16, 16, 16);
+                MemoryMap map = Map(32, 32, 32, 32);
                 map.EEPROM = new EepromParameters
                 {
-                    Size = 32, ReadMaxSize = 16, WriteMaxSize = 16,
+                    Size = 400, ReadMaxSize = 32, WriteMaxSize = 32,
                     EepromType = EepromParameters.Type.Virtual,
                     VirtualEepromAccess = EepromParameters.VirtualizationAccessMethod.RAM,
                     Regions = new List<EepromParameters.Region>
                     {
-                        new EepromParameters.Region { Address = 0x100, Size = 8 },
-                        new EepromParameters.Region { Address = 0x180, Size = 8 }
+                        new EepromParameters.Region { Address = 0x80, Size = 160 },
+                        new EepromParameters.Region { Address = 0x140, Size = 160 }
                     }
                 };
                 var meter = On(new ModbusMeter { MemMap = map }, host);
 
-                meter.WriteEEPROM(4, new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });
-                Assert.Equal(new byte[] { 1, 2, 3, 4 }, slave.Ram.Skip(0x104).Take(4).ToArray());
-                Assert.Equal(new byte[] { 5, 6, 7, 8 }, slave.Ram.Skip(0x180).Take(4).ToArray());
+                // 300 bytes over both regions; the meter copies them to its EEPROM.
+                byte[] data = Enumerable.Range(0, 300).Select(i => (byte)(i * 7)).ToArray();
+                meter.WriteEEPROM(0, data);
+                Assert.Equal(data.Skip(160), slave.Ram.Skip(0x140).Take(140));
                 Assert.Equal(ModbusMeter.COPY_RAM_TO_EEPROM_CMD_ID, slave.LastScrCommand);
+                Assert.Equal(data, slave.Eeprom.Take(300));
 
-                slave.Ram[0x181] = 0x66;
-                Assert.Equal(new byte[] { 3, 4, 5, 0x66 }, meter.ReadEEPROM(6, 4));
+                // A read copies the EEPROM to RAM first.
+                slave.Eeprom[159] = 0x66;
+                slave.Eeprom[160] = 0x77;
+                Assert.Equal(new byte[] { data[158], 0x66, 0x77, data[161] }, meter.ReadEEPROM(158, 4));
                 Assert.Equal(ModbusMeter.COPY_EEPROM_TO_RAM_CMD_ID, slave.LastScrCommand);
 
-                var outside = Assert.Throws<ModbusOperationException>(() => meter.ReadEEPROM(20, 2));
+                var outside = Assert.Throws<ModbusOperationException>(() => meter.ReadEEPROM(300, 30));
                 Assert.Equal(ModbusOperationResult.CODE_WRONG_DATA_ADDRESS_EX, outside.Code);
             }
         }
@@ -128,33 +134,64 @@ namespace Communication.Tests
   <EEPROM Size='1024' ReadMaxSize='32' WriteMaxSize='32' />
   <Vars>
     <Var Name='Counter' Memory='RAM' Address='0x20' Size='4' Format='Hexadecimal' />
+    <Var Name='Voltage' Memory='RAM' Address='0x30' Size='2' Format='Signed' Units='mV' />
+    <Var Name='Enabled' Memory='RAM' Address='0x32' Size='1' Format='Boolean' />
+    <Var Name='Flags' Memory='RAM' Address='0x33' Size='1' Format='Binary' />
+    <Var Name='Total' Memory='RAM' Address='0x38' Size='8' Format='Double' />
     <Var Name='Serial' Memory='EEPROM' Address='0' Size='2' />
+    <Var Name='Version' Memory='EEPROM' Address='2' Size='1' />
     <Var Name='Label' Memory='EEPROM' Address='4' Size='8' Format='String' />
+    <Var Name='Gain' Memory='EEPROM' Address='0x10' Size='4' Format='Float' Units='dB' />
+    <Var Name='Offset' Memory='EEPROM' Address='0x14' Size='3' Format='Signed' />
     <Var Name='Temperature' Memory='IR' Address='2' Size='2' Units='C' />
+    <Var Name='Energy' Memory='IR' Address='20' Size='4' />
+    <Var Name='Delta' Memory='IR' Address='22' Size='2' Format='Signed' Units='ppm' />
     <Var Name='Setpoint' Memory='HR' Address='5' Size='2' Units='V' />
+    <Var Name='Trim' Memory='HR' Address='6' Size='2' Format='Signed' />
+    <Var Name='Limit' Memory='HR' Address='8' Size='4' />
+    <Var Name='Ratio' Memory='HR' Address='10' Size='4' Format='Float' />
+    <Var Name='Code' Memory='HR' Address='12' Size='3' Format='Hexadecimal' />
+    <Var Name='Name' Memory='HR' Address='14' Size='4' Format='String' />
   </Vars>
 </Map>");
             var slave = MeterStandIn();
             slave.InputRegisters[2] = 215;
-            System.Text.Encoding.ASCII.GetBytes("SN-42").CopyTo(slave.Eeprom, 4);
+            slave.InputRegisters[20] = 0x0001;
+            slave.InputRegisters[21] = 0x86A0;
+            slave.InputRegisters[22] = unchecked((ushort)-20);
             using (var host = StandInHost.Tcp(slave))
             {
                 var meter = On(new ModbusMeter { MemMap = MapUtils.LoadMemoryMap(path) }, host);
-                meter["Counter"] = 0x01020304u;
-                meter["Serial"] = (ushort)0xBEEF;
-                meter["Setpoint"] = (ushort)1200;
-                meter.Commit("Counter", "Serial", "Setpoint");
+                var values = new Dictionary<string, object>
+                {
+                    ["Counter"] = 0x01020304u, ["Voltage"] = (short)-1234, ["Enabled"] = true, ["Flags"] = (byte)5,
+                    ["Total"] = -2.5, ["Serial"] = (ushort)0xBEEF, ["Version"] = (byte)7, ["Label"] = "PROBE-1",
+                    ["Gain"] = 1.25f, ["Offset"] = -100000, ["Setpoint"] = (ushort)1200, ["Trim"] = (short)-20,
+                    ["Limit"] = 100000u, ["Ratio"] = 0.5f, ["Code"] = 0x123456u, ["Name"] = "AB"
+                };
+                foreach (var value in values) meter[value.Key] = value.Value;
+                meter.Commit();
                 Assert.Equal(new byte[] { 1, 2, 3, 4 }, slave.Ram.Skip(0x20).Take(4).ToArray());
-                Assert.Equal(new byte[] { 0xBE, 0xEF }, slave.Eeprom.Take(2).ToArray());
-                Assert.Equal(1200, slave.HoldingRegisters[5]);
+                Assert.Equal(new byte[] { 0xFB, 0x2E, 1, 5, 0, 0, 0, 0, 0xC0, 0x04, 0, 0, 0, 0, 0, 0 }, slave.Ram.Skip(0x30).Take(16).ToArray());
+                Assert.Equal(new byte[] { 0xBE, 0xEF, 7, 0, (byte)'P', (byte)'R', (byte)'O', (byte)'B', (byte)'E', (byte)'-', (byte)'1', 0 }, slave.Eeprom.Take(12).ToArray());
+                Assert.Equal(new byte[] { 0x3F, 0xA0, 0, 0, 0xFE, 0x79, 0x60 }, slave.Eeprom.Skip(0x10).Take(7).ToArray());
+                Assert.Equal(new ushort[] { 1200, 0xFFEC, 0, 0x0001, 0x86A0, 0x3F00, 0, 0x1234, 0x5600, 0x41, 0x42, 0, 0 },
+                    slave.HoldingRegisters.Skip(5).Take(13).ToArray());
 
                 foreach (Variable variable in meter.MemMap.Vars) variable.Value = null;
                 meter.Update();
-                Assert.Equal(0x01020304u, meter["Counter"]);
-                Assert.Equal((ushort)0xBEEF, meter["Serial"]);
-                Assert.Equal("SN-42", meter["Label"]);
+                foreach (var value in values) Assert.Equal(value.Value, meter[value.Key]);
                 Assert.Equal((ushort)215, meter["Temperature"]);
+                Assert.Equal(100000u, meter["Energy"]);
+                Assert.Equal((short)-20, meter["Delta"]);
                 Assert.Equal("01020304", meter.FormattedValue("Counter"));
+                Assert.Equal("-1234 mV", meter.FormattedValue("Voltage"));
+                Assert.Equal("1.2500 dB", meter.FormattedValue("Gain"));
+                Assert.Equal("-2.50000000", meter.FormattedValue("Total"));
+                Assert.Equal("101", meter.FormattedValue("Flags"));
+                Assert.Equal("True", meter.FormattedValue("Enabled"));
+                Assert.Equal("-20 ppm", meter.FormattedValue("Delta"));
+                Assert.Equal("123456", meter.FormattedValue("Code"));
                 Assert.Equal("1200 V", meter.FormattedValue("Setpoint"));
                 Assert.Throws<ArgumentOutOfRangeException>(() => meter["Missing"]);
                 Assert.Throws<ArgumentOutOfRangeException>(() => meter.FormattedValue("Missing"));
@@ -183,7 +220,11 @@ namespace Communication.Tests
                     {
                         Name = "Gain", MemoryType = Variable.Memory.EEPROM, Address = 6, Size = 4, FormatType = Variable.Format.Float,
                         EndianType = Variable.Endian.Little, ReadOnly = true, Min = -1.5m, Max = 10m, Scale = 0.5m, Units = "dB",
-                        Bitsets = new List<Variable.Bitset> { new Variable.Bitset { Name = "Sign", FormatType = Variable.Bitset.BitFormat.Binary, Scale = 2m, Units = "bit" } }
+                        Bitsets = new List<Variable.Bitset>
+                        {
+                            new Variable.Bitset { Name = "Sign", Mask = 0x1D, FormatType = Variable.Bitset.BitFormat.Binary, Scale = 2m, Units = "bit" },
+                            new Variable.Bitset { Name = "High", Mask = 0x80 }
+                        }
                     }
                 }
             };
@@ -202,8 +243,15 @@ namespace Communication.Tests
             Assert.Equal(("Gain", Variable.Memory.EEPROM, (ushort)6, (byte)4), (gain.Name, gain.MemoryType, gain.Address, gain.Size));
             Assert.Equal((Variable.Format.Float, Variable.Endian.Little, true), (gain.FormatType, gain.EndianType, gain.ReadOnly));
             Assert.Equal((-1.5m, 10m, 0.5m, "dB"), (gain.Min, gain.Max, gain.Scale, gain.Units));
-            Variable.Bitset sign = gain.Bitsets.Single();
+            Variable.Bitset sign = gain.Bitsets[0];
             Assert.Equal(("Sign", Variable.Bitset.BitFormat.Binary, 2m, "bit"), (sign.Name, sign.FormatType, sign.Scale, sign.Units));
+            Assert.Equal(new long[] { 0x1D, 0x80 }, gain.Bitsets.Select(b => b.Mask));
+
+            // The shipped map keeps its masks through a save.
+            MemoryMap shipped = MapUtils.LoadMemoryMap(Path.Combine(AppContext.BaseDirectory, "Maps", "AlarmBoard.xml"));
+            Assert.True(MapUtils.SaveMemoryMap(path, shipped));
+            Assert.Equal(new long[] { 1, 2, 4, 8, 16, 32768 },
+                MapUtils.LoadMemoryMap(path).Vars.Single(v => v.Name == "SCR").Bitsets.Select(b => b.Mask));
 
             gain.Value = 1.25f;
             Assert.Equal("1.2500 dB", gain.ToString());
@@ -253,6 +301,7 @@ namespace Communication.Tests
         {
             var slave = MeterStandIn();
             slave.InputRegisters[0] = 612;
+            slave.InputRegisters[1] = unchecked((ushort)-20);
             slave.InputRegisters[3] = 0b101;
             slave.HoldingRegisters[1] = 30000;
             System.Text.Encoding.ASCII.GetBytes("SELVIVIK").CopyTo(slave.Eeprom, 9);
@@ -261,14 +310,21 @@ namespace Communication.Tests
                 var board = On(new Devices.SELVIVIK.AlarmBoard(), host);
                 board.MemMap = MapUtils.LoadMemoryMap(Path.Combine(AppContext.BaseDirectory, "Maps", "AlarmBoard.xml"));
                 board.Update();
-                Assert.Equal((ushort)612, board[Devices.SELVIVIK.AlarmBoard.CO2_VALUE]);
+                Assert.Equal((short)612, board[Devices.SELVIVIK.AlarmBoard.CO2_VALUE]);
+                Assert.Equal("-20 ppm", board.FormattedValue(Devices.SELVIVIK.AlarmBoard.TWA_VALUE));
                 Assert.Equal("101", board.FormattedValue(Devices.SELVIVIK.AlarmBoard.BOARD_ALARM_STATUS));
                 Assert.Equal("SELVIVIK", board[Devices.SELVIVIK.AlarmBoard.VENDOR]);
-                Assert.Equal((ushort)30000, board[Devices.SELVIVIK.AlarmBoard.CO2_ALARM_HIGH_THRES]);
+                Assert.Equal((short)30000, board[Devices.SELVIVIK.AlarmBoard.CO2_ALARM_HIGH_THRES]);
 
-                board[Devices.SELVIVIK.AlarmBoard.CO2_ALARM_LOW_THRES] = (ushort)12000;
-                board.Commit(Devices.SELVIVIK.AlarmBoard.CO2_ALARM_LOW_THRES);
-                Assert.Equal(12000, slave.HoldingRegisters[2]);
+                // The whole map goes out, the one-byte map version on the way.
+                slave.Eeprom[8] = 3;
+                board.Update(Devices.SELVIVIK.AlarmBoard.MAP_VERSION);
+                slave.Eeprom[8] = 0;
+                board[Devices.SELVIVIK.AlarmBoard.CO2_ALARM_LOW_THRES] = (short)-12000;
+                board.Commit();
+                Assert.Equal(3, slave.Eeprom[8]);
+                Assert.Equal(unchecked((ushort)-12000), slave.HoldingRegisters[2]);
+                Assert.Equal(30000, slave.HoldingRegisters[1]);
             }
         }
 

@@ -279,7 +279,7 @@ namespace Communication.Devices
                             bit_format = EnumUtils.Parse<Variable.Bitset.BitFormat>(bitset.Item3);
                             s = Decimal.Parse(bitset.Item4);
 
-                            foreach (String msk in bitset.Item2.Split(','))
+                            foreach (String msk in bitset.Item2.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                             {
                                 Int32 b_ = 0;
                                 if (Int32.TryParse(msk, out b_))

@@ -404,7 +404,7 @@ namespace Communication.Devices
         private void WriteVirtualEEPROM(UInt16 address, ref byte[] data)
         {
             List<EepromParameters.Region> mem_regions = new List<EepromParameters.Region>();
-            if (!GetRamAddress(address, (byte)data.Length, ref mem_regions))
+            if (!GetRamAddress(address, (UInt16)data.Length, ref mem_regions))
             {
                 throw new ModbusOperationException(new ModbusOperationResult((int)ModbusOperationResult.Result.AddressOutsideVirtualSegment));
             }
@@ -580,45 +580,22 @@ namespace Communication.Devices
 
             foreach (Variable var in query)
             {
-                dynamic var_value = null;
-                if (var.Size == 1)
+                // Memory holds a value high byte first in its Size bytes, as Update reads it, and a
+                // string as its characters, zero-filled to Size.
+                byte[] raw = new byte[var.Size];
+                if (var.FormatType == Variable.Format.String)
                 {
-                    var_value = Convert.ToByte(var.Value);
-                }
-                else if (var.Size == 2)
-                {
-                    var_value = Convert.ToUInt16(var.Value);
+                    byte[] text = Encoding.ASCII.GetBytes(Convert.ToString(var.Value));
+                    Array.Copy(text, raw, Math.Min(text.Length, raw.Length));
                 }
                 else
                 {
-                    if (var.FormatType == Variable.Format.Float)
+                    UInt64 bits = ToBits(var);
+                    for (int i = 0; i < raw.Length; ++i)
                     {
-                        var_value = Convert.ToSingle(var.Value);
-                    }
-                    else if (var.FormatType == Variable.Format.Double)
-                    {
-                        var_value = Convert.ToDouble(var.Value);
-                    }
-                    else
-                    {
-                        if (var.Size <= 4)
-                        {
-                            var_value = Convert.ToUInt32(var.Value);
-                        }
-                        else
-                        {
-                            var_value = Convert.ToUInt64(var.Value);
-                        }
+                        raw[i] = (byte)(bits >> (8 * (raw.Length - 1 - i)));
                     }
                 }
-
-                // Memory holds a value high byte first in its Size bytes, as Update reads it.
-                byte[] raw = BitConverter.GetBytes(var_value);
-                if (BitConverter.IsLittleEndian)
-                {
-                    Array.Reverse(raw);
-                }
-                raw = raw.Skip(Math.Max(0, raw.Length - var.Size)).ToArray();
 
                 switch (memory_type)
                 {
@@ -633,7 +610,15 @@ namespace Communication.Devices
                     case Variable.Memory.IR:
                         throw new ArgumentException("Input registers cannot be written");
                     case Variable.Memory.HR:
-                        WriteRegister(var.Address, var_value);
+                        UInt16[] registers = ToRegisters(var, raw);
+                        if (registers.Length == 1)
+                        {
+                            WriteRegister(var.Address, registers[0]);
+                        }
+                        else
+                        {
+                            WriteMultipleRegisters(var.Address, registers);
+                        }
                         break;
                     default:
                         break;
@@ -675,20 +660,20 @@ namespace Communication.Devices
             List<Tuple<UInt16, UInt16>> result = new List<Tuple<UInt16, UInt16>>();
 
             UInt16 start = vars[0].Address;
-            UInt16 end = (UInt16)(start + 1);
-            foreach (var item in vars)
+            UInt16 end = (UInt16)(start + RegisterCount(vars[0]));
+            foreach (var item in vars.Skip(1))
             {
-                UInt16 diff = (UInt16)(item.Address + item.Size - start);
+                UInt16 diff = (UInt16)(item.Address + RegisterCount(item) - start);
                 if (diff < distance_threshold)
                 {
-                    end = (UInt16)(item.Address + 1);
+                    end = (UInt16)(item.Address + RegisterCount(item));
                     continue;
                 }
 
                 Tuple<UInt16, UInt16> pair = new Tuple<UInt16, UInt16>(start, (UInt16)(end - start));
                 result.Add(pair);
                 start = item.Address;
-                end = (UInt16)(start + 1);
+                end = (UInt16)(start + RegisterCount(item));
             }
 
             Tuple<UInt16, UInt16> last = new Tuple<UInt16, UInt16>(start, (UInt16)(end - start));
@@ -754,6 +739,7 @@ namespace Communication.Devices
                         Array.Copy(data, offset, (byte[])var.Value, 0, var.Size);
                     }
                 }
+                var.Value = Typed(var, var.Value);
             }
         }
 
@@ -802,7 +788,7 @@ namespace Communication.Devices
                     else if (var.Size == 3)
                     {
                         // [hi: data] [lo: Not used]
-                        var.Value = MakeLong(data[offset], (UInt16)(data[offset + 1] & 0xFF));
+                        var.Value = MakeLong(data[offset], data[offset + 1]) >> 8;
                     }
                     else if (var.Size == 4)
                     {
@@ -820,7 +806,90 @@ namespace Communication.Devices
                         Array.Copy(data, offset, (short[])var.Value, 0, var.Size);
                     }
                 }
+                var.Value = Typed(var, var.Value);
             }
+        }
+
+        /// <summary>
+        /// The bits Commit writes for a variable's value: IEEE bits for Float and Double, 1 or 0
+        /// for Boolean, two's complement for a negative value.
+        /// </summary>
+        private static UInt64 ToBits(Variable var)
+        {
+            switch (var.FormatType)
+            {
+                case Variable.Format.Float:
+                    return (UInt32)BitConverter.SingleToInt32Bits(Convert.ToSingle(var.Value));
+                case Variable.Format.Double:
+                    return (UInt64)BitConverter.DoubleToInt64Bits(Convert.ToDouble(var.Value));
+                case Variable.Format.Boolean:
+                    return Convert.ToBoolean(var.Value) ? 1UL : 0UL;
+            }
+            return Convert.ToDecimal(var.Value) < 0 ? (UInt64)Convert.ToInt64(var.Value) : Convert.ToUInt64(var.Value);
+        }
+
+        /// <summary>
+        /// The value ParseVariables reads, unsigned in Size bytes, as the type its Format names:
+        /// Signed as sbyte, Int16, Int32 or Int64 by Size, Float as Single, Double as Double,
+        /// Boolean as bool, Binary wider than 4 bytes as Int64 (as Variable.ToString takes it).
+        /// </summary>
+        private static object Typed(Variable var, object value)
+        {
+            if (!(value is byte || value is UInt16 || value is UInt32 || value is UInt64))
+            {
+                return value;
+            }
+            UInt64 bits = Convert.ToUInt64(value);
+            int shift = 64 - 8 * var.Size;
+            switch (var.FormatType)
+            {
+                case Variable.Format.Signed:
+                    Int64 signed = (Int64)(bits << shift) >> shift;
+                    if (var.Size == 1)
+                    {
+                        return (sbyte)signed;
+                    }
+                    if (var.Size == 2)
+                    {
+                        return (Int16)signed;
+                    }
+                    return var.Size <= 4 ? (object)(Int32)signed : signed;
+                case Variable.Format.Float:
+                    return BitConverter.Int32BitsToSingle((Int32)bits);
+                case Variable.Format.Double:
+                    return BitConverter.Int64BitsToDouble((Int64)bits);
+                case Variable.Format.Boolean:
+                    return bits != 0;
+                case Variable.Format.Binary:
+                    return var.Size > 4 ? (object)(Int64)bits : value;
+            }
+            return value;
+        }
+
+        /// <summary>
+        /// Registers a variable takes: a string one per character, a value one per two bytes.
+        /// </summary>
+        private static int RegisterCount(Variable var)
+        {
+            return var.FormatType == Variable.Format.String ? var.Size : (var.Size + 1) / 2;
+        }
+
+        /// <summary>
+        /// Registers as ParseVariables reads them: a string a character each, a one-byte value in
+        /// the low byte, wider values high byte first (an odd last byte in the high byte).
+        /// </summary>
+        private static UInt16[] ToRegisters(Variable var, byte[] raw)
+        {
+            if (var.FormatType == Variable.Format.String || var.Size == 1)
+            {
+                return raw.Select(b => (UInt16)b).ToArray();
+            }
+            UInt16[] registers = new UInt16[RegisterCount(var)];
+            for (int i = 0; i < raw.Length; ++i)
+            {
+                registers[i / 2] |= (UInt16)(raw[i] << (i % 2 == 0 ? 8 : 0));
+            }
+            return registers;
         }
 
         private UInt16 MakeWord(byte _high, byte _low)

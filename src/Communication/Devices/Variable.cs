@@ -6,6 +6,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 using System.ComponentModel;
 using System.Xml.Serialization;
@@ -130,8 +131,19 @@ namespace Communication.Devices
       [XmlAttribute("Name")]
       public string Name { get { return name; } set { name = value; } }
 
-      [XmlAttribute("Mask")]
+      [XmlIgnore]
       public long Mask { get { return mask; } set { mask = value; } }
+
+      /// <summary>
+      /// The mask as MapUtils.LoadMemoryMap reads it, a list of its bit numbers: 0x1D is "0,2,3,4"
+      /// and 0 is empty.
+      /// </summary>
+      [XmlAttribute("Mask")]
+      public string MaskBits
+      {
+        get { long bits = mask; return string.Join(",", Enumerable.Range(0, 64).Where(b => ((bits >> b) & 1) != 0)); }
+        set { mask = value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Aggregate(0L, (m, b) => m | (1L << int.Parse(b))); }
+      }
 
       [XmlAttribute("Format")]
       public BitFormat FormatType { get { return format; } set { format = value; } }
