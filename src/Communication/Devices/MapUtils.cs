@@ -279,29 +279,7 @@ namespace Communication.Devices
                             bit_format = EnumUtils.Parse<Variable.Bitset.BitFormat>(bitset.Item3);
                             s = Decimal.Parse(bitset.Item4);
 
-                            foreach (String msk in bitset.Item2.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
-                            {
-                                Int32 b_ = 0;
-                                if (Int32.TryParse(msk, out b_))
-                                {
-                                    mask |= (1 << b_);
-                                }
-                                else
-                                {
-                                    String[] start_end = msk.Split('-');
-                                    if (start_end.Length != 2)
-                                    {
-                                        throw new Exception("Wrong bit mask format");
-                                    }
-
-                                    Int32 start = Int32.Parse(start_end[0]);
-                                    Int32 end = Int32.Parse(start_end[1]);
-                                    for (Int32 b = start; b <= end; ++b)
-                                    {
-                                        mask |= (1 << b);
-                                    }
-                                }
-                            }
+                            mask = ParseMask(bitset.Item2);
                         }
                         catch (Exception inner)
                         {
@@ -333,6 +311,38 @@ namespace Communication.Devices
                 FLASH = f,
                 Vars = v
             };
+        }
+
+        /// <summary>
+        /// A Bitset mask from its list of bits and bit ranges: "0,2-4" is 0x1D, an empty list 0.
+        /// </summary>
+        internal static Int32 ParseMask(String bits)
+        {
+            Int32 mask = 0;
+            foreach (String msk in bits.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                Int32 b_ = 0;
+                if (Int32.TryParse(msk, out b_))
+                {
+                    mask |= (1 << b_);
+                }
+                else
+                {
+                    String[] start_end = msk.Split('-');
+                    if (start_end.Length != 2)
+                    {
+                        throw new Exception("Wrong bit mask format");
+                    }
+
+                    Int32 start = Int32.Parse(start_end[0]);
+                    Int32 end = Int32.Parse(start_end[1]);
+                    for (Int32 b = start; b <= end; ++b)
+                    {
+                        mask |= (1 << b);
+                    }
+                }
+            }
+            return mask;
         }
 
         public static Boolean SaveMemoryMap(String filename, MemoryMap map)

@@ -142,7 +142,7 @@ namespace Communication.Devices
       public string MaskBits
       {
         get { long bits = mask; return string.Join(",", Enumerable.Range(0, 64).Where(b => ((bits >> b) & 1) != 0)); }
-        set { mask = value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Aggregate(0L, (m, b) => m | (1L << int.Parse(b))); }
+        set { mask = MapUtils.ParseMask(value); }
       }
 
       [XmlAttribute("Format")]
