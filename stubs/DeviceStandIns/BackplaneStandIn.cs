@@ -22,6 +22,12 @@ namespace DeviceStandIns
             public uint Id { get; set; }
             public byte HwStatus { get; set; }
             public bool Power { get; set; }
+            /// <summary>
+            /// Status reads that still show the power as it was before the last power command.
+            /// </summary>
+            public int PowerLag { get; set; }
+            internal bool ShownPower;
+            internal int LagLeft;
             public byte[] Eeprom { get; } = new byte[0x200];
             public ModbusSlave[] Meters { get; } = new ModbusSlave[16];
         }
@@ -133,7 +139,11 @@ namespace DeviceStandIns
                     data.Add(CurrentAction);
                     data.Add(TrayPosition);
                     foreach (TrayStandIn tray in Trays)
-                        data.Add(tray == null ? (byte)12 : (byte)((tray.HwStatus & 0x7F) | (tray.Power ? 0x80 : 0)));
+                    {
+                        if (tray != null && tray.LagLeft > 0) tray.LagLeft--;
+                        else if (tray != null) tray.ShownPower = tray.Power;
+                        data.Add(tray == null ? (byte)12 : (byte)((tray.HwStatus & 0x7F) | (tray.ShownPower ? 0x80 : 0)));
+                    }
                     break;
                 case 0x11: // trays' IDs
                     foreach (TrayStandIn tray in Trays)
@@ -150,13 +160,14 @@ namespace DeviceStandIns
                     break;
                 case 0x14: // power of all trays
                     foreach (TrayStandIn tray in Trays)
-                        if (tray != null) tray.Power = frame[11] == 1;
+                        if (tray != null) { tray.Power = frame[11] == 1; tray.LagLeft = tray.PowerLag; }
                     break;
                 case 0x15: // power of one tray
                     {
                         TrayStandIn tray = TrayAt(frame[6]);
                         if (tray == null) return Exception(2);
                         tray.Power = frame[10] == 1;
+                        tray.LagLeft = tray.PowerLag;
                         break;
                     }
                 case 0x16: // transparent on
@@ -249,7 +260,7 @@ namespace DeviceStandIns
             {
                 data.Add(tray.Eeprom[0x102]);
                 foreach (ModbusSlave meter in tray.Meters)
-                    data.Add(meter == null ? (byte)12 : (byte)0);
+                    data.Add(meter == null ? (byte)12 : (byte)(tray.Power ? 0x80 : 0));
             }
             else if (cmd == 0x81)
             {

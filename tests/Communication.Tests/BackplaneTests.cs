@@ -168,6 +168,8 @@ namespace Communication.Tests
             Assert.Equal(new byte[] { 1, 4, 0 }, m_stand_in.Trays[0].Eeprom.Skip(Tray.TRAY_CFG_DATA_ADDRESS).Take(3).ToArray());
             tray.PowerUpAfterReset(true);
             Assert.Equal(1, m_stand_in.Trays[0].Eeprom[Tray.RESET_ACTION_VAR_ADDRESS]);
+            tray.WriteConfiguration(4, 1);
+            Assert.Equal(1, m_stand_in.Trays[0].Eeprom[Tray.RESET_ACTION_VAR_ADDRESS]);
             m_stand_in.Trays[0].Eeprom[Tray.TRAY_TYPE_TRAY_ADDRESS] = 6;
             m_stand_in.Trays[0].Eeprom[Tray.TRAY_CFG_DATA_ADDRESS + 1] = 5;
             tray.ReadConfiguration();
@@ -183,7 +185,8 @@ namespace Communication.Tests
             var hw = new byte[16];
             tray.ReadStatus(logic, hw);
             Assert.Equal(TrayHwStatus.TRAY_NOT_INSTALL, hw[1]);
-            Assert.Equal(LogicStatuses.DLS_IS_NOT_INSTALLED | LogicStatuses.DLS_FREE, logic[0]);
+            Assert.Equal(LogicStatuses.DLS_FREE, logic[0]);
+            Assert.Equal(LogicStatuses.DLS_IS_NOT_INSTALLED, logic[1]);
             tray.CreateMeters(logic, hw, 0);
             Assert.Single(tray.Children);
 
@@ -199,6 +202,10 @@ namespace Communication.Tests
             m_backplane.PowerOn(0x04);
             Assert.Equal((false, true), (m_stand_in.Trays[0].Power, m_stand_in.Trays[2].Power));
             Assert.True(((Tray)m_backplane.Children.Get(3)).IsPowerOn);
+            // A powered meter reports the power bit with its status.
+            var meter_logic = new uint[16];
+            ((Tray)m_backplane.Children.Get(3)).ReadStatus(meter_logic, new byte[16]);
+            Assert.Equal(LogicStatuses.DLS_FREE, meter_logic[4]);
 
             var meter = (Meter)m_backplane.Children.Get(1).Children.Get(2);
             meter.PowerOn();
@@ -207,8 +214,11 @@ namespace Communication.Tests
             Assert.True(m_stand_in.Trays.Where(t => t != null).All(t => !t.Power));
 
             m_backplane.PowerOn(0x04);
+            // The wait lasts until the status shows the tray's power off.
+            m_stand_in.Trays[2].PowerLag = 2;
             m_backplane.PowerOff(0x04);
             Assert.False(m_stand_in.Trays[2].Power);
+            Assert.False(((Tray)m_backplane.Children.Get(3)).IsPowerOn);
         }
 
         [Fact]

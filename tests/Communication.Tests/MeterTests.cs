@@ -146,6 +146,7 @@ namespace Communication.Tests
     <Var Name='Temperature' Memory='IR' Address='2' Size='2' Units='C' />
     <Var Name='Energy' Memory='IR' Address='20' Size='4' />
     <Var Name='Delta' Memory='IR' Address='22' Size='2' Format='Signed' Units='ppm' />
+    <Var Name='Samples' Memory='IR' Address='30' Size='6' />
     <Var Name='Setpoint' Memory='HR' Address='5' Size='2' Units='V' />
     <Var Name='Trim' Memory='HR' Address='6' Size='2' Format='Signed' />
     <Var Name='Limit' Memory='HR' Address='8' Size='4' />
@@ -159,6 +160,7 @@ namespace Communication.Tests
             slave.InputRegisters[20] = 0x0001;
             slave.InputRegisters[21] = 0x86A0;
             slave.InputRegisters[22] = unchecked((ushort)-20);
+            slave.InputRegisters[31] = 0x0203;
             using (var host = StandInHost.Tcp(slave))
             {
                 var meter = On(new ModbusMeter { MemMap = MapUtils.LoadMemoryMap(path) }, host);
@@ -184,6 +186,7 @@ namespace Communication.Tests
                 Assert.Equal((ushort)215, meter["Temperature"]);
                 Assert.Equal(100000u, meter["Energy"]);
                 Assert.Equal((short)-20, meter["Delta"]);
+                Assert.Equal(new ushort[] { 0, 0x0203, 0 }, meter["Samples"]);
                 Assert.Equal("01020304", meter.FormattedValue("Counter"));
                 Assert.Equal("-1234 mV", meter.FormattedValue("Voltage"));
                 Assert.Equal("1.2500 dB", meter.FormattedValue("Gain"));
@@ -346,8 +349,8 @@ namespace Communication.Tests
             Assert.Equal((short)29500, board[Devices.SELVIVIK.AlarmBoard.CO2_VALUE]);
             Assert.Equal((ushort)1, board[Devices.SELVIVIK.AlarmBoard.BOARD_CO2_MEAS_STATUS]);
             Assert.Equal((ushort)1, board[Devices.SELVIVIK.AlarmBoard.BOARD_TWA_MEAS_STATUS]);
-            // 29500 is within the hysteresis of both CO2 thresholds; 14500 is below the TWA one.
-            Assert.Equal((ushort)0b011, board[Devices.SELVIVIK.AlarmBoard.BOARD_ALARM_STATUS]);
+            // 29500 is over the low CO2 threshold and under the high one; 14500 is under the TWA one.
+            Assert.Equal((ushort)0b001, board[Devices.SELVIVIK.AlarmBoard.BOARD_ALARM_STATUS]);
         }
 
         [Fact]

@@ -41,36 +41,45 @@ namespace Communication.Devices
                 return;
             }
 
-            request.Communication = port;
-            // The protocol checks and sizes frames with the device's command set.
-            if (request is ModbusProtocol modbus && m_command is ModbusCommands commands)
-                modbus.CmdType = commands.CommandType;
-            request.Address = (byte)m_address.Value;
-            request.Command = m_delegate.CmdCode;
-            request.Retries = m_comm_settings.Retries;
-            request.ResponseOffset = m_comm_settings.ResponseOffset;
-            request.CommandOffset = (byte)m_comm_settings.CommandOffset;
-            BuildRequest(request);
-            m_delegate.RetCode = request.Execute();
-            switch (request.Mode)
+            // A protocol that throws leaves the port as it found it.
+            try
             {
-                case ProtocolMode.Master:
-                    m_delegate.Response = request.ResponseData;
-                    break;
-                case ProtocolMode.FastStream:
-                    m_delegate.Response = request.ResponseData;
-                    break;
-                case ProtocolMode.Listener:
-                    m_delegate.IsRequest = request.IsRequest;
-                    m_delegate.Request = request.RequestData;
-                    m_delegate.Response = request.ResponseData;
-                    m_delegate.CmdCode = request.Command;
-                    m_address.Value = request.Address;
-                    break;
-                case ProtocolMode.Slave:
-                    throw new NotSupportedException();
-                default:
-                    throw new ArgumentException();
+                request.Communication = port;
+                // The protocol checks and sizes frames with the device's command set.
+                if (request is ModbusProtocol modbus && m_command is ModbusCommands commands)
+                    modbus.CmdType = commands.CommandType;
+                request.Address = (byte)m_address.Value;
+                request.Command = m_delegate.CmdCode;
+                request.Retries = m_comm_settings.Retries;
+                request.ResponseOffset = m_comm_settings.ResponseOffset;
+                request.CommandOffset = (byte)m_comm_settings.CommandOffset;
+                BuildRequest(request);
+                m_delegate.RetCode = request.Execute();
+                switch (request.Mode)
+                {
+                    case ProtocolMode.Master:
+                        m_delegate.Response = request.ResponseData;
+                        break;
+                    case ProtocolMode.FastStream:
+                        m_delegate.Response = request.ResponseData;
+                        break;
+                    case ProtocolMode.Listener:
+                        m_delegate.IsRequest = request.IsRequest;
+                        m_delegate.Request = request.RequestData;
+                        m_delegate.Response = request.ResponseData;
+                        m_delegate.CmdCode = request.Command;
+                        m_address.Value = request.Address;
+                        break;
+                    case ProtocolMode.Slave:
+                        throw new NotSupportedException();
+                    default:
+                        throw new ArgumentException();
+                }
+            }
+            catch
+            {
+                ClosePort(port);
+                throw;
             }
             if (!ClosePort(port))
             {

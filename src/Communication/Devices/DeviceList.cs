@@ -75,13 +75,13 @@ namespace Communication.Devices
 		// Remove a device from the internal list by its position. index - the zero-base device index in the internal list
 		public bool RemoveByPosition(int index)
 		{
-			// Out-of-range indexes return false rather than throwing.
-			if (index < 0 || index >= m_devices.Count)
-			{
-				return false;
-			}
 			lock (m_synchro)
 			{
+				// Out-of-range indexes return false rather than throwing.
+				if (index < 0 || index >= m_devices.Count)
+				{
+					return false;
+				}
 				m_devices.RemoveAt(index);
 			}
 			return true;

@@ -37,14 +37,17 @@ namespace Communication.Devices
 
         public CommandInfo Listen()
         {
-            m_address.Value = 0xFE;
-            if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
-                throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
-            if (m_delegate.RetCode.Code != (int)ModbusProtocolResult.Successfull)
-                throw new ModbusOperationException(new ModbusOperationResult(Errors.ListeningError), 
-                    new ModbusProtocolResult((int)m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
-            return m_delegate.IsRequest ? m_command.ParseRequest((byte)m_address.Value, m_delegate.CmdCode, m_delegate.Request) :
-                m_command.ParseResponse((byte)m_address.Value, m_delegate.CmdCode, m_delegate.Response);
+            lock (m_delegate.Synchro)
+            {
+                m_address.Value = 0xFE;
+                if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
+                    throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
+                if (m_delegate.RetCode.Code != (int)ModbusProtocolResult.Successfull)
+                    throw new ModbusOperationException(new ModbusOperationResult(Errors.ListeningError), 
+                        new ModbusProtocolResult((int)m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+                return m_delegate.IsRequest ? m_command.ParseRequest((byte)m_address.Value, m_delegate.CmdCode, m_delegate.Request) :
+                    m_command.ParseResponse((byte)m_address.Value, m_delegate.CmdCode, m_delegate.Response);
+            }
         }
 
         public void BeginReadingFastStream(byte fs_code, int sample_size, int period_ms)

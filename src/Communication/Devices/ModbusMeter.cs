@@ -802,8 +802,8 @@ namespace Communication.Devices
                     }
                     else
                     {
-                        var.Value = new short[var.Size];
-                        Array.Copy(data, offset, (short[])var.Value, 0, var.Size);
+                        var.Value = new UInt16[RegisterCount(var)];
+                        Array.Copy(data, offset, (UInt16[])var.Value, 0, RegisterCount(var));
                     }
                 }
                 var.Value = Typed(var, var.Value);

@@ -39,9 +39,11 @@ namespace Communication.Devices
         try
         {
           // For int this calls Convert.ToInt32(s, 10), then ToInt32(s, 16) if that throws, so 10
-          // stays ten, 1F gives 31, and failure in both bases returns default.
+          // stays ten, 1F gives 31, and failure in both bases returns default. Types without a
+          // conversion by base (double, float, bool, char) take the invariant text form.
           string method = "To" + typeof(T).Name;
-          value = (T)typeof(Convert).GetMethod(method, new Type[] { typeof(string), typeof(int) }).Invoke(null, new object[] { s, @base });
+          var by_base = typeof(Convert).GetMethod(method, new Type[] { typeof(string), typeof(int) });
+          value = by_base != null ? (T)by_base.Invoke(null, new object[] { s, @base }) : (T)Convert.ChangeType(s, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
           success = true;
         }
         catch (Exception) { success = false; }

@@ -4,7 +4,8 @@ namespace CommunicationModule.Devices
 {
     public class ScoreboardProtocolResult : ProtocolResultBase
     {
-        public const int CANNOT_OPEN_COM_PORT = 0;
+        // 0 is PROTOCOL_OK, so this failure takes the number after the last code.
+        public const int CANNOT_OPEN_COM_PORT = 12;
         public const int WRONG_PROTOCOL = 1;
         public const int BUS_OCCUPIED = 2;
         public const int UNABLE_WRITE_BLOCK = 3;
@@ -16,7 +17,7 @@ namespace CommunicationModule.Devices
         public const int DATA_WAS_ALREADY_SEND = 9;
         public const int OPTIONAL_COMMAND_WAS_SEND_UNSUCCESSFULLY = 10;
         public const int INVALID_OPTIONAL_COMMAND = 11;
-        private int m_last_code = INVALID_OPTIONAL_COMMAND;
+        private int m_last_code = CANNOT_OPEN_COM_PORT;
 
         /// <summary>
         /// The outcomes ScoreboardProtocol reports, among the codes above; success is PROTOCOL_OK.

@@ -288,15 +288,18 @@ namespace Communication.Devices.HanaEng
 
 		public void ReadFullFrame()
 		{
+			byte[] frame = new byte[FRAME_SIZE_BINARY];
 			int index = 0;
 			ushort address = 0x0030;
 			for (int k = 0; k < 8; k++)		// Each time reading 124 words, i.e. 248 bytes
 			{
-				Buffer.BlockCopy(ReadInputRegisters(address, 124), 0, m_vRawDataBin, index, 248);
+				Buffer.BlockCopy(ReadInputRegisters(address, 124), 0, frame, index, 248);
 
 				index += 248;
 				address += 124;
 			}
+			lock (m_synchro)
+				m_vRawDataBin = frame;
 		}
 
 		public void ReadMask()

@@ -40,7 +40,7 @@ namespace Communication.Devices.LanlaLio
 		}
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return System.HashCode.Combine(PresentationMode, DurationSeconds, OutputRate, Brigthness, Thickness, Color);
 		}
 	}
 }

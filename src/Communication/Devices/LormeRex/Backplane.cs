@@ -280,7 +280,7 @@ namespace Communication.Devices.LormeRex
 
             for (int j = 1; j <= 4; j++)
             {
-                UInt32 logic_status_tray = 0x00000050;
+                UInt32 logic_status_tray = 0;
                 Byte hw_status_tray = this.m_delegate.Response[6 + j];
 
                 switch (hw_status_tray & 0x7F)

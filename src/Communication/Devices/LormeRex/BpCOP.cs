@@ -78,7 +78,7 @@ namespace Communication.Devices.LormeRex
 
         public void WriteBlock16(ushort address, byte[] data)
         {
-            if (data == null || data.Length == 0)
+            if (data == null || data.Length < FLASH_FUFFER_SIZE)
                 throw new ModbusOperationException(new ModbusOperationResult(Errors.WrongParameters));
 
             m_delegate.CmdCode = 0x42;

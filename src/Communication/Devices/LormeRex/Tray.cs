@@ -180,8 +180,8 @@ namespace Communication.Devices.LormeRex
 			for (byte i = 1; i <= 16; i++)
 			{
 				byte tmp_hw_status = m_delegate.Response[5 + i];
-				uint tmp_logic_status = 0x10;
-				switch (tmp_hw_status)
+				uint tmp_logic_status = 0;
+				switch (tmp_hw_status & 0x7F)
 				{
 					case (byte)TrayHwStatus.TRAY_OPERATION_OK:
 						tmp_logic_status |= 0x1;
@@ -238,7 +238,7 @@ namespace Communication.Devices.LormeRex
 
 		public void WriteConfiguration(byte com_type, byte power_ctrl)
 		{
-			WriteEEPROM(TRAY_CFG_DATA_ADDRESS, new byte[] { power_ctrl, com_type, 0 });
+			WriteEEPROM(TRAY_CFG_DATA_ADDRESS, new byte[] { power_ctrl, com_type, m_after_reset_action });
 			m_power_control = power_ctrl;
 			m_com_type = com_type;
 		}

@@ -195,11 +195,14 @@ namespace Communication.Devices.SELVIVIK
                 var alarm_twa_mask = (UInt16)var_info.Bitsets.Find(b => b.Name == BOARD_TWA_ALARM).Mask;
                 var co2_alarm_hyst = (Int16)this[CO2_ALARM_HYST];
                 var twa_alarm_hyst = (Int16)this[TWA_ALARM_HYST];
-                if (co2_value < ((Int16)this[CO2_ALARM_LOW_THRES] - co2_alarm_hyst))
+                // An alarm rises at its threshold and falls below the threshold less the
+                // hysteresis; in between it keeps its state.
+                var raised = (UInt16)this[BOARD_ALARM_STATUS];
+                if (co2_value < ((Int16)this[CO2_ALARM_LOW_THRES] - ((raised & alarm_1_mask) != 0 ? co2_alarm_hyst : 0)))
                     alarm_1_mask = 0;
-                if (co2_value < ((Int16)this[CO2_ALARM_HIGH_THRES] - co2_alarm_hyst))
+                if (co2_value < ((Int16)this[CO2_ALARM_HIGH_THRES] - ((raised & alarm_2_mask) != 0 ? co2_alarm_hyst : 0)))
                     alarm_2_mask = 0;
-                if (twa_value < ((Int16)this[TWA_ALARM_HIGH_THRES] - twa_alarm_hyst))
+                if (twa_value < ((Int16)this[TWA_ALARM_HIGH_THRES] - ((raised & alarm_twa_mask) != 0 ? twa_alarm_hyst : 0)))
                     alarm_twa_mask = 0;
                 alarm_status_mask = (UInt16)(alarm_1_mask | alarm_2_mask | alarm_twa_mask);
             }
