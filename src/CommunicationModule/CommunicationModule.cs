@@ -27,11 +27,15 @@ namespace CommunicationModule
 		// Возвращает индекс объекта в таблице
         public static int ShareIfPossibleOrCreate(string portname, ModuleType type = ModuleType.ModbusRTU_LormeRex_Serial)
         {
-            int module_ind = FindModuleIndex(portname);
-			if (module_ind >= 0)
-				return ShareExistingPort(module_ind, type);
+			// One lock over the lookup and the creation, so a port is registered once.
+			lock (m_communication_objects_synchro)
+			{
+				int module_ind = FindModuleIndex(portname);
+				if (module_ind >= 0)
+					return ShareExistingPort(module_ind, type);
 
-			return CreateNewModule(portname, type);
+				return CreateNewModule(portname, type);
+			}
         }
 
         // Вызывается из Device-ов, для выполнения взаимодействия с устройством

@@ -2,8 +2,9 @@
  * Stand-in for the Comtel bridge board, not a real one, on the far end of a serial line: it reads
  * IPMI serial frames (start 0xA0, stop 0xA5, the 0xAA escapes, both checksums, the counter) and
  * answers each command with a completion code and data: firmware version, IMC and ISC signatures,
- * FRU bytes, and the master data it keeps per address. It takes programming records (checked by
- * their checksum; data records fail while no Cypress is connected) and the reset switch.
+ * FRU bytes, and the master data it keeps per address behind its master address. It takes
+ * programming records (checked by their checksum; data records fail while no Cypress is connected)
+ * and the reset switch.
  */
 using System;
 using System.Collections.Generic;
@@ -22,6 +23,7 @@ namespace DeviceStandIns
         public bool CypressConnected { get; set; } = true;
         public byte[] Fru { get; } = new byte[256];
         public byte[] MasterData { get; } = new byte[0x10000];
+        public byte MasterAddress { get; set; } = 0x30;
 
         public bool Programming { get; private set; }
         public List<byte[]> Records { get; } = new List<byte[]>();
@@ -33,6 +35,14 @@ namespace DeviceStandIns
         public byte FailNextWith { get; set; }
         public bool WrongCounter { get; set; }
         public bool Silent { get; set; }
+        /// <summary>
+        /// Stray bytes sent once before the next reply, as a line may hold them.
+        /// </summary>
+        public byte[] Preamble { get; set; }
+        /// <summary>
+        /// A pause in the middle of the next reply, in milliseconds; 0 for none.
+        /// </summary>
+        public int PauseMs { get; set; }
 
         protected internal override int Consume(byte[] buffer, int count)
         {
@@ -44,9 +54,22 @@ namespace DeviceStandIns
             if (!Silent && frame.Length >= 9 && Sum(frame, 1, 3) == 0 && Sum(frame, 4, frame.Length - 5) == 0)
             {
                 byte[] reply = Answer(frame);
-                if (reply != null) Send(reply);
+                if (reply != null) Reply(reply);
             }
             return stop + 1;
+        }
+
+        private void Reply(byte[] reply)
+        {
+            var bytes = new List<byte>(Preamble ?? new byte[0]);
+            bytes.AddRange(reply);
+            Preamble = null;
+            int half = PauseMs > 0 ? bytes.Count / 2 : bytes.Count;
+            Send(bytes.GetRange(0, half).ToArray());
+            if (half == bytes.Count) return;
+            System.Threading.Thread.Sleep(PauseMs);
+            PauseMs = 0;
+            Send(bytes.GetRange(half, bytes.Count - half).ToArray());
         }
 
         private byte[] Answer(byte[] frame)
@@ -72,6 +95,7 @@ namespace DeviceStandIns
         {
             if (netfn == 0x06 && command == 0x52)
             {
+                if (data[1] != MasterAddress) return 0x83; // no acknowledge from that address
                 int address = data[3] << 8 | data[4];
                 if (data.Length > 5)
                     Array.Copy(data, 5, MasterData, address, data.Length - 5);

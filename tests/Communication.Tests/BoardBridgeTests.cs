@@ -40,6 +40,16 @@ namespace Communication.Tests
             uint imc, isc;
             m_bridge.ReadBoardSignatures(out imc, out isc);
             Assert.Equal((0x1E9502u, 0x1E9705u), (imc, isc));
+
+            // A reply after stray bytes, escapes among them, is read from its start character,
+            // also when its second half comes after a pause longer than the read timeout.
+            m_board.FirmwareVersion = new byte[] { 3, 1, 0, 9 };
+            m_board.Preamble = new byte[] { 0xA0, 0x20, 0xAA, 0xBA, 0xAA, 0xB5 };
+            Assert.Equal("3.1.0.9", m_bridge.ReadBridgeFirmwareVersion());
+            m_board.FirmwareVersion = new byte[] { 4, 2, 0, 1 };
+            m_board.Preamble = new byte[] { 0x55 };
+            m_board.PauseMs = 200;
+            Assert.Equal("4.2.0.1", m_bridge.ReadBridgeFirmwareVersion());
         }
 
         [Fact]
@@ -89,6 +99,9 @@ namespace Communication.Tests
             Assert.Null(m_bridge.WriteMasterData(0x0300, new byte[] { 0x5E, 0x5F }));
             m_bridge.ReadMasterData(0x0120, 5);
             Assert.Null(m_bridge.ReadMasterData(0x0120, 0));
+            // The request names the board's address; another address does not answer.
+            m_board.MasterAddress = 0x31;
+            Assert.Throws<IPMIOperationException>(() => m_bridge.ReadMasterData(0x0120, 5));
         }
 
         [Fact]

@@ -229,9 +229,12 @@ namespace Communication.Tests
                 // Replies shorter than a read request: one register, one coil byte.
                 byte[] one_register = DeviceStandIn.WithCrc(0x12, 0x03, 0x02, 0x00, 0x05);
                 byte[] one_coil_byte = DeviceStandIn.WithCrc(0x12, 0x01, 0x01, 0x0B);
+                // A multiple-register write: the request carries its data, the reply does not.
+                byte[] write_request = DeviceStandIn.WithCrc(0x05, 0x10, 0x00, 0x20, 0x00, 0x02, 0x04, 0x34, 0x12, 0x56, 0x99);
+                byte[] write_reply = DeviceStandIn.WithCrc(0x05, 0x10, 0x00, 0x20, 0x00, 0x02);
                 var writer = new Thread(() =>
                 {
-                    foreach (byte[] frame in new[] { request, response, one_register, one_coil_byte })
+                    foreach (byte[] frame in new[] { request, response, one_register, one_coil_byte, write_request, write_reply })
                     {
                         Thread.Sleep(300);
                         line.Write(frame, 0, frame.Length);
@@ -258,6 +261,13 @@ namespace Communication.Tests
                 heard = listener.Listen();
                 Assert.False(heard.IsRequest);
                 Assert.Equal(new byte[] { 0x0B }, (byte[])heard.Data);
+                heard = listener.Listen();
+                Assert.True(heard.IsRequest);
+                Assert.Equal(561234, BitConverter.ToInt32((byte[])heard.Data, 0));
+                Assert.Equal(0x99, ((byte[])heard.Data)[4]);
+                heard = listener.Listen();
+                Assert.False(heard.IsRequest);
+                Assert.Null(heard.Data);
                 writer.Join();
             }
         }
@@ -268,6 +278,7 @@ namespace Communication.Tests
             var slave = new ModbusSlave(1);
             slave.InputRegisters[0] = 0x0A0B;
             slave.InputRegisters[1] = 0x0C0D;
+            slave.Identification[ModbusDevice.ID_VENDOR_NAME] = "Stand-ins";
             ModbusDevice device;
             using (Serve(slave, ModuleType.ModbusRTU_TCP, out device))
             {
@@ -283,6 +294,8 @@ namespace Communication.Tests
                         Assert.Equal(new byte[] { 0x0A, 0x0B, 0x0C, 0x0D }, device.ReadFSFrame(out queued));
                         Assert.False(queued);
                     }
+                    // A request between the frames is answered whole.
+                    Assert.Equal("Stand-ins", device.ReadDeviceIdentification(ModbusDevice.ID_VENDOR_NAME));
                 }
                 finally
                 {

@@ -105,8 +105,11 @@ namespace Communication.Tests
         public void TcpPortConnectsSendsReceivesAndClears()
         {
             var device = new ScoreboardStandIn();
+            TcpPort dropped;
             using (var host = StandInHost.Tcp(device))
             {
+                dropped = new TcpPort { IpAddress = IPAddress.Loopback, IpPort = host.Port };
+                Assert.Equal(0, dropped.Open().Code);
                 var port = new TcpPort { IpAddress = IPAddress.Loopback, IpPort = host.Port };
                 Assert.Equal(host.Endpoint, port.ToString());
                 Assert.Equal(0, port.Open().Code);
@@ -129,6 +132,10 @@ namespace Communication.Tests
                 Assert.Equal(0, port.Close().Code);
                 Assert.False(port.IsOpened());
             }
+            // A link the far end dropped is still released by its last holder.
+            Modules.Until(() => dropped.Send(new byte[1]).Code != 0);
+            Assert.Equal(0, dropped.Close().Code);
+            Assert.Equal(0, dropped.OpenedPortsCount);
             var refused = new TcpPort { IpAddress = IPAddress.Loopback, IpPort = 1 };
             Assert.Equal(IPortResult.STATUS_CANNOT_OPEN, refused.Open().Code);
             Assert.False(refused.IsOpened());

@@ -75,6 +75,13 @@ namespace Communication.Tests
             Assert.Equal(ProgrammingProcessStatus.Complete, m_infos.Last().Status);
             Assert.Equal(ProgrammingProtocolResult.PROTOCOL_OK, m_infos.Last().GetErrorCode());
             AssertProgressWithin(0, 100);
+
+            // An image that ends at the end of the flash erases its last page and none after it.
+            param = Parameters(false);
+            param.data.Add(new Region { lo_address = (uint)(m_chip.Flash.Length - 0x200), data = Enumerable.Repeat((byte)0x3C, 0x200).ToList() });
+            Assert.Equal(ProgrammingProtocolResult.PROTOCOL_OK, m_device.RunProgramming(param).Code);
+            AssertFlashHoldsRegions(m_chip, param);
+            Assert.Equal(100, m_infos.Last().Progress);
         }
 
         [Fact]

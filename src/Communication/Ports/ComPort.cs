@@ -110,6 +110,9 @@ namespace Communication.Ports
 				}
 				try
 				{
+					// SerialPort refuses None and values outside the enum.
+					if (value == StopBits.None || !Enum.IsDefined(typeof(StopBits), value))
+						throw new ArgumentOutOfRangeException("value");
 					m_stop_bits = value;
 				}
 				catch
@@ -281,6 +284,8 @@ namespace Communication.Ports
 				}
 				catch (Exception e)
 				{
+					// A setting refused after the line opened closes it again, so Open can retry.
+					m_port.Close();
 					return new ComPortResult((int)ComPort.Exceptions.OPEN_PORT_EX, e.Message);
 				}
 			}
@@ -426,9 +431,8 @@ namespace Communication.Ports
 				return new ComPortResult((int)ComPort.Exceptions.PORT_IS_NOT_OPENED_EX);
 			}
 
-			// With an empty input queue, Clear returns at once, so the output queue is not
-			// discarded in that case.
-			if (InQueueSize == 0)
+			// With both queues empty, Clear returns at once.
+			if (InQueueSize == 0 && m_port.BytesToWrite == 0)
 			{
 				return new ComPortResult((int)ComPort.Exceptions.NO_EX);
 			}

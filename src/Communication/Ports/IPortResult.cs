@@ -96,9 +96,9 @@ namespace Communication.Ports
         /// <param name="code">Код результат</param>
         public IPortResult(int code)
         {
-            // Codes above STATUS_UNKNOWN (8) become STATUS_UNKNOWN, so this class itself cannot
-            // keep 0x09 to 0x0C: new IPortResult(0x0C) stores 8. Negative codes are kept as given.
-            if (code > STATUS_UNKNOWN) m_result = STATUS_UNKNOWN; else m_result = code;
+            // Codes above STATUS_RECEIVE_TIMEOUT (0x0C) become STATUS_UNKNOWN. Negative codes are
+            // kept as given.
+            if (code > STATUS_RECEIVE_TIMEOUT) m_result = STATUS_UNKNOWN; else m_result = code;
             m_add_info = string.Empty;
         }// Constructor()
 
@@ -109,7 +109,7 @@ namespace Communication.Ports
         /// <param name="add_info">Строка информации</param>
         public IPortResult(int code, string add_info)
         {
-            if (code > STATUS_UNKNOWN) m_result = STATUS_UNKNOWN; else m_result = code;
+            if (code > STATUS_RECEIVE_TIMEOUT) m_result = STATUS_UNKNOWN; else m_result = code;
             // add_info is stored as given; this class's ToString never shows it, and callers read
             // it through AdditionalInfo.
             m_add_info = add_info;
@@ -145,8 +145,7 @@ namespace Communication.Ports
                 case STATUS_CANNOT_SEND_DATA: return "Cannot send data to port";
                 case STATUS_CANNOT_RECEIVE_DATA: return "Cannot receive data from port";
                 case STATUS_IS_NOT_OPENED: return "Port is not opened";
-                // Codes 0x09 to 0x0C have texts here, which derived classes reach through
-                // base.ToString when their wider limit has kept the code.
+                // Codes 0x09 to 0x0C, kept by this class and by the derived ones.
                 case STATUS_NOT_SUPPORTED_READ_TIMEOUT: return "Not supported read timeout";
                 case STATUS_WRONG_REQUEST_PARAMETERS: return "Wrong request parameters to send data";
                 case STATUS_SEND_TIMEOUT: return "Port write timeout";

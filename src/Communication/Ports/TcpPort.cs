@@ -91,9 +91,10 @@ namespace Communication.Ports
 			// If no one has opened port yet.
 			if (m_opened_ports_count == 0 || !IsOpened())
 			{
-                if (IsOpened())
+                // A client left from a dropped link is released before the new one.
+                if (m_port != null)
                 {
-                    Close();
+                    m_port.Close();
                 }
 
 				try
@@ -142,9 +143,10 @@ namespace Communication.Ports
 			{
 				try
 				{
-                    // GetStream throws when the client is no longer connected; that returns
-                    // CLOSE_PORT_EX and keeps the count.
-                    m_port.GetStream().Close();
+                    // GetStream throws when the client is no longer connected, so the stream is
+                    // closed only while it is; closing the client releases it either way.
+                    if (m_port.Connected)
+                        m_port.GetStream().Close();
 					m_port.Close();
                     // Clearing the field makes IsOpened false until the next successful Open.
                     m_port = null;

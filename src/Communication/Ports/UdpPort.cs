@@ -182,6 +182,9 @@ namespace Communication.Ports
 				}
 				catch (Exception e)
 				{
+					// The socket bound before the failure is released, so a retry can bind again.
+					if (m_port != null)
+						m_port.Close();
 					return new UdpPortResult((int)UdpPort.Exceptions.OPEN_PORT_EX, e.Message);
 				}
 			}

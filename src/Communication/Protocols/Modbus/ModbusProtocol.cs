@@ -200,7 +200,8 @@ namespace Communication.Protocols.Modbus
                 {
                     real_size += received_size;
                     List<byte> slist = new List<byte>();
-                    slist.AddRange(receive_buffer);
+                    // The rest follows the bytes received so far, not the unfilled end of the buffer.
+                    slist.AddRange(receive_buffer.Take(real_size - received_size));
                     slist.AddRange(receive_tail_buffer2);
                     receive_buffer = slist.ToArray();
                 }
@@ -478,6 +479,7 @@ namespace Communication.Protocols.Modbus
                                      result = ReceiveRoutine(m_fs_data.frame_size, buffer, true);
                                      if (result.Code != ConnectionCodes.OK)
                                      {
+                                         m_port.ReadTimeout = port_init_tm;
                                          return result;
                                      }
                                      else
@@ -628,6 +630,7 @@ namespace Communication.Protocols.Modbus
                 port_result = m_port.Receive(tail_buffer_final, ref received_size);
 				real_size += received_size;
 				response_size += received_size;
+				response_buffer = response_buffer.Concat(tail_buffer_final).ToArray();
 			}
 			
 			if (real_size == 0) 
@@ -648,6 +651,8 @@ namespace Communication.Protocols.Modbus
                 port_result = m_port.Receive(tail_buffer_final_2, ref received_size);
                 if (port_result.Code == PortResultCodes.OK && received_size > 0)
                 {
+                    // The rest goes where it belongs in the frame, so the CRC covers it.
+                    Array.Copy(tail_buffer_final_2, 0, response_buffer, real_size, received_size);
                     real_size += received_size;
                 }
             }

@@ -108,7 +108,8 @@ namespace CommunicationModule.Protocols.IPMI
                 {
                     full_received += received;
                     List<byte> lst = new List<byte>();
-                    lst.AddRange(response);
+                    // The rest follows the bytes received so far, not the unfilled end of the buffer.
+                    lst.AddRange(response.Take(full_received - received));
                     lst.AddRange(second_response);
                     response = lst.ToArray();
                 }
@@ -134,7 +135,8 @@ namespace CommunicationModule.Protocols.IPMI
 
                     full_received += received;
                     List<byte> lst = new List<byte>();
-                    lst.AddRange(response);
+                    // The rest follows the bytes received so far, not the unfilled end of the buffer.
+                    lst.AddRange(response.Take(full_received - received));
                     lst.AddRange(second_response);
                     response = lst.ToArray();
 
@@ -155,20 +157,19 @@ namespace CommunicationModule.Protocols.IPMI
                 if (address == -1)
                     return new IPMIProtocolResult(IPMIProtocolResult.INCORRECT_RESPONSE_ERROR, p_result.ToString());
 
+                // The reply is the frame from that start character on; the bytes before it go
+                // before the escapes are undone, so the frame's positions hold.
+                response = ProcessResponseBuffer(response.Skip(address).ToArray(), out diff);
+                full_received -= address + diff;
+
+                if (response[1] != IPMI_REQUEST_ADDRESS || response[4] != IPMI_RESPONSE_ADDRESS)
+                    return new IPMIProtocolResult(IPMIProtocolResult.INCORRECT_RESPONSE_ERROR, p_result.ToString());
+            }
+            else
+            {
                 response = ProcessResponseBuffer(response, out diff);
                 full_received -= diff;
-
-                if (response[address + 1] != IPMI_REQUEST_ADDRESS || response[address + 4] != IPMI_RESPONSE_ADDRESS)
-                    return new IPMIProtocolResult(IPMIProtocolResult.INCORRECT_RESPONSE_ERROR, p_result.ToString());
-
-                if (response[address + 7] != 0x00)
-                    return new IPMIProtocolResult(response[address + 7], p_result.ToString());
-
-                return new IPMIProtocolResult(IPMIProtocolResult.SUCCESSUL);
             }
-
-            response = ProcessResponseBuffer(response, out diff);
-            full_received -= diff;
 
             if (response[7] != 0x00)
                 return new IPMIProtocolResult(response[7], p_result.ToString());

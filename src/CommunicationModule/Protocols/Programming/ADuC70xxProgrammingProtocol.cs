@@ -54,7 +54,7 @@ namespace CommunicationModule.Protocols.Programming
             foreach (Region r in param.data)
                 m_operation_cout += (r.data.Count + BLOCK_SIZE - 1) / BLOCK_SIZE * BLOCK_SIZE;
             m_operation_cout *= 2;
-            m_operation_cout += param.mass_erase ? (int)max_flash_address : ((int)max_flash_address / FLASH_PAGE_SIZE + 1) * FLASH_PAGE_SIZE;
+            m_operation_cout += param.mass_erase ? (int)max_flash_address : ((int)max_flash_address + FLASH_PAGE_SIZE - 1) / FLASH_PAGE_SIZE * FLASH_PAGE_SIZE;
             
             if (!OpenCommunication())
             {
@@ -260,7 +260,7 @@ namespace CommunicationModule.Protocols.Programming
 
             bool? ret_val = null; ;
             long count = 0;
-            while (count <= size)
+            while (count < size)
             {
                 lock (m_synchro)
                 {
@@ -537,7 +537,7 @@ namespace CommunicationModule.Protocols.Programming
                 return false;
             if (data.Length != SIGNATURE_SIZE)
                 return false;
-            if ((data[22] != 0x0A) && (data[23] != 0x0D))
+            if ((data[22] != 0x0A) || (data[23] != 0x0D))
                 return false;
             if ((data[0] == 0x41) && (data[1] == 0x44) && (data[2] == 0x75) && (data[3] == 0x43) && (data[4] == 0x37) && (data[5] == 0x30))
                 return true;

@@ -211,14 +211,14 @@ namespace Communication.Protocols.IPMI.Commands
         /// <returns>Построенная команда или null</returns>
         public virtual byte[] BuildCommand(byte fn, byte cmd, ushort offset, ushort address, ushort value)
         {
-            // Only master read/write is built here, as five bytes: a fixed 0x05, a byte derived
-            // from offset, the low byte of value, then the address big-endian, e.g. address 0x1234
+            // Only master read/write is built here, as five bytes: a fixed 0x05, the low byte of
+            // offset, the low byte of value, then the address big-endian, e.g. address 0x1234
             // gives 0x12, 0x34 in the last two bytes.
             if (cmd == IPMI_CMD_MASTER_READ_WRITE)
             {
                 byte[] data = new byte[5];
                 data[0] = (byte)(0x05);
-                data[1] = (byte)((offset & 0x00FF0000) >> 16);
+                data[1] = (byte)(offset & 0x00FF);
                 // ResponseSize reads this byte back as the reply's payload length.
                 data[2] = (byte)(value);
                 data[3] = (byte)((address >> 8) & 0x00FF);

@@ -96,6 +96,12 @@ namespace Communication.Protocols.Modbus.Commands
                 // A missing payload is never treated as a request.
                 return false;
             }
+            else if (cmd == WRITE_MULTIPLE_REGISTERS)
+            {
+                // A multiple-register write request carries the nine bytes ParseRequest reads;
+                // the reply is the address and count alone.
+                return raw_data.Length >= 9;
+            }
             else if (raw_data.Length <= 4)
             {
                 // Payloads of zero to four bytes count as requests, matching the four-byte
