@@ -140,9 +140,14 @@ namespace DeviceStandIns
                     data.Add(TrayPosition);
                     foreach (TrayStandIn tray in Trays)
                     {
-                        if (tray != null && tray.LagLeft > 0) tray.LagLeft--;
-                        else if (tray != null) tray.ShownPower = tray.Power;
-                        data.Add(tray == null ? (byte)12 : (byte)((tray.HwStatus & 0x7F) | (tray.ShownPower ? 0x80 : 0)));
+                        if (tray == null)
+                        {
+                            data.Add(12);
+                            continue;
+                        }
+                        if (tray.LagLeft > 0) tray.LagLeft--;
+                        else tray.ShownPower = tray.Power;
+                        data.Add((byte)((tray.HwStatus & 0x7F) | (tray.ShownPower ? 0x80 : 0)));
                     }
                     break;
                 case 0x11: // trays' IDs

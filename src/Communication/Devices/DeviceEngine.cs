@@ -41,7 +41,7 @@ namespace Communication.Devices
                 return;
             }
 
-            // A protocol that throws leaves the port as it found it.
+            // The port is closed again also when the protocol throws.
             try
             {
                 request.Communication = port;
@@ -76,15 +76,10 @@ namespace Communication.Devices
                         throw new ArgumentException();
                 }
             }
-            catch
+            finally
             {
-                ClosePort(port);
-                throw;
-            }
-            if (!ClosePort(port))
-            {
-                m_delegate.RetCode = new ProtocolResultBase(ErrorCodes.PORT_CLOSE_ERROR);
-                return;
+                if (!ClosePort(port))
+                    m_delegate.RetCode = new ProtocolResultBase(ErrorCodes.PORT_CLOSE_ERROR);
             }
         }
 
