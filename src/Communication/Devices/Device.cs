@@ -14,7 +14,7 @@ namespace Communication.Devices
     {
         public Device()
         {
-            m_id = 4294967294u;
+            m_id = ProtocolBase.DEFAULT_DEVICE_ID;
             m_address = new Address();
             m_name = String.Empty;
             m_description = String.Empty;
@@ -173,7 +173,7 @@ namespace Communication.Devices
         {
             public Address()
             {
-                m_value = 254u;
+                m_value = ProtocolBase.DEFAULT_ADDRESS;
             }
 
             public Address(uint address)

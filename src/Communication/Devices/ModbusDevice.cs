@@ -39,7 +39,7 @@ namespace Communication.Devices
         {
             lock (m_delegate.Synchro)
             {
-                m_address.Value = 0xFE;
+                m_address.Value = ProtocolBase.DEFAULT_ADDRESS;
                 if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
                     throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
                 if (m_delegate.RetCode.Code != (int)ModbusProtocolResult.Successfull)
@@ -106,7 +106,7 @@ namespace Communication.Devices
             string description = String.Empty;
             lock (m_delegate.Synchro)
             {
-                m_delegate.CmdCode = 0x2B;
+                m_delegate.CmdCode = ModbusCommands.READ_DEVICE_IDENTIFICATION;
                 m_delegate.MemAddress = 0x04;
                 m_delegate.MemValue = object_id;
                 if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
@@ -145,7 +145,7 @@ namespace Communication.Devices
 
                 lock (m_delegate.Synchro)
                 {
-                    m_delegate.CmdCode = 0x04;
+                    m_delegate.CmdCode = ModbusCommands.READ_INPUT_REGISTERS;
                     m_delegate.MemAddress = address;
                     m_delegate.MemValue = reg_to_process;
 
@@ -192,7 +192,7 @@ namespace Communication.Devices
 
                 lock (m_delegate.Synchro)
                 {
-                    m_delegate.CmdCode = 0x03;
+                    m_delegate.CmdCode = ModbusCommands.READ_HOLDING_REGISTERS;
                     m_delegate.MemAddress = address;
                     m_delegate.MemValue = reg_to_process;
 
@@ -231,7 +231,7 @@ namespace Communication.Devices
             var data = new byte[(coils_number / 8 + (coils_number % 8 == 0 ? 0 : 1))];
             lock (m_delegate.Synchro)
             {
-                m_delegate.CmdCode = 0x01;
+                m_delegate.CmdCode = ModbusCommands.READ_COILS;
                 m_delegate.MemAddress = address;
                 m_delegate.MemValue = coils_number;
 
@@ -261,7 +261,7 @@ namespace Communication.Devices
         {
             lock (m_delegate.Synchro)
             {
-                m_delegate.CmdCode = 0x06;
+                m_delegate.CmdCode = ModbusCommands.WRITE_SINGLE_REGISTER;
                 m_delegate.MemAddress = address;
                 m_delegate.MemValue = value;
 
@@ -285,7 +285,7 @@ namespace Communication.Devices
         {
             lock (m_delegate.Synchro)
             {
-                m_delegate.CmdCode = 0x05;
+                m_delegate.CmdCode = ModbusCommands.WRITE_SINGLE_COIL;
                 m_delegate.MemAddress = address;
                 m_delegate.MemValue = (ushort)(state ? 0xFF00 : 0x0000);
 
@@ -309,7 +309,7 @@ namespace Communication.Devices
         {
             lock (m_delegate.Synchro)
             {
-                m_delegate.CmdCode = 0x10;
+                m_delegate.CmdCode = ModbusCommands.WRITE_MULTIPLE_REGISTERS;
                 m_delegate.MemAddress = address;
 
                 m_delegate.Request = new byte[2 * data.Length];

@@ -161,7 +161,7 @@ namespace Communication.Devices
 
                 lock (m_delegate.Synchro)
                 {
-                    m_delegate.CmdCode = 68;
+                    m_delegate.CmdCode = MeterModbusCommands.READ_RAM;
                     m_delegate.MemAddress = address;
                     m_delegate.MemValue = size;
                     m_delegate.Request = null;
@@ -216,7 +216,7 @@ namespace Communication.Devices
                 }
                 lock (m_delegate.Synchro)
                 {
-                    m_delegate.CmdCode = 65;
+                    m_delegate.CmdCode = MeterModbusCommands.WRITE_RAM;
                     m_delegate.MemAddress = address;
                     m_delegate.MemValue = size;
                     m_delegate.Request = new byte[m_delegate.MemValue];
@@ -277,7 +277,7 @@ namespace Communication.Devices
 
                 lock (m_delegate.Synchro)
                 {
-                    m_delegate.CmdCode = 70;
+                    m_delegate.CmdCode = MeterModbusCommands.READ_EEPROM;
                     m_delegate.MemAddress = address;
                     m_delegate.MemValue = size;
                     m_delegate.Request = null;
@@ -340,7 +340,7 @@ namespace Communication.Devices
 
                 lock (m_delegate.Synchro)
                 {
-                    m_delegate.CmdCode = 67;
+                    m_delegate.CmdCode = MeterModbusCommands.WRITE_EEPROM;
                     m_delegate.MemAddress = address;
                     m_delegate.MemValue = size;
                     m_delegate.Request = new byte[m_delegate.MemValue];
@@ -909,7 +909,7 @@ namespace Communication.Devices
 
         protected override void BuildRequest(ProtocolBase protocol)
         {
-            protocol.Address = m_parent == null ? (byte)m_address.Value : (byte)254;
+            protocol.Address = m_parent == null ? (byte)m_address.Value : ProtocolBase.DEFAULT_ADDRESS;
             protocol.RequestData = ((MeterModbusCommands)m_command).BuildCommand(m_delegate.CmdCode, m_delegate.MemAddress, (byte)m_delegate.MemValue, m_delegate.Request);
             if (protocol.RequestData == null)
             {

@@ -58,14 +58,14 @@ namespace Communication.Protocols
             }
             set
             {
-                // Only 255 is refused; it throws ProtocolException carrying Modbus result 13
+                // Only 255 is refused; it throws ProtocolException carrying ILLEGAL_PARAMETERS
                 // rather than clamping the value.
                 if(value<255)
                 {
                     m_address = value;
                 }
                 else
-                    throw new ProtocolException(new Modbus.ModbusProtocolResult(13));
+                    throw new ProtocolException(new Modbus.ModbusProtocolResult(Modbus.ConnectionCodes.ILLEGAL_PARAMETERS));
             }
         }
 

@@ -278,7 +278,7 @@ namespace Communication.Devices.HanaEng
 		public void ReadAverages()
 		{
 			ushort[] Params = ReadInputRegisters(0x000D, 24);
-			for (int k = 0; k < 8; k++)
+			for (int k = 0; k < OBJECTS_NUMBER; k++)
 			{
 				MaxTemperatures[k] = ((short)Params[k * 3]) / 100.0;
 				MinTemperatures[k] = ((short)Params[k * 3 + 1]) / 100.0;
@@ -327,7 +327,7 @@ namespace Communication.Devices.HanaEng
 						int index2 = 2 * (j * POINT_COUNT_X + i);
 						int Temp = Mask_Temp[index2 + 1] << 8 | Mask_Temp[index2];
 
-						if (Temp >= 0 && Temp < 8)
+						if (Temp >= 0 && Temp < OBJECTS_NUMBER)
 							Mask[i, j] = Temp;
 						else
 							Mask[i, j] = 0;
@@ -350,7 +350,7 @@ namespace Communication.Devices.HanaEng
 					{
 						int index = 2 * (j * POINT_COUNT_X + i);
 
-						if (mask[i, j] >= 0 && mask[i, j] < 8)
+						if (mask[i, j] >= 0 && mask[i, j] < OBJECTS_NUMBER)
 						{
 							Mask_Temp[index + 1] = (byte)((mask[i, j] >> 8) & 0xff);
 							Mask_Temp[index] = (byte)(mask[i, j] & 0xff);
@@ -381,7 +381,7 @@ namespace Communication.Devices.HanaEng
 			}
 
 			List<double> emissivities = new List<double>();
-			for (int i = 0; i < 8; i++)
+			for (int i = 0; i < OBJECTS_NUMBER; i++)
 			{
 				emissivities.Add(0);
 			}
@@ -396,7 +396,7 @@ namespace Communication.Devices.HanaEng
 						int e_temp = Emissivity_Temp[index2 + 1] << 8 | Emissivity_Temp[index2];
 						int m_temp = Mask[i, j];
 
-						if (m_temp >= 0 && m_temp < 8)
+						if (m_temp >= 0 && m_temp < OBJECTS_NUMBER)
 							emissivities[m_temp] = e_temp / 1000.0;
 					}
 				}
@@ -407,7 +407,7 @@ namespace Communication.Devices.HanaEng
 
 		public bool SaveEmissivityMap(List<double> emissivities)
 		{
-			if (Mask == null || emissivities == null || (emissivities.Count != 8))
+			if (Mask == null || emissivities == null || (emissivities.Count != OBJECTS_NUMBER))
 				return false;
 
 			byte[] Emissivity_Temp = new byte[POINT_COUNT_X * POINT_COUNT_Y * 2];
@@ -421,7 +421,7 @@ namespace Communication.Devices.HanaEng
 						int emm = 1000;
 						int m_temp = Mask[i, j];
 
-						if (m_temp >= 0 && m_temp < 8)
+						if (m_temp >= 0 && m_temp < OBJECTS_NUMBER)
 						{
 							emm = (int)(emissivities[m_temp] * 1000);
 							Emissivity_Temp[index + 1] = (byte)((emm >> 8) & 0xff);

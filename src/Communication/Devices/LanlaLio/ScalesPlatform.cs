@@ -61,7 +61,7 @@ namespace Communication.Devices.LanlaLio
 
 		protected override void BuildRequest(ProtocolBase protocol)
 		{
-			protocol.Address = (m_parent == null) ? (byte)m_address.Value : (byte)254;
+			protocol.Address = (m_parent == null) ? (byte)m_address.Value : ProtocolBase.DEFAULT_ADDRESS;
 			protocol.RequestData = ((ScalesModbusCommands)m_command).BuildCommand(m_delegate.CmdCode, m_delegate.Request);
 			if (protocol.RequestData != null)
 				return;

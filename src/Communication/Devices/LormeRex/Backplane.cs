@@ -68,6 +68,8 @@ namespace Communication.Devices.LormeRex
         private UInt32 m_retry;
 
         private const int DEFAULT_RETRAY = 1;
+        // Status reads while waiting for a mode or power change to show.
+        private const int STATUS_READ_RETRIES = 10;
         private UInt32 m_power_on_delay_ms;
 
         private Byte m_active_tray;
@@ -79,7 +81,7 @@ namespace Communication.Devices.LormeRex
         public Backplane(UInt32 address)
         {
             this.m_command = new BpTrayModbusCommands();
-            this.m_id = 0xFFFFFFFE;
+            this.m_id = Protocols.ProtocolBase.DEFAULT_DEVICE_ID;
             this.m_address.Value = address;
             this.m_logic_status = 0;
             this.m_hw_status = 0;
@@ -93,7 +95,7 @@ namespace Communication.Devices.LormeRex
 
             this.m_active_tray = 0;
             this.m_active_meter = 0;
-            this.m_active_tray_id = 0xFFFFFFFE;
+            this.m_active_tray_id = Protocols.ProtocolBase.DEFAULT_DEVICE_ID;
             this.m_power_param = 0;
         }
 
@@ -180,7 +182,7 @@ namespace Communication.Devices.LormeRex
         public void ClearBP_Inf(UInt32 pos)
         {
             this.m_address.Value = pos;
-            this.m_id = 0xFFFFFFFE;
+            this.m_id = Protocols.ProtocolBase.DEFAULT_DEVICE_ID;
             this.m_logic_status = 0;
             this.m_hw_status = 0;
             this.m_tray_type = this.m_com_type = this.m_power_control = 0;
@@ -193,7 +195,7 @@ namespace Communication.Devices.LormeRex
 
             this.m_active_tray = 0;
             this.m_active_meter = 0;
-            this.m_active_tray_id = 0xFFFFFFFE;
+            this.m_active_tray_id = Protocols.ProtocolBase.DEFAULT_DEVICE_ID;
             this.m_power_param = 0;
         }
 
@@ -201,12 +203,12 @@ namespace Communication.Devices.LormeRex
         {
             if (tray_logic_statuses == null || tray_hw_statuses == null)
                 return;
-            if (tray_logic_statuses.Length != 4 || tray_hw_statuses.Length != 4)
+            if (tray_logic_statuses.Length != Sizes.TRAY_ON_BP_COUNT || tray_hw_statuses.Length != Sizes.TRAY_ON_BP_COUNT)
                 return;
 
-            for (uint i = 1; i <= 4; i++)
+            for (uint i = Sizes.FIRST_TRAY; i <= Sizes.LAST_TRAY; i++)
             {
-                if ((tray_logic_statuses[i - 1] & 0x000007AF) != 0)
+                if ((tray_logic_statuses[i - 1] & TrayStatusMask.TLM_PRESENT) != 0)
                 {
                     if (this.m_children.Get(i) == null)
                         this.m_children.Add(new Tray(i));
@@ -246,78 +248,78 @@ namespace Communication.Devices.LormeRex
             UInt32 logic_status = this.m_logic_status & 0xEFF00FFF;
             switch (this.m_hw_status)
             {
-                case 0:
-                    logic_status |= 0x00001000;
+                case BackplaneMode.BP_STANDART_MODE:
+                    logic_status |= LogicStatuses.DLS_STANDART_MODE;
                     break;
-                case 2:
-                    logic_status |= 0x00002000;
+                case BackplaneMode.BP_TRANSPARENT_MODE:
+                    logic_status |= LogicStatuses.DLS_TRANSPARENT_MODE;
                     break;
-                case 1:
-                    logic_status |= 0x00004000;
+                case BackplaneMode.BP_PROGRAMM_MODE:
+                    logic_status |= LogicStatuses.DLS_PROGRAMM_MODE;
                     break;
-                case 3:
-                    logic_status |= 0x00008000;
+                case BackplaneMode.BP_LOGGING_MODE:
+                    logic_status |= LogicStatuses.DLS_LOGGING_MODE;
                     break;
-                case 4:
-                    logic_status |= 0x00010000;
+                case BackplaneMode.BP_PRODUCTION_MODE:
+                    logic_status |= LogicStatuses.DLS_PRODUCTION_MODE;
                     break;
-                case 7:
-                    logic_status |= 0x08040000;
+                case BackplaneMode.BP_INIT_MODE:
+                    logic_status |= LogicStatuses.DLS_ACCESS_DENIED | LogicStatuses.DLS_INIT_MODE;
                     break;
-                case 5:
-                    logic_status |= 0x00020000;
+                case BackplaneMode.BP_CONFIGURATION_MODE:
+                    logic_status |= LogicStatuses.DLS_CONFIGURATION_MODE;
                     break;
                 default:
-                    logic_status |= 0x10000000;
+                    logic_status |= LogicStatuses.DLS_ERROR;
                     break;
             }
-            if ((this.m_logic_status & 0x00400000) != 0)
-                logic_status |= 0x00400000;
-            if ((this.m_logic_status & 0x00000004) != 0)
-                logic_status |= 0x00000004;
+            if ((this.m_logic_status & LogicStatuses.DLS_SELECT) != 0)
+                logic_status |= LogicStatuses.DLS_SELECT;
+            if ((this.m_logic_status & LogicStatuses.DLS_OPERATION_IS_ASSIGNED) != 0)
+                logic_status |= LogicStatuses.DLS_OPERATION_IS_ASSIGNED;
 
             this.m_logic_status = logic_status;
 
-            for (int j = 1; j <= 4; j++)
+            for (int j = Sizes.FIRST_TRAY; j <= Sizes.LAST_TRAY; j++)
             {
                 UInt32 logic_status_tray = 0;
                 Byte hw_status_tray = this.m_delegate.Response[6 + j];
 
                 switch (hw_status_tray & 0x7F)
                 {
-                    case 0:
-                        logic_status_tray |= 0x00000001;
+                    case TrayHwStatus.TRAY_OPERATION_OK:
+                        logic_status_tray |= LogicStatuses.DLS_FREE;
                         break;
-                    case 1:
-                        logic_status_tray |= 0x00000002;
+                    case TrayHwStatus.TRAY_OPERATION_PROGRESS:
+                        logic_status_tray |= LogicStatuses.DLS_OPERATION_IN_PROGRESS;
                         break;
-                    case 2:
-                        logic_status_tray |= 0x00000004;
+                    case TrayHwStatus.TRAY_OPERATION_ASSIGNED:
+                        logic_status_tray |= LogicStatuses.DLS_OPERATION_IS_ASSIGNED;
                         break;
-                    case 3:
-                        logic_status_tray |= 0x00000008;
+                    case TrayHwStatus.TRAY_OPERATION_NOT_ASSIGNED:
+                        logic_status_tray |= LogicStatuses.DLS_OPERATION_IS_NOT_ASSIGNED;
                         break;
-                    case 12:
-                        logic_status_tray |= 0x00000010;
+                    case TrayHwStatus.TRAY_NOT_INSTALL:
+                        logic_status_tray |= LogicStatuses.DLS_IS_NOT_INSTALLED;
                         break;
-                    case 13:
-                        logic_status_tray |= 0x00000020;
+                    case TrayHwStatus.TRAY_NOT_REGISTER:
+                        logic_status_tray |= LogicStatuses.DLS_IS_NOT_REGISTRED;
                         break;
-                    case 14:
-                        logic_status_tray |= 0x00000040;
+                    case TrayHwStatus.TRAY_NOT_CONNECTED:
+                        logic_status_tray |= LogicStatuses.DLS_IS_NOT_CONNECTED;
                         break;
-                    case 17:
-                        logic_status_tray |= 0x00000100;
+                    case TrayHwStatus.TRAY_ERROR_BIT:
+                        logic_status_tray |= LogicStatuses.DLS_ERROR_BIT;
                         break;
-                    case 18:
-                        logic_status_tray |= 0x00000200;
+                    case TrayHwStatus.TRAY_EE_ERROR_BIT:
+                        logic_status_tray |= LogicStatuses.DLS_EE_ERROR_BIT;
                         break;
-                    case 20:
-                        logic_status_tray |= 0x00000400;
+                    case TrayHwStatus.TRAY_POWER_FAIL_BIT:
+                        logic_status_tray |= LogicStatuses.DLS_POWER_FAIL_BIT;
                         break;
                 }
-                if ((hw_status_tray & 0x80) != 0)
-                    logic_status_tray |= 0x00000080;
+                if ((hw_status_tray & TrayHwStatus.TRAY_POWER_BIT) != 0)
+                    logic_status_tray |= LogicStatuses.DLS_POWER_ENABLE;
 
                 Tray tray = this.m_children.Get((uint)j) as Tray;
                 if (tray != null)
@@ -344,7 +346,7 @@ namespace Communication.Devices.LormeRex
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_PROTOCOL), new ModbusProtocolResult(this.m_delegate.RetCode.Code, this.m_delegate.RetCode.AdditionalInfo));
 
             int offset = 0;
-            for (int i = 1; i <= 4; i++)
+            for (int i = Sizes.FIRST_TRAY; i <= Sizes.LAST_TRAY; i++)
             {
                 Tray tray = this.m_children.Get((uint)i) as Tray;
                 if (tray != null)
@@ -405,11 +407,11 @@ namespace Communication.Devices.LormeRex
         public void TransparentOn(Byte tray_pos, Byte meter_pos)
         {
             Tray tray = this.m_children.Get(tray_pos) as Tray;
-            if (tray == null || tray_pos > 4)
+            if (tray == null || tray_pos > Sizes.LAST_TRAY)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.INVALID_PARAM));
 
             Meter meter = tray.Children.Get(meter_pos) as Meter;
-            if (meter == null || meter_pos > 16)
+            if (meter == null || meter_pos > Sizes.LAST_METER)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.INVALID_PARAM));
 
             this.m_active_tray = tray_pos;
@@ -430,7 +432,7 @@ namespace Communication.Devices.LormeRex
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_PROTOCOL), new ModbusProtocolResult(this.m_delegate.RetCode.Code, this.m_delegate.RetCode.AdditionalInfo));
             }
 
-            int retries = BP_REVISION_SIZE;
+            int retries = STATUS_READ_RETRIES;
             while (retries-- > 0)
             {
                 try
@@ -444,7 +446,7 @@ namespace Communication.Devices.LormeRex
                     throw exc;
                 }
 
-                if ((this.LogicStatus & 0x00002000) != 0)
+                if ((this.LogicStatus & LogicStatuses.DLS_TRANSPARENT_MODE) != 0)
                     break;
 
                 Thread.Sleep(100);
@@ -456,7 +458,7 @@ namespace Communication.Devices.LormeRex
         public void TransparentOff()
         {
             this.ReadStatus(); // Check mode
-            if ((this.LogicStatus & 0x00002000) == 0)
+            if ((this.LogicStatus & LogicStatuses.DLS_TRANSPARENT_MODE) == 0)
                 return;
 
             this.m_active_tray = 0;
@@ -476,7 +478,7 @@ namespace Communication.Devices.LormeRex
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_PROTOCOL), new ModbusProtocolResult(this.m_delegate.RetCode.Code, this.m_delegate.RetCode.AdditionalInfo));
             }
 
-            int retries = BP_REVISION_SIZE;
+            int retries = STATUS_READ_RETRIES;
             while (retries-- > 0)
             {
                 try
@@ -490,7 +492,7 @@ namespace Communication.Devices.LormeRex
                     throw exc;
                 }
 
-                if ((this.LogicStatus & 0x00002000) == 0)
+                if ((this.LogicStatus & LogicStatuses.DLS_TRANSPARENT_MODE) == 0)
                     break;
 
                 Thread.Sleep(100);
@@ -701,10 +703,10 @@ namespace Communication.Devices.LormeRex
                 m_PsoC_rev_in_COP_prog = new byte[2];
             }
 
-            Array.Copy(this.m_delegate.Response, 7, this.m_revCOP, 0, 8);
+            Array.Copy(this.m_delegate.Response, 7, this.m_revCOP, 0, BP_COP_REV_SIZE);
             Array.Copy(this.m_delegate.Response, 15, this.m_COP_ISP_rev, 0, 7);
             Array.Copy(this.m_delegate.Response, 22, this.m_PsoC_rev_in_COP_prog, 0, 2);
-            Array.Copy(this.m_delegate.Response, 24, this.m_revPsoC, 0, 2);
+            Array.Copy(this.m_delegate.Response, 24, this.m_revPsoC, 0, BP_PSOC_REV_SIZE);
         }
 
         public byte[] Read_RAM(UInt16 address, UInt16 byte_number)
@@ -874,16 +876,16 @@ namespace Communication.Devices.LormeRex
                 }
             }
 
-            uint transitions = 0x00000060;
+            uint transitions = TrayStatusMask.TLM_PROBLEM;
 
-            int retries = BP_REVISION_SIZE;
+            int retries = STATUS_READ_RETRIES;
             while (retries-- != 0)
             {
                 this.ReadStatus();
 
                 if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK ||
-                    (this.m_logic_status & 0x10000000) != 0 ||
-                    (this.m_logic_status & 0x00040000) != 0)
+                    (this.m_logic_status & LogicStatuses.DLS_ERROR) != 0 ||
+                    (this.m_logic_status & LogicStatuses.DLS_INIT_MODE) != 0)
                     throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_COMMAND, "Backplane mode error"));
 
                 int count = pcount;
@@ -895,11 +897,11 @@ namespace Communication.Devices.LormeRex
                     {
                         UInt32 logic_status = tray.LogicStatus;
                         if ((logic_status & transitions) != 0 ||
-                            ((power == (byte)EnumPowerState.POWER_ON) && ((logic_status & 0x00000080) != 0)) ||
-                            ((power == (byte)EnumPowerState.POWER_OFF) && ((logic_status & 0x00000080) == 0)))
+                            ((power == (byte)EnumPowerState.POWER_ON) && ((logic_status & LogicStatuses.DLS_POWER_ENABLE) != 0)) ||
+                            ((power == (byte)EnumPowerState.POWER_OFF) && ((logic_status & LogicStatuses.DLS_POWER_ENABLE) == 0)))
                             count--;
 
-                        if ((logic_status & 0x00000500) != 0)
+                        if ((logic_status & (LogicStatuses.DLS_ERROR_BIT | LogicStatuses.DLS_POWER_FAIL_BIT)) != 0)
                             throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_COMMAND, "Tray#" + tray.Addr.Value + " mode error"));
                     }
                 }

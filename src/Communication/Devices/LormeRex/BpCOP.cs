@@ -19,7 +19,7 @@ namespace Communication.Devices.LormeRex
 
         public void ResetCOP()
         {
-            m_delegate.CmdCode = 0x04;
+            m_delegate.CmdCode = BpISPCommands.CMD_RESET_COP;
 
             if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
                 throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
@@ -31,7 +31,7 @@ namespace Communication.Devices.LormeRex
 
         public void EraseRegion(byte prm)
         {
-            m_delegate.CmdCode = 0x81;
+            m_delegate.CmdCode = BpISPCommands.CMD_ERASE_REGION;
             m_delegate.Request = new byte[1];
             m_delegate.Request[0] = prm;
 
@@ -45,7 +45,7 @@ namespace Communication.Devices.LormeRex
 
         public void EraseSegment(byte prm)
         {
-            m_delegate.CmdCode = 0x82;
+            m_delegate.CmdCode = BpISPCommands.CMD_ERASE_SEGMENT;
             m_delegate.Request = new byte[1];
             m_delegate.Request[0] = prm;
 
@@ -60,7 +60,7 @@ namespace Communication.Devices.LormeRex
         public byte[] ReadBlock16(ushort address)
         {
             var data = new byte[FLASH_FUFFER_SIZE];
-            m_delegate.CmdCode = 0x45;
+            m_delegate.CmdCode = BpISPCommands.CMD_READ_BLOCK;
             m_delegate.MemAddress = address;
             m_delegate.MemValue = FLASH_FUFFER_SIZE;
             m_delegate.Request = null;
@@ -81,7 +81,7 @@ namespace Communication.Devices.LormeRex
             if (data == null || data.Length < FLASH_FUFFER_SIZE)
                 throw new ModbusOperationException(new ModbusOperationResult(Errors.WrongParameters));
 
-            m_delegate.CmdCode = 0x42;
+            m_delegate.CmdCode = BpISPCommands.CMD_WRITE_BLOCK;
             m_delegate.MemAddress = address;
             m_delegate.MemValue = FLASH_FUFFER_SIZE;
 

@@ -48,7 +48,7 @@ namespace Communication.Devices.LormeRex
 		{
 			m_command = new BpTrayModbusCommands();
 			m_address.Value = address;
-			m_logic_status = 0x40;
+			m_logic_status = LogicStatuses.DLS_IS_NOT_CONNECTED;
 			m_hw_status = (byte)(TrayHwStatus.TRAY_NOT_CONNECTED);
 			m_after_reset_action = m_com_type = m_power_control = (byte)0;
 			m_is_power_on = false;
@@ -71,7 +71,7 @@ namespace Communication.Devices.LormeRex
 			set
 			{
 				m_logic_status = value;
-				if ((m_logic_status & 0x80) != 0)
+				if ((m_logic_status & LogicStatuses.DLS_POWER_ENABLE) != 0)
 				{
 					m_is_power_on = true;
 				}
@@ -134,12 +134,12 @@ namespace Communication.Devices.LormeRex
 		{
 			if (meter_logic_statuses == null || meter_hw_statuses == null)
 				return;
-			if (meter_logic_statuses.Length != 16 || meter_hw_statuses.Length != 16)
+			if (meter_logic_statuses.Length != Sizes.METER_ON_TRAY_COUNT || meter_hw_statuses.Length != Sizes.METER_ON_TRAY_COUNT)
 				return;
 			
-			for (byte i = 1; i <= 16; i++)
+			for (byte i = Sizes.FIRST_METER; i <= Sizes.LAST_METER; i++)
 			{
-				if ((meter_logic_statuses[i-1] & 0x1000000F) != 0)					// Present
+				if ((meter_logic_statuses[i-1] & MeterStatusMask.MLM_PRESENT) != 0)					// Present
 				{
 					if (m_children.Get(i) == null)
 					{
@@ -167,7 +167,7 @@ namespace Communication.Devices.LormeRex
 			{
 				throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResultCode.od_operation_not_supported));
 			}
-			m_delegate.CmdCode = 131;
+			m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_TRAY_GET_STATUS;
 			if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ExecutionRoutineResult.OK)
 				throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResultCode.od_comm_failed));
 			if (m_delegate.RetCode.Code != (byte)ModbusProtocolResultCode.mb_reply_ok)
@@ -177,39 +177,39 @@ namespace Communication.Devices.LormeRex
 			}
 
 			m_after_reset_action = m_delegate.Response[5];
-			for (byte i = 1; i <= 16; i++)
+			for (byte i = Sizes.FIRST_METER; i <= Sizes.LAST_METER; i++)
 			{
 				byte tmp_hw_status = m_delegate.Response[5 + i];
 				uint tmp_logic_status = 0;
 				switch (tmp_hw_status & 0x7F)
 				{
 					case (byte)TrayHwStatus.TRAY_OPERATION_OK:
-						tmp_logic_status |= 0x1;
+						tmp_logic_status |= LogicStatuses.DLS_FREE;
 						break;
 
 					case (byte)TrayHwStatus.TRAY_OPERATION_PROGRESS:
-						tmp_logic_status |= 0x2;
+						tmp_logic_status |= LogicStatuses.DLS_OPERATION_IN_PROGRESS;
 						break;
 
 					case (byte)TrayHwStatus.TRAY_OPERATION_ASSIGNED:
-						tmp_logic_status |= 0x4;
+						tmp_logic_status |= LogicStatuses.DLS_OPERATION_IS_ASSIGNED;
 						break;
 
 					case (byte)TrayHwStatus.TRAY_OPERATION_NOT_ASSIGNED:
-						tmp_logic_status |= 0x8;
+						tmp_logic_status |= LogicStatuses.DLS_OPERATION_IS_NOT_ASSIGNED;
 						break;
 
 					case (byte)TrayHwStatus.TRAY_NOT_INSTALL:
-						tmp_logic_status |= 0x10;
+						tmp_logic_status |= LogicStatuses.DLS_IS_NOT_INSTALLED;
 						break;
 
 					default:
-						tmp_logic_status |= 0x10000000;
+						tmp_logic_status |= LogicStatuses.DLS_ERROR;
 						break;
 				}
-				if ((tmp_logic_status & 0x400000) != 0)
+				if ((tmp_logic_status & LogicStatuses.DLS_SELECT) != 0)
 				{
-					tmp_logic_status |= 0x400000;
+					tmp_logic_status |= LogicStatuses.DLS_SELECT;
 				}
 				Meter meter = m_children.Get(i) as Meter;
 				if (meter != null)
@@ -307,7 +307,7 @@ namespace Communication.Devices.LormeRex
 				if (byte_number > 240)
 					to_read = 240;
 
-				m_delegate.CmdCode = 129;
+				m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_TRAY_EEPROM_READ;
 				m_delegate.MemAddress = address;
 				m_delegate.MemValue = to_read;
 				m_delegate.Request = null;
@@ -346,7 +346,7 @@ namespace Communication.Devices.LormeRex
 				if (remaining > 240)
 					to_write = 240;
 
-				m_delegate.CmdCode = 130;
+				m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_TRAY_EEPROM_WRITE;
 				m_delegate.MemAddress = address;
 				m_delegate.MemValue = (ushort)to_write;
 				m_delegate.Request = new byte[m_delegate.MemValue];
@@ -371,7 +371,7 @@ namespace Communication.Devices.LormeRex
 			uint id = ((Backplane)m_parent).ID;
 			protocol.Address = (byte)((Backplane)m_parent).Addr.Value;
 
-			if (m_delegate.CmdCode == 131)
+			if (m_delegate.CmdCode == (byte)EnumBpTrayModbusCommands.CMD_TRAY_GET_STATUS)
 			{
 				protocol.RequestData = ((BpTrayModbusCommands)m_command).BuildCommand(m_delegate.CmdCode, id, (byte)m_address.Value, m_id, (ushort)0);
 				return;

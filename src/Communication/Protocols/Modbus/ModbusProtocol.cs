@@ -183,7 +183,7 @@ namespace Communication.Protocols.Modbus
 
             m_log.Debug(String.Format("{0} RS: {1}", m_port.ToString(), String.Join(" ", receive_buffer.Select(x => x.ToString("X2")))));
 
-            if (Address != 254 && !CheckAddressValidity(receive_buffer))
+            if (Address != DEFAULT_ADDRESS && !CheckAddressValidity(receive_buffer))
             {
                 m_log.Debug(String.Format("{0} RS: error in frame - invalid address", m_port.ToString()));
                 return new ModbusProtocolResult(ConnectionCodes.INVALID_FRAME, BitConverter.ToString(receive_buffer.Take(real_size).ToArray()));
@@ -328,7 +328,7 @@ namespace Communication.Protocols.Modbus
                      byte[] cur_values = { buffer[counter_prev_buff], buffer[counter_prev_buff + 1] };
 
                      if (
-                         (Address == 254 || cur_values[0] == Address) && (cur_values[1] == m_fs_data.fs_code)
+                         (Address == DEFAULT_ADDRESS || cur_values[0] == Address) && (cur_values[1] == m_fs_data.fs_code)
                          )
                      {
                          byte[] temp = new byte[m_fs_data.frame_size];
@@ -452,7 +452,7 @@ namespace Communication.Protocols.Modbus
                          else
                          {
                              //проверили адрес
-                             bool is_address_coincides = (Address == 254 || buffer[0] == Address) ? true : false;
+                             bool is_address_coincides = Address == DEFAULT_ADDRESS || buffer[0] == Address;
 
                              //если адрес и код функции совпадают с запросом
                              if (is_address_coincides && ((buffer[1] & 0x7F) == Command))
@@ -638,7 +638,7 @@ namespace Communication.Protocols.Modbus
 				return new ModbusProtocolResult(ConnectionCodes.TIMEOUT, port_result.ToString());
 			}
 			
-            if (Address != 254 && !CheckAddressValidity(response_buffer)) 
+            if (Address != DEFAULT_ADDRESS && !CheckAddressValidity(response_buffer)) 
 			{
 				return new ModbusProtocolResult(ConnectionCodes.INVALID_FRAME, BitConverter.ToString(response_buffer.Take(real_size).ToArray()));
 			}
@@ -986,7 +986,7 @@ namespace Communication.Protocols.Modbus
 		
 		protected virtual bool NeedReadToTheEnd()
 		{
-			return (Command == 0x2B) &&
+			return (Command == ModbusCommands.READ_DEVICE_IDENTIFICATION) &&
 					(
                         (m_command_set.CommandType == CommandType.Modbus)
                         ||  (m_command_set.CommandType == CommandType.MeterModbus)

@@ -16,7 +16,7 @@ namespace Communication.Protocols.Modbus
         public const int INVALID_CRC = 10;
         public const int INVALID_FUNC_CODE = 11;
         public const int INVALID_ADDRESS = 12;
-        // ProtocolBase.Address throws with 13 for an address it refuses.
+        // ProtocolBase.Address throws with this code for an address it refuses.
         public const int ILLEGAL_PARAMETERS = 13;
         public const int INVALID_DATA = 14;
         public const int EXCEPTION = 15;

@@ -70,22 +70,22 @@ namespace CommunicationModule.Protocols.IPMI
             int response_size = 0;
             byte[] request = MakeRequestBuffer(ref response_size);
             if (request == null)
-                return new IPMIProtocolResult(16);
+                return new IPMIProtocolResult(IPMIProtocolResult.PROTOCOL_WRONG_COMMAND);
             byte[] response = new byte[response_size +  ResponseOffset];
             byte[] second_response = null;
             p_result = m_port.Clear();
             if (p_result.Code != PortResult.NO_ERROR)
-                return new IPMIProtocolResult(5, p_result.ToString());
+                return new IPMIProtocolResult(IPMIProtocolResult.PROTOCOL_BUS_OCCUPIED, p_result.ToString());
             p_result = m_port.Send(request);
             if (p_result.Code != PortResult.NO_ERROR)
-                return new IPMIProtocolResult(6, p_result.ToString());
+                return new IPMIProtocolResult(IPMIProtocolResult.PROTOCOL_CANNOT_WRITE_BLOCK, p_result.ToString());
             m_counter += 4;
 
             //получаем первый ответ
             received = 0;
             p_result = m_port.Receive(response, ref received);
-            if (p_result.Code != PortResult.NO_ERROR && p_result.Code != 12)
-                return new IPMIProtocolResult(17, p_result.ToString());
+            if (p_result.Code != PortResult.NO_ERROR && p_result.Code != IPortResult.STATUS_RECEIVE_TIMEOUT)
+                return new IPMIProtocolResult(IPMIProtocolResult.PROTOCOL_CANNOT_READ_BLOCK, p_result.ToString());
 
             if (ResponseOffset != 0 && received != 0)
             {
@@ -175,13 +175,13 @@ namespace CommunicationModule.Protocols.IPMI
                 return new IPMIProtocolResult(response[7], p_result.ToString());
 
             if (response[5] != (byte)(m_counter - 0x04))
-                return new IPMIProtocolResult(18, p_result.ToString());
+                return new IPMIProtocolResult(IPMIProtocolResult.PROTOCOL_IPMI_WRONG_COUNTER, p_result.ToString());
 
             ResponseData = null;
-            if ((full_received - 10) > 0)
+            if ((full_received - IPMICommand.IPMI_SERIAL_SERVICE_DATA_LENGTH) > 0)
             {
                 int index = 0;
-                ResponseData = new byte[full_received - 10];
+                ResponseData = new byte[full_received - IPMICommand.IPMI_SERIAL_SERVICE_DATA_LENGTH];
                 for (int i = 8; (i < response.Length) && (index < ResponseData.Length); i++, index++)
                     ResponseData[index] = response[i];
 

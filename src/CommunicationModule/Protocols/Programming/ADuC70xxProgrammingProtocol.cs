@@ -59,7 +59,7 @@ namespace CommunicationModule.Protocols.Programming
             if (!OpenCommunication())
             {
                 m_logger.Error("ADuC70xxProgrammingProtocol - Programming #{0}: Error open communication", param.index);
-                return Exit(1);
+                return Exit(ProgrammingProtocolResult.COMM_OPEN_ERROR);
             }
             if (is_meter_with_virtual_eeprom)
                 UpdateStatusAndProgress(20);
@@ -69,7 +69,7 @@ namespace CommunicationModule.Protocols.Programming
             if (!WaitForBeginning())
             {
                 m_logger.Error("ADuC70xxProgrammingProtocol - Programming #{0}: Error start programming", param.index);
-                return Exit(m_cancel_operation ? 10 : 4);
+                return Exit(m_cancel_operation ? ProgrammingProtocolResult.CANCELLED : ProgrammingProtocolResult.WAITING_ERROR);
             }
 
             if (param.mass_erase)
@@ -79,13 +79,13 @@ namespace CommunicationModule.Protocols.Programming
                 {
                     Run();
                     m_logger.Error("ADuC70xxProgrammingProtocol - Programming #{0}: Error mass erase - no response from chip", param.index);
-                    return Exit(m_cancel_operation ? 10 : 5);
+                    return Exit(m_cancel_operation ? ProgrammingProtocolResult.CANCELLED : ProgrammingProtocolResult.ERASE_ERROR_TIMEOUT);
                 }
                 if (!ret_val.Value)
                 {
                     Run();
                     m_logger.Error("ADuC70xxProgrammingProtocol - Programming #{0}: Error mass erase - chip is protected", param.index);
-                    return Exit(m_cancel_operation ? 10 : 11);
+                    return Exit(m_cancel_operation ? ProgrammingProtocolResult.CANCELLED : ProgrammingProtocolResult.ERASE_ERROR_PROTECTED);
                 }
             }
             else
@@ -95,13 +95,13 @@ namespace CommunicationModule.Protocols.Programming
                 {
                     Run();
                     m_logger.Error("ADuC70xxProgrammingProtocol - Programming #{0}: Error mass erase - no response from chip", param.index);
-                    return Exit(m_cancel_operation ? 10 : 5);
+                    return Exit(m_cancel_operation ? ProgrammingProtocolResult.CANCELLED : ProgrammingProtocolResult.ERASE_ERROR_TIMEOUT);
                 }
                 if (!ret_val.Value)
                 {
                     Run();
                     m_logger.Error("ADuC70xxProgrammingProtocol - Programming #{0}: Error mass erase - chip is protected", param.index);
-                    return Exit(m_cancel_operation ? 10 : 11);
+                    return Exit(m_cancel_operation ? ProgrammingProtocolResult.CANCELLED : ProgrammingProtocolResult.ERASE_ERROR_PROTECTED);
                 }
             }
 
@@ -110,7 +110,7 @@ namespace CommunicationModule.Protocols.Programming
                 if (!WriteHexFile(region))
                 {
                     m_logger.Error("ADuC70xxProgrammingProtocol - Programming #{0}: Error write hex file", param.index);
-                    return Exit(m_cancel_operation ? 10 : 6);
+                    return Exit(m_cancel_operation ? ProgrammingProtocolResult.CANCELLED : ProgrammingProtocolResult.WRITE_ERROR);
                 }
             }
             foreach(Region region in param.data)
@@ -118,7 +118,7 @@ namespace CommunicationModule.Protocols.Programming
                 if (!Verification(region))
                 {
                     m_logger.Error("ADuC70xxProgrammingProtocol - Programming #{0}: Error verification", param.index);
-                    return Exit(m_cancel_operation ? 10 : 8);
+                    return Exit(m_cancel_operation ? ProgrammingProtocolResult.CANCELLED : ProgrammingProtocolResult.VERIFY_ERROR);
                 }
             }
             if (param.auto_run_after_programming)
@@ -126,18 +126,18 @@ namespace CommunicationModule.Protocols.Programming
                 if (!Run())
                 {
                     m_logger.Error("ADuC70xxProgrammingProtocol - Programming #{0}: Unable to run", param.index);
-                    return Exit(9);
+                    return Exit(ProgrammingProtocolResult.RUN_ERROR);
                 }
             }
             if (!CloseCommunication())
             {
-                return Exit(1);
+                return Exit(ProgrammingProtocolResult.COMM_OPEN_ERROR);
             }
             if (is_meter_with_virtual_eeprom)
                 UpdateStatusAndProgress(80);
             else
                 UpdateStatusAndProgress(100);
-            return Exit(0);
+            return Exit(ProgrammingProtocolResult.PROTOCOL_OK);
         }
 
         private bool OpenCommunication()
