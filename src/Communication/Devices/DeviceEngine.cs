@@ -5,7 +5,6 @@ using CommunicationModule.Ports;
 using Communication.Protocols;
 using Communication.Protocols.Modbus;
 using Communication.Protocols.Modbus.Commands;
-using Communication.Devices;
 
 namespace Communication.Devices
 {

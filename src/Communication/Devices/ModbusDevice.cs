@@ -3,7 +3,6 @@ using Communication.Protocols;
 using Communication.Protocols.Modbus;
 using Communication.Protocols.Modbus.Commands;
 using Communication.Ports;
-using Communication.Devices;
 
 namespace Communication.Devices
 {
@@ -42,9 +41,9 @@ namespace Communication.Devices
                 m_address.Value = ProtocolBase.DEFAULT_ADDRESS;
                 if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
                     throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
-                if (m_delegate.RetCode.Code != (int)ModbusProtocolResult.Successfull)
+                if (m_delegate.RetCode.Code != ModbusProtocolResult.Successfull)
                     throw new ModbusOperationException(new ModbusOperationResult(Errors.ListeningError), 
-                        new ModbusProtocolResult((int)m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+                        new ModbusProtocolResult(m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
                 return m_delegate.IsRequest ? m_command.ParseRequest((byte)m_address.Value, m_delegate.CmdCode, m_delegate.Request) :
                     m_command.ParseResponse((byte)m_address.Value, m_delegate.CmdCode, m_delegate.Response);
             }
@@ -85,12 +84,12 @@ namespace Communication.Devices
                 m_delegate.CmdCode = m_active_fast_stream_code;
                 if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
                     throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
-                if (m_delegate.RetCode.Code != (int)ModbusProtocolResult.Successfull &&
-                    m_delegate.RetCode.Code != (int)ModbusProtocolResult.NextDataNotReady)
+                if (m_delegate.RetCode.Code != ModbusProtocolResult.Successfull &&
+                    m_delegate.RetCode.Code != ModbusProtocolResult.NextDataNotReady)
                     throw new ModbusOperationException(new ModbusOperationResult(Errors.FastStreamReadingError), 
-                        new ModbusProtocolResult((int)m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+                        new ModbusProtocolResult(m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
 
-                queued = (m_delegate.RetCode.Code == (int)ModbusProtocolResult.NextDataNotReady);
+                queued = (m_delegate.RetCode.Code == ModbusProtocolResult.NextDataNotReady);
                 if (m_delegate.Response != null)
                 {
                     var rcvBuf = new byte[m_delegate.Response.Length];
@@ -111,9 +110,9 @@ namespace Communication.Devices
                 m_delegate.MemValue = object_id;
                 if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
                     throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
-                if (m_delegate.RetCode.Code != (int)ModbusProtocolResult.Successfull)
+                if (m_delegate.RetCode.Code != ModbusProtocolResult.Successfull)
                     throw new ModbusOperationException(new ModbusOperationResult(Errors.ReadingError), 
-                        new ModbusProtocolResult((int)m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+                        new ModbusProtocolResult(m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
 
                 for (var i = 8; i < m_delegate.Response.Length; i++)
                     description += ((char)m_delegate.Response[i]).ToString();
@@ -152,9 +151,9 @@ namespace Communication.Devices
                     if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
                         throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
 
-                    if (m_delegate.RetCode.Code != (int)ModbusProtocolResult.Successfull)
+                    if (m_delegate.RetCode.Code != ModbusProtocolResult.Successfull)
                         throw new ModbusOperationException(new ModbusOperationResult(Errors.GetInputRegistersError), 
-                            new ModbusProtocolResult((int)m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+                            new ModbusProtocolResult(m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
 
                     for (int i = 0, k = 1; i < data.Length - processed && k < m_delegate.Response.Length - 1; i++, k += 2)
                     {
@@ -199,9 +198,9 @@ namespace Communication.Devices
                     if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
                         throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
 
-                    if (m_delegate.RetCode.Code != (int)ModbusProtocolResult.Successfull)
+                    if (m_delegate.RetCode.Code != ModbusProtocolResult.Successfull)
                         throw new ModbusOperationException(new ModbusOperationResult(Errors.GetHoldingRegistersError), 
-                            new ModbusProtocolResult((int)m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+                            new ModbusProtocolResult(m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
 
                     for (int i = 0, k = 1; i < data.Length - processed && k < m_delegate.Response.Length - 1; i++, k += 2)
                     {
@@ -238,9 +237,9 @@ namespace Communication.Devices
                 if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
                     throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
 
-                if (m_delegate.RetCode.Code != (int)ModbusProtocolResult.Successfull)
+                if (m_delegate.RetCode.Code != ModbusProtocolResult.Successfull)
                     throw new ModbusOperationException(new ModbusOperationResult(Errors.DiscreteItemsReedingError), 
-                        new ModbusProtocolResult((int)m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+                        new ModbusProtocolResult(m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
 
                 for (int i = 0, k = 1; i < data.Length && k < m_delegate.Response.Length; i++, k++)
                 {
@@ -268,9 +267,9 @@ namespace Communication.Devices
                 if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
                     throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
 
-                if (m_delegate.RetCode.Code != (int)ModbusProtocolResult.Successfull)
+                if (m_delegate.RetCode.Code != ModbusProtocolResult.Successfull)
                     throw new ModbusOperationException(new ModbusOperationResult(Errors.WritingError), 
-                        new ModbusProtocolResult((int)m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+                        new ModbusProtocolResult(m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
             }
         }
 
@@ -292,9 +291,9 @@ namespace Communication.Devices
                 if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
                     throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
 
-                if (m_delegate.RetCode.Code != (int)ModbusProtocolResult.Successfull)
+                if (m_delegate.RetCode.Code != ModbusProtocolResult.Successfull)
                     throw new ModbusOperationException(new ModbusOperationResult(Errors.WritingCoilError), 
-                        new ModbusProtocolResult((int)m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+                        new ModbusProtocolResult(m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
             }
         }
 
@@ -322,9 +321,9 @@ namespace Communication.Devices
                 if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
                     throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
 
-                if (m_delegate.RetCode.Code != (int)ModbusProtocolResult.Successfull)
+                if (m_delegate.RetCode.Code != ModbusProtocolResult.Successfull)
                     throw new ModbusOperationException(new ModbusOperationResult(Errors.WritingMultipleRegistersError), 
-                        new ModbusProtocolResult((int)m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+                        new ModbusProtocolResult(m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
             }
         }
 

@@ -145,7 +145,7 @@ namespace Communication.Devices
             }
             if (byte_number == 0)
             {
-                throw new ModbusOperationException(new ModbusOperationResult((int)ModbusOperationResult.Result.WrongInputData));
+                throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.Result.WrongInputData));
             }
 
             byte[] result = new byte[byte_number];
@@ -168,11 +168,11 @@ namespace Communication.Devices
 
                     if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != 0)
                     {
-                        throw new ModbusOperationException(new ModbusOperationResult((int)ModbusOperationResult.Result.TransmitOperationError));
+                        throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.Result.TransmitOperationError));
                     }
                     if (m_delegate.RetCode.Code != 0)
                     {
-                        throw new ModbusOperationException(new ModbusOperationResult((int)ModbusOperationResult.Result.ReceiveOperationError), new ModbusProtocolResult(m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+                        throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.Result.ReceiveOperationError), new ModbusProtocolResult(m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
                     }
                     Array.Copy(m_delegate.Response, 1, result, offset, size);
                 }
@@ -197,7 +197,7 @@ namespace Communication.Devices
             }
             if ((data == null) || (data.Length == 0))
             {
-                throw new ModbusOperationException(new ModbusOperationResult((int)ModbusOperationResult.Result.WrongInputData));
+                throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.Result.WrongInputData));
             }
             if (m_memory_map.RAM.Size < address + data.Length)
             {
@@ -224,11 +224,11 @@ namespace Communication.Devices
 
                     if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != 0)
                     {
-                        throw new ModbusOperationException(new ModbusOperationResult((int)ModbusOperationResult.Result.TransmitOperationError));
+                        throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.Result.TransmitOperationError));
                     }
                     if (m_delegate.RetCode.Code != 0)
                     {
-                        throw new ModbusOperationException(new ModbusOperationResult((int)ModbusOperationResult.Result.WriteOperationError), new ModbusProtocolResult(m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+                        throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.Result.WriteOperationError), new ModbusProtocolResult(m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
                     }
                 }
 
@@ -256,7 +256,7 @@ namespace Communication.Devices
             }
             if (byte_number == 0)
             {
-                throw new ModbusOperationException(new ModbusOperationResult((int)ModbusOperationResult.Result.WrongInputData));
+                throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.Result.WrongInputData));
             }
 
             if ((m_memory_map.EEPROM.EepromType == EepromParameters.Type.Virtual) && (m_memory_map.EEPROM.VirtualEepromAccess == EepromParameters.VirtualizationAccessMethod.RAM))
@@ -284,11 +284,11 @@ namespace Communication.Devices
 
                     if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != 0)
                     {
-                        throw new ModbusOperationException(new ModbusOperationResult((int)ModbusOperationResult.Result.TransmitOperationError));
+                        throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.Result.TransmitOperationError));
                     }
                     if (m_delegate.RetCode.Code != 0)
                     {
-                        throw new ModbusOperationException(new ModbusOperationResult((int)ModbusOperationResult.Result.ReadEepromOperationError), new ModbusProtocolResult(m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+                        throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.Result.ReadEepromOperationError), new ModbusProtocolResult(m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
                     }
                     Array.Copy(m_delegate.Response, 1, result, offset, size);
                 }
@@ -314,7 +314,7 @@ namespace Communication.Devices
             }
             if ((data == null) || (data.Length == 0))
             {
-                throw new ModbusOperationException(new ModbusOperationResult((int)ModbusOperationResult.Result.WrongInputData));
+                throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.Result.WrongInputData));
             }
             if (m_memory_map.EEPROM.Size < address + data.Length)
             {
@@ -348,11 +348,11 @@ namespace Communication.Devices
 
                     if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != 0)
                     {
-                        throw new ModbusOperationException(new ModbusOperationResult((int)ModbusOperationResult.Result.TransmitOperationError));
+                        throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.Result.TransmitOperationError));
                     }
                     if (m_delegate.RetCode.Code != 0)
                     {
-                        throw new ModbusOperationException(new ModbusOperationResult((int)ModbusOperationResult.Result.WriteEepromOperationError), new ModbusProtocolResult(m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+                        throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.Result.WriteEepromOperationError), new ModbusProtocolResult(m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
                     }
                 }
 
@@ -370,7 +370,7 @@ namespace Communication.Devices
             List<EepromParameters.Region> mem_regions = new List<EepromParameters.Region>();
             if (!GetRamAddress(address, byte_number, ref mem_regions))
             {
-                throw new ModbusOperationException(new ModbusOperationResult((int)ModbusOperationResult.Result.AddressOutsideVirtualSegment));
+                throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.Result.AddressOutsideVirtualSegment));
             }
 
             UpdateMemoryMirror(false);
@@ -406,7 +406,7 @@ namespace Communication.Devices
             List<EepromParameters.Region> mem_regions = new List<EepromParameters.Region>();
             if (!GetRamAddress(address, (UInt16)data.Length, ref mem_regions))
             {
-                throw new ModbusOperationException(new ModbusOperationResult((int)ModbusOperationResult.Result.AddressOutsideVirtualSegment));
+                throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.Result.AddressOutsideVirtualSegment));
             }
 
             List<byte[]> results = new List<byte[]>();
@@ -493,7 +493,7 @@ namespace Communication.Devices
                 }
                 if (buffer[1] != 0)
                 {
-                    throw new ModbusOperationException(new ModbusOperationResult((int)ModbusOperationResult.Result.VirtualEepromSyncError));
+                    throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.Result.VirtualEepromSyncError));
                 }
             }
         }
@@ -861,7 +861,7 @@ namespace Communication.Devices
                 case Variable.Format.Boolean:
                     return bits != 0;
                 case Variable.Format.Binary:
-                    return var.Size > 4 ? (object)(Int64)bits : value;
+                    return var.Size > 4 ? (Int64)bits : value;
             }
             return value;
         }

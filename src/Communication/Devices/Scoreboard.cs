@@ -25,7 +25,7 @@ namespace Communication.Devices
 
         public Boolean DisplayMessage(String msg, String color, Boolean immediate_show = false)
         {
-            m_delegate.CmdCode = (byte)ScoreboardModbusCommands.LOCK;
+            m_delegate.CmdCode = ScoreboardModbusCommands.LOCK;
             m_delegate.Request = null;
 
             if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ProtocolResultCode.None || m_delegate.RetCode.Code != ProtocolResultCode.None)
@@ -39,8 +39,8 @@ namespace Communication.Devices
             {
                 string[] data = msg.Split('\n');
 
-                m_delegate.CmdCode = (byte)ScoreboardModbusCommands.WRITE;
-                m_delegate.MemValue = (immediate_show) ? (ushort)ScoreboardMemoryMap.WRITEDISPLIMM1 : (ushort)ScoreboardMemoryMap.WRITEDISPL1;
+                m_delegate.CmdCode = ScoreboardModbusCommands.WRITE;
+                m_delegate.MemValue = (immediate_show) ? ScoreboardMemoryMap.WRITEDISPLIMM1 : ScoreboardMemoryMap.WRITEDISPL1;
                 m_delegate.Request = Encoding.Default.GetBytes(data[0]);
 
                 if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ProtocolResultCode.None || m_delegate.RetCode.Code != ProtocolResultCode.None)
@@ -48,8 +48,8 @@ namespace Communication.Devices
                     return false;
                 }
 
-                m_delegate.CmdCode = (byte)ScoreboardModbusCommands.WRITE;
-                m_delegate.MemValue = (immediate_show) ? (ushort)ScoreboardMemoryMap.WRITEDISPLIMM2 : (ushort)ScoreboardMemoryMap.WRITEDISPL2;
+                m_delegate.CmdCode = ScoreboardModbusCommands.WRITE;
+                m_delegate.MemValue = (immediate_show) ? ScoreboardMemoryMap.WRITEDISPLIMM2 : ScoreboardMemoryMap.WRITEDISPL2;
                 m_delegate.Request = Encoding.Default.GetBytes(data[1]);
 
                 if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ProtocolResultCode.None || m_delegate.RetCode.Code != ProtocolResultCode.None)
@@ -59,8 +59,8 @@ namespace Communication.Devices
             }
             else
             {
-                m_delegate.CmdCode = (byte)ScoreboardModbusCommands.WRITE;
-                m_delegate.MemValue = (immediate_show) ? (ushort)ScoreboardMemoryMap.WRITEDISPLIMM : (ushort)ScoreboardMemoryMap.WRITEDISPL;
+                m_delegate.CmdCode = ScoreboardModbusCommands.WRITE;
+                m_delegate.MemValue = (immediate_show) ? ScoreboardMemoryMap.WRITEDISPLIMM : ScoreboardMemoryMap.WRITEDISPL;
                 m_delegate.Request = Encoding.Default.GetBytes(msg);
 
                 if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ProtocolResultCode.None || m_delegate.RetCode.Code != ProtocolResultCode.None)
@@ -74,9 +74,9 @@ namespace Communication.Devices
 
         protected override void BuildRequest(ProtocolBase protocol)
         {
-            ((protocol as ScoreboardProtocol)).SecondCommand = (byte)m_delegate.MemValue;
-            ((protocol as ScoreboardProtocol)).Settings = Settings;
-            ((protocol as ScoreboardProtocol)).MessageRequest = m_delegate.Request;
+            (protocol as ScoreboardProtocol).SecondCommand = (byte)m_delegate.MemValue;
+            (protocol as ScoreboardProtocol).Settings = Settings;
+            (protocol as ScoreboardProtocol).MessageRequest = m_delegate.Request;
         }
 
         private CharColor ConvertStringColorToScoreboardFormat(String color)
@@ -99,10 +99,9 @@ namespace Communication.Devices
                 }
                 else
                 {
-                    byte col = 0;
-                    byte red = (byte)(col | ((byte)(color_val >> 16) == 0 ? (byte)0 : (byte)1));
-                    byte green = (byte)(col | ((byte)(color_val >> 8) == 0 ? (byte)0 : (byte)2));
-                    byte blue = (byte)(col | ((byte)color_val == 0 ? (byte)0 : (byte)4));
+                    byte red = (byte)(color_val >> 16) == 0 ? (byte)0 : (byte)1;
+                    byte green = (byte)(color_val >> 8) == 0 ? (byte)0 : (byte)2;
+                    byte blue = (byte)color_val == 0 ? (byte)0 : (byte)4;
                     byte dclolr = (byte)(red | green | blue);
 
                     return (CharColor)dclolr;

@@ -12,7 +12,7 @@ namespace Communication.Protocols
     {
         public const uint DEFAULT_DEVICE_ID = 0xFFFFFFFE;
 
-        public const byte DEFAULT_ADDRESS = (byte) 0xFE;
+        public const byte DEFAULT_ADDRESS = 0xFE;
 
         protected IPort m_port;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using CommunicationModule;
-using Communication.Devices;
 using Communication.Ports;
 using Communication.Protocols.IPMI.Commands;
 
@@ -188,7 +187,7 @@ namespace Communication.Devices.Comtel
                 for (int i = 0; i < data.Length; i++)
                 {
                     m_delegate.Request[i] = data[i];
-                    check_sum = (byte)((int)check_sum - data[i]);                    
+                    check_sum = (byte)(check_sum - data[i]);                    
                 }
                 m_delegate.Request[data.Length] = check_sum;
 

@@ -234,7 +234,7 @@ namespace Communication.Devices.LormeRex
 
             var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
 
-            if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+            if (ret != CommunicationModule.EnumCommunicationResult.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
             if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_PROTOCOL), new ModbusProtocolResult(this.m_delegate.RetCode.Code, this.m_delegate.RetCode.AdditionalInfo));
@@ -340,7 +340,7 @@ namespace Communication.Devices.LormeRex
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_GET_ALL_TRAYS_ID;
 
             var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
-            if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+            if (ret != CommunicationModule.EnumCommunicationResult.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
             if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_PROTOCOL), new ModbusProtocolResult(this.m_delegate.RetCode.Code, this.m_delegate.RetCode.AdditionalInfo));
@@ -360,7 +360,7 @@ namespace Communication.Devices.LormeRex
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_GET_SW_REV;
 
             var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
-            if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+            if (ret != CommunicationModule.EnumCommunicationResult.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
             if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_PROTOCOL), new ModbusProtocolResult(this.m_delegate.RetCode.Code, this.m_delegate.RetCode.AdditionalInfo));
@@ -374,7 +374,7 @@ namespace Communication.Devices.LormeRex
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_RESET;
 
             var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
-            if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+            if (ret != CommunicationModule.EnumCommunicationResult.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
             if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_PROTOCOL), new ModbusProtocolResult(this.m_delegate.RetCode.Code, this.m_delegate.RetCode.AdditionalInfo));
@@ -421,7 +421,7 @@ namespace Communication.Devices.LormeRex
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_TRANSPARENT_ON;
             this.m_comm_settings.Retries = this.m_retry;
             var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
-            if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+            if (ret != CommunicationModule.EnumCommunicationResult.OK)
             {
                 this.m_comm_settings.Retries = Backplane.DEFAULT_RETRAY; // Force communication Retry count to 1
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
@@ -467,7 +467,7 @@ namespace Communication.Devices.LormeRex
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_TRANSPARENT_OFF;
             this.m_comm_settings.Retries = this.m_retry;
             var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
-            if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+            if (ret != CommunicationModule.EnumCommunicationResult.OK)
             {
                 this.m_comm_settings.Retries = Backplane.DEFAULT_RETRAY; // Force communication Retry count to 1
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
@@ -506,7 +506,7 @@ namespace Communication.Devices.LormeRex
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_CONFIGURE;
 
             var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
-            if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+            if (ret != CommunicationModule.EnumCommunicationResult.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
             if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_PROTOCOL), new ModbusProtocolResult(this.m_delegate.RetCode.Code, this.m_delegate.RetCode.AdditionalInfo));
@@ -517,7 +517,7 @@ namespace Communication.Devices.LormeRex
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_START_PROCESS;
 
             var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
-            if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+            if (ret != CommunicationModule.EnumCommunicationResult.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
             if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_PROTOCOL), new ModbusProtocolResult(this.m_delegate.RetCode.Code, this.m_delegate.RetCode.AdditionalInfo));
@@ -528,7 +528,7 @@ namespace Communication.Devices.LormeRex
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_STOP_PROCESS;
 
             var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
-            if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+            if (ret != CommunicationModule.EnumCommunicationResult.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
             if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_PROTOCOL), new ModbusProtocolResult(this.m_delegate.RetCode.Code, this.m_delegate.RetCode.AdditionalInfo));
@@ -539,7 +539,7 @@ namespace Communication.Devices.LormeRex
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_REGISTER_TRAY;
 
             var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
-            if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+            if (ret != CommunicationModule.EnumCommunicationResult.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
             if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_PROTOCOL), new ModbusProtocolResult(this.m_delegate.RetCode.Code, this.m_delegate.RetCode.AdditionalInfo));
@@ -604,7 +604,7 @@ namespace Communication.Devices.LormeRex
                 this.m_delegate.Request = null;
 
                 var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
-                if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+                if (ret != CommunicationModule.EnumCommunicationResult.OK)
                     throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
                 if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
                     throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_READ), new ModbusProtocolResult(this.m_delegate.RetCode.Code, this.m_delegate.RetCode.AdditionalInfo));
@@ -637,7 +637,7 @@ namespace Communication.Devices.LormeRex
                 Array.Copy(data, buffer_idx, this.m_delegate.Request, 0, count);
 
                 var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
-                if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+                if (ret != CommunicationModule.EnumCommunicationResult.OK)
                     throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
                 if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
                     throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_WRITE), new ModbusProtocolResult(this.m_delegate.RetCode.Code, this.m_delegate.RetCode.AdditionalInfo));
@@ -667,7 +667,7 @@ namespace Communication.Devices.LormeRex
                 Array.Copy(data, buffer_idx, this.m_delegate.Request, 0, count);
 
                 var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
-                if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+                if (ret != CommunicationModule.EnumCommunicationResult.OK)
                     throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
                 if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
                     throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_WRITE), new ModbusProtocolResult(this.m_delegate.RetCode.Code, this.m_delegate.RetCode.AdditionalInfo));
@@ -685,7 +685,7 @@ namespace Communication.Devices.LormeRex
             m_delegate.MemValue = AddCmd;
 
             var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
-            if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+            if (ret != CommunicationModule.EnumCommunicationResult.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
 
             if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
@@ -726,7 +726,7 @@ namespace Communication.Devices.LormeRex
                 this.m_delegate.Request = new Byte[this.m_delegate.MemValue];
 
                 var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
-                if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+                if (ret != CommunicationModule.EnumCommunicationResult.OK)
                     throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
                 if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
                     throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_READ), new ModbusProtocolResult(this.m_delegate.RetCode.Code, this.m_delegate.RetCode.AdditionalInfo));
@@ -740,7 +740,7 @@ namespace Communication.Devices.LormeRex
         {
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_GO_TO_PRODUCTION;
             var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
-            if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+            if (ret != CommunicationModule.EnumCommunicationResult.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
 
             if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
@@ -752,7 +752,7 @@ namespace Communication.Devices.LormeRex
         {
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_GO_TO_ISP;
             var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
-            if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+            if (ret != CommunicationModule.EnumCommunicationResult.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
 
             if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
@@ -764,7 +764,7 @@ namespace Communication.Devices.LormeRex
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.BP_ISP_CMD_CHECK_SILICON_ID;
 
             var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
-            if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+            if (ret != CommunicationModule.EnumCommunicationResult.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
 
             if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
@@ -777,7 +777,7 @@ namespace Communication.Devices.LormeRex
             this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.BP_ISP_CMD_ERASE;
             this.m_comm_settings.ReadTimeout = 150;
             var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
-            if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+            if (ret != CommunicationModule.EnumCommunicationResult.OK)
                 throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
 
             if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
@@ -803,7 +803,7 @@ namespace Communication.Devices.LormeRex
                 Array.Copy(Data, 0, this.m_delegate.Request, 0, count);
 
                 var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
-                if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+                if (ret != CommunicationModule.EnumCommunicationResult.OK)
                     throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
                 if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
                     throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_PROTOCOL), new ModbusProtocolResult(this.m_delegate.RetCode.Code, this.m_delegate.RetCode.AdditionalInfo));
@@ -829,7 +829,7 @@ namespace Communication.Devices.LormeRex
                 Array.Copy(Data, 0, this.m_delegate.Request, 2, Data.Length);
 
                 var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
-                if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+                if (ret != CommunicationModule.EnumCommunicationResult.OK)
                     throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
                 if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
                     throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_PROTOCOL), new ModbusProtocolResult(this.m_delegate.RetCode.Code, this.m_delegate.RetCode.AdditionalInfo));
@@ -845,10 +845,10 @@ namespace Communication.Devices.LormeRex
             {
                 pcount = this.m_children.Count;
 
-                this.m_power_param = (UInt16)power;
+                this.m_power_param = power;
                 this.m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_SET_ALL_TRAYS_POWER;
                 var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
-                if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+                if (ret != CommunicationModule.EnumCommunicationResult.OK)
                     throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
                 if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
                     throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_COMMAND), new ModbusProtocolResult(this.m_delegate.RetCode.Code, this.m_delegate.RetCode.AdditionalInfo));
@@ -868,7 +868,7 @@ namespace Communication.Devices.LormeRex
 
                         pcount++;
                         var ret = this.m_communication.Execute(this.m_communication_index, this.m_delegate.ExecutionRoutine);
-                        if (ret != (int)CommunicationModule.EnumCommunicationResult.OK)
+                        if (ret != CommunicationModule.EnumCommunicationResult.OK)
                             throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_GENERIC));
                         if (this.m_delegate.RetCode.Code != ModbusProtocolResult.EnumResultCode.OK)
                             throw new ModbusOperationException(new ModbusOperationResult(ModbusOperationResult.EnumResultCode.PROC_COMMAND), new ModbusProtocolResult(this.m_delegate.RetCode.Code, this.m_delegate.RetCode.AdditionalInfo));

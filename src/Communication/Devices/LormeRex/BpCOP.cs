@@ -3,7 +3,6 @@ using Communication.Protocols;
 using Communication.Protocols.Modbus;
 using Communication.Protocols.Modbus.Commands;
 using Communication.Ports;
-using Communication.Devices;
 
 namespace Communication.Devices.LormeRex
 {
@@ -24,9 +23,9 @@ namespace Communication.Devices.LormeRex
             if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
                 throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
 
-            if (m_delegate.RetCode.Code != (int)ModbusProtocolResult.Successfull)
+            if (m_delegate.RetCode.Code != ModbusProtocolResult.Successfull)
                 throw new ModbusOperationException(new ModbusOperationResult(Errors.ResetCOPError), 
-                    new ModbusProtocolResult((int)m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+                    new ModbusProtocolResult(m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
         }
 
         public void EraseRegion(byte prm)
@@ -38,9 +37,9 @@ namespace Communication.Devices.LormeRex
             if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
                 throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
 
-            if (m_delegate.RetCode.Code != (int)ModbusProtocolResult.Successfull)
+            if (m_delegate.RetCode.Code != ModbusProtocolResult.Successfull)
                 throw new ModbusOperationException(new ModbusOperationResult(Errors.EraseRegionError),
-                    new ModbusProtocolResult((int)m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+                    new ModbusProtocolResult(m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
         }
 
         public void EraseSegment(byte prm)
@@ -52,9 +51,9 @@ namespace Communication.Devices.LormeRex
             if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
                 throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
 
-            if (m_delegate.RetCode.Code != (int)ModbusProtocolResult.Successfull)
+            if (m_delegate.RetCode.Code != ModbusProtocolResult.Successfull)
                 throw new ModbusOperationException(new ModbusOperationResult(Errors.EraseRegionError),
-                    new ModbusProtocolResult((int)m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+                    new ModbusProtocolResult(m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
         }
 
         public byte[] ReadBlock16(ushort address)
@@ -68,9 +67,9 @@ namespace Communication.Devices.LormeRex
             if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
                 throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
 
-            if (m_delegate.RetCode.Code != (int)ModbusProtocolResult.Successfull)
+            if (m_delegate.RetCode.Code != ModbusProtocolResult.Successfull)
                 throw new ModbusOperationException(new ModbusOperationResult(Errors.EraseRegionError), 
-                    new ModbusProtocolResult((int)m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+                    new ModbusProtocolResult(m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
 
             Array.Copy(m_delegate.Response, 2, data, 0, FLASH_FUFFER_SIZE);
             return data;
@@ -91,9 +90,9 @@ namespace Communication.Devices.LormeRex
             if (m_communication.Execute(m_communication_index, m_delegate.ExecutionRoutine) != ErrorCodes.SUCCESS)
                 throw new ModbusOperationException(new ModbusOperationResult(Errors.AnyCommunicationError));
 
-            if (m_delegate.RetCode.Code != (int)ModbusProtocolResult.Successfull)
+            if (m_delegate.RetCode.Code != ModbusProtocolResult.Successfull)
                 throw new ModbusOperationException(new ModbusOperationResult(Errors.WriteBlockError), 
-                    new ModbusProtocolResult((int)m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
+                    new ModbusProtocolResult(m_delegate.RetCode.Code, m_delegate.RetCode.AdditionalInfo));
         }
 
         /// <summary>
@@ -104,7 +103,7 @@ namespace Communication.Devices.LormeRex
         {
             if (m_delegate.Request != null && m_delegate.Request.Length > 0)
             {
-                protocol.RequestData = (m_command as BpISPCommands).BuildCommand(m_delegate.CmdCode, (Byte)m_delegate.Request[0]);
+                protocol.RequestData = (m_command as BpISPCommands).BuildCommand(m_delegate.CmdCode, m_delegate.Request[0]);
                 if (protocol.RequestData != null)
                     return;
             }

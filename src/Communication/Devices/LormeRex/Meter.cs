@@ -8,7 +8,7 @@ namespace Communication.Devices.LormeRex
 		public Meter()
 		{
 			m_logic_status = 0;
-			m_hw_status = (byte)(TrayHwStatus.TRAY_NOT_INSTALL);
+			m_hw_status = TrayHwStatus.TRAY_NOT_INSTALL;
 		}		
 
 		public Meter(uint address)

@@ -8,20 +8,20 @@ namespace Communication.Devices.LormeRex
 {
 	public static class TrayHwStatus
 	{
-		public const byte TRAY_OPERATION_OK					= (byte)0x00;
-		public const byte TRAY_OPERATION_PROGRESS			= (byte)0x01;
-		public const byte TRAY_OPERATION_ASSIGNED			= (byte)0x02;
-		public const byte TRAY_OPERATION_NOT_ASSIGNED		= (byte)0x03;
+		public const byte TRAY_OPERATION_OK					= 0x00;
+		public const byte TRAY_OPERATION_PROGRESS			= 0x01;
+		public const byte TRAY_OPERATION_ASSIGNED			= 0x02;
+		public const byte TRAY_OPERATION_NOT_ASSIGNED		= 0x03;
 		
-		public const byte TRAY_NOT_INSTALL					= (byte)0x0C;
-		public const byte TRAY_NOT_REGISTER					= (byte)0x0D;
-		public const byte TRAY_NOT_CONNECTED				= (byte)0x0E;
+		public const byte TRAY_NOT_INSTALL					= 0x0C;
+		public const byte TRAY_NOT_REGISTER					= 0x0D;
+		public const byte TRAY_NOT_CONNECTED				= 0x0E;
 		
-		public const byte TRAY_ERROR_BIT					= (byte)0x11;
-		public const byte TRAY_EE_ERROR_BIT					= (byte)0x12;
-		public const byte TRAY_POWER_FAIL_BIT				= (byte)0x14;
+		public const byte TRAY_ERROR_BIT					= 0x11;
+		public const byte TRAY_EE_ERROR_BIT					= 0x12;
+		public const byte TRAY_POWER_FAIL_BIT				= 0x14;
 		
-		public const byte TRAY_POWER_BIT					= (byte)0x80;
+		public const byte TRAY_POWER_BIT					= 0x80;
 
 		public static bool IsOk(byte status)
 		{
@@ -49,8 +49,8 @@ namespace Communication.Devices.LormeRex
 			m_command = new BpTrayModbusCommands();
 			m_address.Value = address;
 			m_logic_status = LogicStatuses.DLS_IS_NOT_CONNECTED;
-			m_hw_status = (byte)(TrayHwStatus.TRAY_NOT_CONNECTED);
-			m_after_reset_action = m_com_type = m_power_control = (byte)0;
+			m_hw_status = TrayHwStatus.TRAY_NOT_CONNECTED;
+			m_after_reset_action = m_com_type = m_power_control = 0;
 			m_is_power_on = false;
 		}
 		
@@ -183,23 +183,23 @@ namespace Communication.Devices.LormeRex
 				uint tmp_logic_status = 0;
 				switch (tmp_hw_status & 0x7F)
 				{
-					case (byte)TrayHwStatus.TRAY_OPERATION_OK:
+					case TrayHwStatus.TRAY_OPERATION_OK:
 						tmp_logic_status |= LogicStatuses.DLS_FREE;
 						break;
 
-					case (byte)TrayHwStatus.TRAY_OPERATION_PROGRESS:
+					case TrayHwStatus.TRAY_OPERATION_PROGRESS:
 						tmp_logic_status |= LogicStatuses.DLS_OPERATION_IN_PROGRESS;
 						break;
 
-					case (byte)TrayHwStatus.TRAY_OPERATION_ASSIGNED:
+					case TrayHwStatus.TRAY_OPERATION_ASSIGNED:
 						tmp_logic_status |= LogicStatuses.DLS_OPERATION_IS_ASSIGNED;
 						break;
 
-					case (byte)TrayHwStatus.TRAY_OPERATION_NOT_ASSIGNED:
+					case TrayHwStatus.TRAY_OPERATION_NOT_ASSIGNED:
 						tmp_logic_status |= LogicStatuses.DLS_OPERATION_IS_NOT_ASSIGNED;
 						break;
 
-					case (byte)TrayHwStatus.TRAY_NOT_INSTALL:
+					case TrayHwStatus.TRAY_NOT_INSTALL:
 						tmp_logic_status |= LogicStatuses.DLS_IS_NOT_INSTALLED;
 						break;
 
@@ -227,12 +227,12 @@ namespace Communication.Devices.LormeRex
 
 		public void ReadConfiguration()
 		{
-			byte[] data = ReadEEPROM(TRAY_CFG_DATA_ADDRESS, (ushort)3);
+			byte[] data = ReadEEPROM(TRAY_CFG_DATA_ADDRESS, 3);
 			m_power_control = data[0];
 			m_com_type = data[1];
 			m_after_reset_action = data[2];
 
-			data = ReadEEPROM(TRAY_TYPE_TRAY_ADDRESS, (byte)1);
+			data = ReadEEPROM(TRAY_TYPE_TRAY_ADDRESS, 1);
 			m_tray_type = data[0];
 		}
 
@@ -348,7 +348,7 @@ namespace Communication.Devices.LormeRex
 
 				m_delegate.CmdCode = (byte)EnumBpTrayModbusCommands.CMD_TRAY_EEPROM_WRITE;
 				m_delegate.MemAddress = address;
-				m_delegate.MemValue = (ushort)to_write;
+				m_delegate.MemValue = to_write;
 				m_delegate.Request = new byte[m_delegate.MemValue];
 				Array.Copy(data, accum, m_delegate.Request, 0, to_write);
 

@@ -215,7 +215,7 @@ namespace Communication.Protocols.IPMI
         /// <summary>
         /// Names IPMIProtocol gives to the success, timeout and bad-reply codes above.
         /// </summary>
-        public const byte SUCCESSUL = (byte)PROTOCOL_OK;
+        public const byte SUCCESSUL = PROTOCOL_OK;
         public const byte RESPONSE_TIMEOUT_ERROR = PROTOCOL_TIMEOUT;
         public const byte INCORRECT_RESPONSE_ERROR = PROTOCOL_IPMI_INCORRECT_MESSAGE;
 

@@ -395,7 +395,7 @@ namespace Communication.Protocols.Modbus
                      m_fs_data.frame_size = m_command_set.ResponseSize(m_fs_data.fs_code, null);
              }
 
-             bool need_request_dublication = Command == m_fs_data.fs_code ? false : true;
+             bool need_request_dublication = Command != m_fs_data.fs_code;
              bool need_response_read = false;
              int retries = 0;
              int port_init_tm = m_port.ReadTimeout;
@@ -773,7 +773,7 @@ namespace Communication.Protocols.Modbus
 				else 
 				{					
 					
-					bool valid_frame_prefix = (buffer[0] >= 0xFC ? false : true) && (m_command_set.IsCommand((byte)(buffer[1] & 0x7F))  ? true : false);
+					bool valid_frame_prefix = buffer[0] < 0xFC && m_command_set.IsCommand((byte)(buffer[1] & 0x7F));
 					
 					if (valid_frame_prefix) 
 					{
@@ -927,7 +927,7 @@ namespace Communication.Protocols.Modbus
 			byte[] request_buffer = new byte[2 + request_body_length + 2];
 			
 			request_buffer[0] = Address;
-			request_buffer[1] = (byte)((int)Command + CommandOffset);
+			request_buffer[1] = (byte)(Command + CommandOffset);
 			
 			for (int i = 0; i < request_body_length; i++) 
 			{

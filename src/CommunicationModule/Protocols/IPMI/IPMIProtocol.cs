@@ -202,7 +202,7 @@ namespace CommunicationModule.Protocols.IPMI
             buffer[0] = IPMI_SERIAL_START_CHARACTER;     //Start character
             buffer[1] = IPMI_RESPONSE_ADDRESS;           //Response address
             buffer[2] = (byte)(Command << 2);            //Network Function Code
-            buffer[3] = (byte)(-(IPMI_RESPONSE_ADDRESS + (byte)((byte)(Command << 2)))); //Checksum[0]
+            buffer[3] = (byte)(-(IPMI_RESPONSE_ADDRESS + (byte)(Command << 2))); //Checksum[0]
             buffer[4] = IPMI_REQUEST_ADDRESS;            //Request address
             buffer[5] = m_counter;                       //Request packet counter
             buffer[6] = CommandOffset;                   //Command code

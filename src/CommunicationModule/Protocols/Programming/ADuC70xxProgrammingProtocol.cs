@@ -258,7 +258,7 @@ namespace CommunicationModule.Protocols.Programming
         {
             m_programming_status = ProgrammingProcessStatus.Erasing;
 
-            bool? ret_val = null; ;
+            bool? ret_val = null;
             long count = 0;
             while (count < size)
             {

@@ -115,13 +115,12 @@ namespace CommunicationModule.Protocols.Programming
             }
             if (param == null)
                 return null;
-            
-            ProgrammingProtocolParameters t_param = param as ProgrammingProtocolParameters;
-            m_device_index = t_param.index;
-            m_port = t_param.port;
-            update_programming_info = t_param.update_prog_info_delegate;
 
-            if (t_param.use_protocol_thread)
+            m_device_index = param.index;
+            m_port = param.port;
+            update_programming_info = param.update_prog_info_delegate;
+
+            if (param.use_protocol_thread)
             {
                 Thread protocol_thread = new Thread(new ParameterizedThreadStart(ProgrammingThread));
                 protocol_thread.Start(param);

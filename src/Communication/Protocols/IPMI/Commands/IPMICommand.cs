@@ -77,7 +77,7 @@ namespace Communication.Protocols.IPMI.Commands
         /// <summary>
         /// IPMI-команда. Мастер чтения/записи
         /// </summary>
-        public const byte IPMI_CMD_MASTER_READ_WRITE = (byte)0x52;
+        public const byte IPMI_CMD_MASTER_READ_WRITE = 0x52;
 
         #region Конструктор
 
@@ -217,7 +217,7 @@ namespace Communication.Protocols.IPMI.Commands
             if (cmd == IPMI_CMD_MASTER_READ_WRITE)
             {
                 byte[] data = new byte[5];
-                data[0] = (byte)(0x05);
+                data[0] = 0x05;
                 data[1] = (byte)(offset & 0x00FF);
                 // ResponseSize reads this byte back as the reply's payload length.
                 data[2] = (byte)(value);
