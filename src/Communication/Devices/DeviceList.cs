@@ -54,7 +54,7 @@ namespace Communication.Devices
 			lock (m_synchro)
 			{
 				// Removes only the first device with this address.
-				int pos = BinarySearch(address);
+				int pos = IndexOfAddress(address);
 				if (pos == -1)
 				{
 					return false;
@@ -151,7 +151,7 @@ namespace Communication.Devices
 		// Get a device from the internal list by its address. If the device is not found, null will be returned
 		public Device Get(uint address)
 		{
-			int pos = BinarySearch(address);
+			int pos = IndexOfAddress(address);
 			if (pos == -1)
 			{
 				return null;
@@ -198,7 +198,7 @@ namespace Communication.Devices
 		/// Linear scan that returns the index of the first device with a matching address, or -1
 		/// when none matches or the list is empty.
 		/// </summary>
-		int BinarySearch(uint address)
+		int IndexOfAddress(uint address)
 		{
 			if (!HasChildren)
 			{

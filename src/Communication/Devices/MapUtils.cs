@@ -176,13 +176,13 @@ namespace Communication.Devices
                         throw new ArgumentException("Virtual EEPROM mapping region has some invalid parameter(s)", inner);
                     }
 
-                    EepromParameters.Region r_ = new EepromParameters.Region()
+                    EepromParameters.Region mapping_region = new EepromParameters.Region()
                     {
                         Address = addr,
                         Size = reg_size
                     };
 
-                    e.Regions.Add(r_);
+                    e.Regions.Add(mapping_region);
                 }
             }
 
@@ -248,7 +248,7 @@ namespace Communication.Devices
                         throw new ArgumentException(String.Format("Variable {0} section has some invalid parameter(s)", variable.Name), inner);
                     }
 
-                    Variable v_ = new Variable()
+                    Variable variable_item = new Variable()
                     {
                         Name = variable.Name,
                         Address = addr,
@@ -286,7 +286,7 @@ namespace Communication.Devices
                             throw new ArgumentException(String.Format("Variable {0}: flag {1} has some invalid parameter(s)", variable.Name, bitset.Item1), inner);
                         }
 
-                        Variable.Bitset v__ = new Variable.Bitset()
+                        Variable.Bitset bitset_item = new Variable.Bitset()
                         {
                             Name = bitset.Item1,
                             Mask = mask,
@@ -294,10 +294,10 @@ namespace Communication.Devices
                             Scale = s,
                             Units = bitset.Item5
                         };
-                        v_.Bitsets.Add(v__);
+                        variable_item.Bitsets.Add(bitset_item);
                     }
 
-                    v.Add(v_);
+                    v.Add(variable_item);
                 }
             }
 
@@ -321,10 +321,10 @@ namespace Communication.Devices
             Int32 mask = 0;
             foreach (String msk in bits.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                Int32 b_ = 0;
-                if (Int32.TryParse(msk, out b_))
+                Int32 bit = 0;
+                if (Int32.TryParse(msk, out bit))
                 {
-                    mask |= (1 << b_);
+                    mask |= (1 << bit);
                 }
                 else
                 {

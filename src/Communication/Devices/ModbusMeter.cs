@@ -682,21 +682,21 @@ namespace Communication.Devices
             return result;
         }
 
-        private void ParseVariables(byte[] data, List<Variable> vars, Tuple<UInt16, UInt16> cookie)
+        private void ParseVariables(byte[] data, List<Variable> vars, Tuple<UInt16, UInt16> block)
         {
             for (int i = 0; i < vars.Count; ++i)
             {
                 Variable var = vars[i];
-                if (var.Address < cookie.Item1)
+                if (var.Address < block.Item1)
                 {
                     continue;
                 }
-                if (var.Address >= (cookie.Item1 + cookie.Item2))
+                if (var.Address >= (block.Item1 + block.Item2))
                 {
                     break;
                 }
 
-                byte offset = (byte)(var.Address - cookie.Item1);
+                byte offset = (byte)(var.Address - block.Item1);
 
                 if (var.FormatType == Variable.Format.String)
                 {
@@ -743,21 +743,21 @@ namespace Communication.Devices
             }
         }
 
-        private void ParseVariables(UInt16[] data, List<Variable> vars, Tuple<UInt16, UInt16> cookie)
+        private void ParseVariables(UInt16[] data, List<Variable> vars, Tuple<UInt16, UInt16> block)
         {
             for (int i = 0; i < vars.Count; ++i)
             {
                 Variable var = vars[i];
-                if (var.Address < cookie.Item1)
+                if (var.Address < block.Item1)
                 {
                     continue;
                 }
-                if (var.Address >= (cookie.Item1 + cookie.Item2))
+                if (var.Address >= (block.Item1 + block.Item2))
                 {
                     break;
                 }
 
-                byte offset = (byte)(var.Address - cookie.Item1);
+                byte offset = (byte)(var.Address - block.Item1);
                 if (var.FormatType == Variable.Format.String)
                 {
                     StringBuilder sb = new StringBuilder();

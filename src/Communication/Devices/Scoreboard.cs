@@ -102,9 +102,9 @@ namespace Communication.Devices
                     byte red = (byte)(color_val >> 16) == 0 ? (byte)0 : (byte)1;
                     byte green = (byte)(color_val >> 8) == 0 ? (byte)0 : (byte)2;
                     byte blue = (byte)color_val == 0 ? (byte)0 : (byte)4;
-                    byte dclolr = (byte)(red | green | blue);
+                    byte color_code = (byte)(red | green | blue);
 
-                    return (CharColor)dclolr;
+                    return (CharColor)color_code;
                 }
             }
         }

@@ -394,10 +394,10 @@ namespace Communication.Devices.HanaEng
 					{
 						int index2 = 2 * (j * POINT_COUNT_X + i);
 						int e_temp = Emissivity_Temp[index2 + 1] << 8 | Emissivity_Temp[index2];
-						int m_temp = Mask[i, j];
+						int object_index = Mask[i, j];
 
-						if (m_temp >= 0 && m_temp < OBJECTS_NUMBER)
-							emissivities[m_temp] = e_temp / 1000.0;
+						if (object_index >= 0 && object_index < OBJECTS_NUMBER)
+							emissivities[object_index] = e_temp / 1000.0;
 					}
 				}
 			}
@@ -419,11 +419,11 @@ namespace Communication.Devices.HanaEng
 					{
 						int index = 2 * (j * POINT_COUNT_X + i);
 						int emm = 1000;
-						int m_temp = Mask[i, j];
+						int object_index = Mask[i, j];
 
-						if (m_temp >= 0 && m_temp < OBJECTS_NUMBER)
+						if (object_index >= 0 && object_index < OBJECTS_NUMBER)
 						{
-							emm = (int)(emissivities[m_temp] * 1000);
+							emm = (int)(emissivities[object_index] * 1000);
 							Emissivity_Temp[index + 1] = (byte)((emm >> 8) & 0xff);
 							Emissivity_Temp[index] = (byte)(emm & 0xff);
 						}

@@ -145,22 +145,22 @@ namespace CommunicationModule.Protocols.IPMI
                 if (response[full_received - 1] != IPMI_SERIAL_STOP_CHARACTER)
                     return new IPMIProtocolResult(IPMIProtocolResult.INCORRECT_RESPONSE_ERROR, p_result.ToString());
 
-                int address = -1;
+                int start = -1;
                 for (int i = full_received - 1; i >= 0; i--)
                 {
                     if (response[i] == IPMI_SERIAL_START_CHARACTER)
                     {
-                        address = i;
+                        start = i;
                         break;
                     }
                 }
-                if (address == -1)
+                if (start == -1)
                     return new IPMIProtocolResult(IPMIProtocolResult.INCORRECT_RESPONSE_ERROR, p_result.ToString());
 
                 // The reply is the frame from that start character on; the bytes before it go
                 // before the escapes are undone, so the frame's positions hold.
-                response = ProcessResponseBuffer(response.Skip(address).ToArray(), out diff);
-                full_received -= address + diff;
+                response = ProcessResponseBuffer(response.Skip(start).ToArray(), out diff);
+                full_received -= start + diff;
 
                 if (response[1] != IPMI_REQUEST_ADDRESS || response[4] != IPMI_RESPONSE_ADDRESS)
                     return new IPMIProtocolResult(IPMIProtocolResult.INCORRECT_RESPONSE_ERROR, p_result.ToString());

@@ -23,8 +23,8 @@ namespace CommunicationModule.Protocols.Programming
         private const int FLASH_PAGE_SIZE = 512;
         private const int MASS_ERASE_TIMEOUT = 2000;
 
-        private int m_operation_couter;
-        private int m_operation_cout;
+        private int m_operations_done;
+        private int m_operations_total;
         private bool is_meter_with_virtual_eeprom;
 
         [NonSerialized]
@@ -33,8 +33,8 @@ namespace CommunicationModule.Protocols.Programming
         public ADuC70xxProgrammingProtocol()
         {
             ProtocolId = ProgrammingProtocols.ADuC70xx;
-            m_operation_cout = 0;
-            m_operation_couter = 0;
+            m_operations_total = 0;
+            m_operations_done = 0;
         }
 
         protected override void ProgrammingThread(object param)
@@ -45,16 +45,16 @@ namespace CommunicationModule.Protocols.Programming
         protected override ProgrammingProtocolResult Programming(ProgrammingProtocolParameters param)
         {
             m_programming_status = ProgrammingProcessStatus.Started;
-            m_operation_cout = 0;
-            m_operation_couter = 0;
+            m_operations_total = 0;
+            m_operations_done = 0;
             is_meter_with_virtual_eeprom = param.is_meter_with_virtual_eeprom;
             uint max_flash_address = (uint)(param.data.Last().data.Count + param.data.Last().lo_address);
             // Writing and verifying count whole blocks; erasing counts the bytes up to the image's
             // end, in whole pages unless the erase is a mass erase.
             foreach (Region r in param.data)
-                m_operation_cout += (r.data.Count + BLOCK_SIZE - 1) / BLOCK_SIZE * BLOCK_SIZE;
-            m_operation_cout *= 2;
-            m_operation_cout += param.mass_erase ? (int)max_flash_address : ((int)max_flash_address + FLASH_PAGE_SIZE - 1) / FLASH_PAGE_SIZE * FLASH_PAGE_SIZE;
+                m_operations_total += (r.data.Count + BLOCK_SIZE - 1) / BLOCK_SIZE * BLOCK_SIZE;
+            m_operations_total *= 2;
+            m_operations_total += param.mass_erase ? (int)max_flash_address : ((int)max_flash_address + FLASH_PAGE_SIZE - 1) / FLASH_PAGE_SIZE * FLASH_PAGE_SIZE;
             
             if (!OpenCommunication())
             {
@@ -235,9 +235,9 @@ namespace CommunicationModule.Protocols.Programming
 
 
             if (is_meter_with_virtual_eeprom)
-                UpdateStatusAndProgress(20 + (m_operation_couter * 60) / m_operation_cout);
+                UpdateStatusAndProgress(20 + (m_operations_done * 60) / m_operations_total);
             else
-                UpdateStatusAndProgress((m_operation_couter * 100) / m_operation_cout);
+                UpdateStatusAndProgress((m_operations_done * 100) / m_operations_total);
 
             int time_out = m_port.ReadTimeout;
             m_port.ReadTimeout = MASS_ERASE_TIMEOUT;
@@ -246,11 +246,11 @@ namespace CommunicationModule.Protocols.Programming
 
             if (ret_val != null && ret_val.Value)
             {
-                m_operation_couter = (int)size;
+                m_operations_done = (int)size;
                 if (is_meter_with_virtual_eeprom)
-                    UpdateStatusAndProgress(20 + (m_operation_couter * 60) / m_operation_cout);
+                    UpdateStatusAndProgress(20 + (m_operations_done * 60) / m_operations_total);
                 else
-                    UpdateStatusAndProgress((m_operation_couter * 100) / m_operation_cout);
+                    UpdateStatusAndProgress((m_operations_done * 100) / m_operations_total);
             }
             return ret_val;
         }
@@ -272,11 +272,11 @@ namespace CommunicationModule.Protocols.Programming
                     break;
                 count += FLASH_PAGE_SIZE;
 
-                m_operation_couter += FLASH_PAGE_SIZE;
+                m_operations_done += FLASH_PAGE_SIZE;
                if (is_meter_with_virtual_eeprom)
-                   UpdateStatusAndProgress(20 + (m_operation_couter * 60) / m_operation_cout);
+                   UpdateStatusAndProgress(20 + (m_operations_done * 60) / m_operations_total);
                 else
-                    UpdateStatusAndProgress((m_operation_couter * 100) / m_operation_cout);
+                    UpdateStatusAndProgress((m_operations_done * 100) / m_operations_total);
             }
 
             return ret_val;
@@ -309,11 +309,11 @@ namespace CommunicationModule.Protocols.Programming
 
                 counter += BLOCK_SIZE;
                 bytes_num -= BLOCK_SIZE;
-                m_operation_couter += BLOCK_SIZE;
+                m_operations_done += BLOCK_SIZE;
                 if (is_meter_with_virtual_eeprom)
-                    UpdateStatusAndProgress(20 + (m_operation_couter * 60) / m_operation_cout);
+                    UpdateStatusAndProgress(20 + (m_operations_done * 60) / m_operations_total);
                 else
-                    UpdateStatusAndProgress((m_operation_couter * 100) / m_operation_cout);
+                    UpdateStatusAndProgress((m_operations_done * 100) / m_operations_total);
 
             } 
 
@@ -356,17 +356,17 @@ namespace CommunicationModule.Protocols.Programming
 
                 counter += BLOCK_SIZE;
                 bytes_num -= BLOCK_SIZE;
-                m_operation_couter += BLOCK_SIZE;
+                m_operations_done += BLOCK_SIZE;
                 if (is_meter_with_virtual_eeprom)
                 {
-                    new_progress = 20 + (m_operation_couter * 60) / m_operation_cout;
+                    new_progress = 20 + (m_operations_done * 60) / m_operations_total;
                     if (new_progress > 80)
                         UpdateStatusAndProgress(80);
                     else
                         UpdateStatusAndProgress(new_progress );
                 }
                 else
-                    UpdateStatusAndProgress((m_operation_couter * 100) / m_operation_cout);
+                    UpdateStatusAndProgress((m_operations_done * 100) / m_operations_total);
 
             }
 

@@ -144,14 +144,14 @@ namespace Communication.Protocols.Modbus.Commands
                 // Bytes 5 to 7 are read as packed two-digit decimal pairs, least significant pair
                 // first, and combined into one six-digit number; e.g. 0x34, 0x12, 0x56 gives 34 +
                 // 1200 + 560000 = 561234. The payload must hold at least nine bytes.
-                int m_raw = ((raw_data[5] & 0xF0) >> 4) * 10 + (raw_data[5] & 0x0F)
+                int number = ((raw_data[5] & 0xF0) >> 4) * 10 + (raw_data[5] & 0x0F)
                           + ((raw_data[6] & 0xF0) >> 4) * 1000 + (raw_data[6] & 0x0F) * 100
                           + ((raw_data[7] & 0xF0) >> 4) * 100000 + (raw_data[7] & 0x0F) * 10000;
 
                 // The number fills Data[0..3] in the machine's byte order as BitConverter gives
                 // it, and byte 8 is copied unchanged into Data[4], so Data is always five bytes
                 // here.
-                Buffer.BlockCopy(BitConverter.GetBytes(m_raw), 0, data, 0, sizeof(int));
+                Buffer.BlockCopy(BitConverter.GetBytes(number), 0, data, 0, sizeof(int));
                 data[4] = raw_data[8];
             }// if
 
