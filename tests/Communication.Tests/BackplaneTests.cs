@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using Communication.Devices;
 using Communication.Devices.LormeRex;
 using Communication.Protocols.Modbus;

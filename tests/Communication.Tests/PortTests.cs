@@ -1,4 +1,3 @@
-using System;
 using System.IO.Ports;
 using System.Net;
 using Communication.Ports;

@@ -53,8 +53,8 @@ namespace Communication.Devices
         {
             this.Communication.Value.Execute(this.Communication.Key, (port, protocol) => 
             {
-                (protocol as ModbusProtocol).Mode = ProtocolMode.FastStream;
                 var p = protocol as ModbusProtocol;
+                p.Mode = ProtocolMode.FastStream;
                 p.m_fs_data.is_initialized = false;
                 p.m_fs_data.fs_code = fs_code;
                 p.m_fs_data.frame_size = sample_size;

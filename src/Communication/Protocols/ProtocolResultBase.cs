@@ -67,7 +67,7 @@ namespace Communication.Protocols
             }
             // Any code outside 0 to 3, including codes a subclass defines, falls through to this
             // generic text unless the subclass overrides ToString.
-            return string.Format("Unknown protocol error");
+            return "Unknown protocol error";
         }
     }
 }
