@@ -9,14 +9,14 @@ namespace Communication.Devices.Comtel
     public enum BoardBridgePredefinedOffsets:uint
     {
         CmdBr_PerformSetup = 26,
-        CmdBr_IntTest = 27,
-        CmdBr_PrgDataToISC_MCU = 28,
-        CmdBr_RdCypressBridge = 30,
-        CmdBr_ReadFW_DescriptionIPMI = 35,
-        CmdBr_ReadBoardSignatures = 34,
-        CmdBr_SwitchReset = 37,
-        CmdBr_ReadFRU = 32,
-		CmdBr_ReadMasterData = 82,
+        CmdBr_IntTest = IPMICommand.IPMI_CMD_START_FIRMWARE_UPGRADE,
+        CmdBr_PrgDataToISC_MCU = IPMICommand.IPMI_CMD_CONTINUE_FIRMWARE_UPGRADE,
+        CmdBr_RdCypressBridge = IPMICommand.IPMI_CMD_FINISH_FIRMWARE_UPGRADE,
+        CmdBr_ReadFW_DescriptionIPMI = IPMICommand.IPMI_CMD_READ_PROGRAM_VERSION,
+        CmdBr_ReadBoardSignatures = IPMICommand.IPMI_CMD_READ_CHIPS_SIGNATURES,
+        CmdBr_SwitchReset = IPMICommand.IPMI_CMD_SWITCH_IMC_ISC_RESET,
+        CmdBr_ReadFRU = IPMICommand.IPMI_CMD_SPI_READ_ISC_EEPROM,
+		CmdBr_ReadMasterData = IPMICommand.IPMI_CMD_MASTER_READ_WRITE,
     }
 
     // Класс для управления платой коммутации
